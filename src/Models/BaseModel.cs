@@ -1,0 +1,11 @@
+namespace Dravevik.Models
+{
+    public class BaseModel
+    {
+        /// <summary>
+        /// Default dosntructor
+        /// </summary>
+        public BaseModel()
+        { }
+    }
+}

@@ -1,0 +1,17 @@
+namespace Dravevik.Utils
+{
+    public static class NumberHelper
+    {
+        private static readonly System.Random __randomGenerator = new System.Random();
+
+        public static int Random(int max)
+        {
+            return __randomGenerator.Next(max);
+        }
+
+        public static int RemoveFirst(int value, int count = 1)
+        {
+            return value - ((value/(value.ToString().Length*count))*(value.ToString().Length*count));
+        }
+    }
+}

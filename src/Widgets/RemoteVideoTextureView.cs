@@ -1,0 +1,61 @@
+using System;
+using System.Threading.Tasks;
+using Android.Content;
+using Android.Util;
+
+namespace Dravevik.Widgets
+{
+    /// <summary>
+    /// A video player that supports loading from remote sources.
+    /// </summary>
+    public class RemoteVideoTextureView : VideoTextureView
+    {
+        private string _cachePath;
+        private Func<Task> _source;
+        public RemoteVideoTextureView(Context context) : base(context) { }
+        public RemoteVideoTextureView(Context context, IAttributeSet attrs) : base(context, attrs, 0) { }
+        public RemoteVideoTextureView(Context context, IAttributeSet attrs, int defStyle) : base(context, attrs, defStyle) { }
+
+        /// <summary>
+        /// Path here is the local cache location; the playback path of the base class is reached
+        /// through SourcePath instead.
+        /// </summary>
+        public override string Path
+        {
+            get { return _cachePath; }
+            set { _cachePath = value; }
+        }
+
+        public Func<Task> Source
+        {
+            get { return _source; }
+            set
+            {
+                _source = value;
+                // Setting Source starts a fetch at once on a worker thread, so Path must already
+                // hold the cache location before Source is assigned.
+                Task.Run(() => FetchSource());
+            }
+        }
+
+        public string SourcePath
+        {
+            get { return base.Path; }
+            set { base.Path = value; }
+        }
+
+        private async void FetchSource()
+        {
+            // The source delegate runs only on a cache miss; it is expected to write the file to
+            // the cache path.
+            if (Global.Cache.Exists(_cachePath) == false)
+            {
+                await _source();
+            }
+
+            // Playback starts from the cache path whether or not a fetch took place.
+            base.Path = _cachePath;
+            Resume();
+        }
+    }
+}
