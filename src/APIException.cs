@@ -1,6 +1,5 @@
 using System;
 using Java.Net;
-using Dravevik.Messenger.Droid;
 
 namespace Dravevik
 {

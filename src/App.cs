@@ -1,13 +1,11 @@
 using Android.App;
 using Android.Content;
-using Android.Gms.Ads.Identifier;
 using Android.Runtime;
 using Android.Support.V7.Widget;
 using Android.Views;
 using Android.Views.InputMethods;
 using Android.Widget;
 using Java.Lang;
-using Java.Math;
 using Mixpanel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -5,7 +5,6 @@ using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.Graphics;
-using Android.Gms.Common;
 using Android.OS;
 using Android.Util;
 using Android.Views;

@@ -132,7 +132,7 @@ namespace Dravevik.Net
         /// <summary>
         /// A repeated key in pairs makes Dictionary.Add throw.
         /// </summary>
-        public void Track(string id, KeyValuePair<string, object>[] pairs)
+        public void Track(string id, params KeyValuePair<string, object>[] pairs)
         {
             var data = new Dictionary<string, object>();
             foreach (var pair in pairs)

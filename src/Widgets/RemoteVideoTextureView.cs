@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using Android.Content;
 using Android.Util;
@@ -35,6 +36,17 @@ namespace Dravevik.Widgets
                 // Setting Source starts a fetch at once on a worker thread, so Path must already
                 // hold the cache location before Source is assigned.
                 Task.Run(() => FetchSource());
+            }
+        }
+
+        /// <summary>
+        /// Writes the stream to the cache path.
+        /// </summary>
+        public async Task SaveFromStreamAsync(Stream stream)
+        {
+            using (var file = new FileStream(_cachePath, FileMode.Create, FileAccess.Write, FileShare.Read))
+            {
+                await stream.CopyToAsync(file);
             }
         }
 

@@ -10,7 +10,6 @@ using Android.Widget;
 using Dravevik.Fragments.Creation;
 using Dravevik.Models;
 using Dravevik.Services;
-using Dravevik.Shared.Logging;
 using Dravevik.Shared;
 using Dravevik.Utils;
 

@@ -95,7 +95,7 @@ namespace Dravevik.Fragments.Trim
 
             _seeker = view.FindViewById<VideoFrameSeeker>(Resource.Id.VideoSeeker);
             _seeker.Path = _slice.LocalPath;
-            _seeker.TimeChanged = OnSeekerTimeChanged;
+            _seeker.TimeChanged += OnSeekerTimeChanged;
 
             return view;
         }

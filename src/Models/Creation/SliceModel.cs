@@ -6,7 +6,6 @@ using Android.App;
 using Android.Provider;
 using System;
 using Dravevik.Utils;
-using Xamarin.Facebook.Internal;
 
 namespace Dravevik.Models.Creation
 {   
@@ -19,7 +18,8 @@ namespace Dravevik.Models.Creation
             UserImage,
             UserVideo,
             UserEditedVideo,
-            GiphyVideo
+            GiphyVideo,
+            GiphyImage
         }
 
         public SliceModel()

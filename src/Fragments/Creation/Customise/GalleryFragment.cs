@@ -15,7 +15,6 @@ using Dravevik.Utils;
 using Dravevik.Activities;
 using Dravevik.Data;
 using Dravevik.Models.Creation;
-using Dravevik.Models.Sequence;
 using Dravevik.Widgets;
 
 namespace Dravevik.Fragments.Creation.Customise
@@ -95,7 +94,7 @@ namespace Dravevik.Fragments.Creation.Customise
 			{
 				var intent = new Intent(Activity, typeof(TrimSliceActivity));
 				intent.PutExtra("slice", new SliceParcel(_slice));
-				StartActivityForResult(intent, (int)RequestCode.TrimSlice);
+				StartActivityForResult(intent, TrimSliceActivity.RequestTrimSlice);
 			}
 			else
 			{
@@ -117,7 +116,7 @@ namespace Dravevik.Fragments.Creation.Customise
 
 		public override void OnActivityResult(int requestCode, int resultCode, Intent data)
 		{
-			if (requestCode == (int)RequestCode.TrimSlice && resultCode == (int)Android.App.Result.Ok)
+			if (requestCode == TrimSliceActivity.RequestTrimSlice && resultCode == (int)Android.App.Result.Ok)
 			{
 				var parcel = data.GetParcelableExtra("slice") as SliceParcel;
 				if (parcel != null)

@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using Dravevik.Utils;
 using Dravevik.Models.Creation;
-using Dravevik.Models.Sequence;
 using Dravevik.Views;
 
 namespace Dravevik.Fragments.Creation.Customise

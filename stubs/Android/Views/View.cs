@@ -1,0 +1,738 @@
+// Stand-in for Android.Views' View and ViewGroup: views keep their state, listeners and events;
+// a plain measure and layout pass sizes them. Nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Android.Content;
+using Android.Graphics;
+using Android.Graphics.Drawables;
+using Android.Util;
+
+namespace Android.Views
+{
+    public enum ViewStates
+    {
+        Visible = 0,
+        Invisible = 4,
+        Gone = 8
+    }
+
+    [Flags]
+    public enum GravityFlags
+    {
+        NoGravity = 0,
+        Left = 3,
+        Right = 5,
+        Top = 48,
+        Bottom = 80,
+        CenterVertical = 16,
+        CenterHorizontal = 1,
+        Center = 17,
+        FillVertical = 112,
+        FillHorizontal = 7,
+        Fill = 119,
+        Start = 8388611,
+        End = 8388613
+    }
+
+    public enum MeasureSpecMode
+    {
+        Unspecified = 0,
+        Exactly = 1073741824,
+        AtMost = -2147483648
+    }
+
+    public interface IViewParent : Android.Runtime.IJavaObject
+    {
+        IViewParent Parent { get; }
+        void RequestLayout();
+        void RequestDisallowInterceptTouchEvent(bool disallowIntercept);
+    }
+
+    /// <summary>
+    /// A view on the screen: it keeps its state and raises its events; the device prints it.
+    /// </summary>
+    public partial class View : Java.Lang.Object
+    {
+        public interface IOnClickListener : Android.Runtime.IJavaObject
+        {
+            void OnClick(View v);
+        }
+
+        public interface IOnLongClickListener : Android.Runtime.IJavaObject
+        {
+            bool OnLongClick(View v);
+        }
+
+        public interface IOnTouchListener : Android.Runtime.IJavaObject
+        {
+            bool OnTouch(View v, MotionEvent e);
+        }
+
+        public static class MeasureSpec
+        {
+            public static int MakeMeasureSpec(int size, MeasureSpecMode mode)
+            {
+                return (size & 0x3fffffff) | (int)mode;
+            }
+
+            public static int GetSize(int measureSpec)
+            {
+                return measureSpec & 0x3fffffff;
+            }
+
+            public static MeasureSpecMode GetMode(int measureSpec)
+            {
+                return (MeasureSpecMode)(measureSpec & unchecked((int)0xc0000000));
+            }
+        }
+
+        public class LongClickEventArgs : EventArgs
+        {
+            public LongClickEventArgs(bool handled)
+            {
+                Handled = handled;
+            }
+
+            public bool Handled { get; set; }
+        }
+
+        public class TouchEventArgs : EventArgs
+        {
+            public TouchEventArgs(bool handled, MotionEvent e)
+            {
+                Handled = handled;
+                Event = e;
+            }
+
+            public bool Handled { get; set; }
+            public MotionEvent Event { get; private set; }
+        }
+
+        public class FocusChangeEventArgs : EventArgs
+        {
+            public FocusChangeEventArgs(bool hasFocus)
+            {
+                HasFocus = hasFocus;
+            }
+
+            public bool HasFocus { get; private set; }
+        }
+
+        readonly Context _context;
+        ViewStates _visibility = ViewStates.Visible;
+        ViewGroup.LayoutParams _layoutParams;
+        ViewTreeObserver _observer;
+        IOnClickListener _clickListener;
+        IOnTouchListener _touchListener;
+        IOnLongClickListener _longClickListener;
+        internal IViewParent _parent;
+        internal Window _window;
+        internal readonly IAttributeSet _attributes;
+        int _left, _top, _right, _bottom, _measuredWidth, _measuredHeight;
+        bool _enabled = true;
+
+        public View(Context context)
+        {
+            _context = context;
+        }
+
+        public View(Context context, IAttributeSet attrs) : this(context, attrs, 0)
+        {
+        }
+
+        public View(Context context, IAttributeSet attrs, int defStyle)
+        {
+            _context = context;
+            _attributes = attrs;
+            var xml = attrs as XmlAttributeSet;
+            if (xml != null)
+            {
+                xml.ApplyTo(this);
+            }
+        }
+
+        public View(IntPtr handle, Android.Runtime.JniHandleOwnership transfer)
+        {
+            _context = Android.App.Application.Context;
+        }
+
+        public Context Context
+        {
+            get { return _context; }
+        }
+
+        public Android.Content.Res.Resources Resources
+        {
+            get { return _context.Resources; }
+        }
+
+        public int Id { get; set; }
+
+        public Java.Lang.Object Tag { get; set; }
+
+        public virtual ViewStates Visibility
+        {
+            get { return _visibility; }
+            set
+            {
+                if (_visibility != value)
+                {
+                    _visibility = value;
+                    RequestLayout();
+                }
+            }
+        }
+
+        public virtual bool Enabled
+        {
+            get { return _enabled; }
+            set { _enabled = value; }
+        }
+
+        public bool Clickable { get; set; }
+        public bool LongClickable { get; set; }
+        public bool Focusable { get; set; }
+        public bool FocusableInTouchMode { get; set; }
+        public virtual bool Selected { get; set; }
+        public bool Activated { get; set; }
+        public bool Pressed { get; set; }
+        public float Alpha { get; set; } = 1f;
+        public float TranslationX { get; set; }
+        public float TranslationY { get; set; }
+        public float ScaleX { get; set; } = 1f;
+        public float ScaleY { get; set; } = 1f;
+        public float Rotation { get; set; }
+        public float PivotX { get; set; }
+        public float PivotY { get; set; }
+        public bool KeepScreenOn { get; set; }
+        public string ContentDescription { get; set; }
+        public int PaddingLeft { get; private set; }
+        public int PaddingTop { get; private set; }
+        public int PaddingRight { get; private set; }
+        public int PaddingBottom { get; private set; }
+        public Drawable Background { get; set; }
+        public virtual int ScrollX { get; set; }
+        public virtual int ScrollY { get; set; }
+        public bool HasFocus { get; internal set; }
+        public bool HorizontalScrollBarEnabled { get; set; }
+        public bool VerticalScrollBarEnabled { get; set; }
+        public int MinimumWidth { get; private set; }
+        public int MinimumHeight { get; private set; }
+
+        public int MeasuredHeightAndState
+        {
+            get { return _measuredHeight; }
+        }
+
+        public int MeasuredWidthAndState
+        {
+            get { return _measuredWidth; }
+        }
+
+        public void SetWillNotDraw(bool willNotDraw)
+        {
+        }
+
+        public void SetMinimumWidth(int minWidth)
+        {
+            MinimumWidth = minWidth;
+        }
+
+        public void SetMinimumHeight(int minHeight)
+        {
+            MinimumHeight = minHeight;
+        }
+
+        public float GetX()
+        {
+            return _left + TranslationX;
+        }
+
+        public float GetY()
+        {
+            return _top + TranslationY;
+        }
+
+        public void SetX(float x)
+        {
+            TranslationX = x - _left;
+        }
+
+        public void SetY(float y)
+        {
+            TranslationY = y - _top;
+        }
+
+        public virtual ViewGroup.LayoutParams LayoutParameters
+        {
+            get { return _layoutParams; }
+            set
+            {
+                _layoutParams = value;
+                RequestLayout();
+            }
+        }
+
+        public IViewParent Parent
+        {
+            get { return _parent; }
+        }
+
+        public View RootView
+        {
+            get
+            {
+                View view = this;
+                while (view.Parent is View)
+                {
+                    view = (View)view.Parent;
+                }
+                return view;
+            }
+        }
+
+        public Android.OS.IBinder WindowToken
+        {
+            get { return _window == null ? null : _window.Token; }
+        }
+
+        public bool IsAttachedToWindow
+        {
+            get { return _window != null; }
+        }
+
+        /// <summary>
+        /// Visible here and in every ancestor, and attached to a window.
+        /// </summary>
+        public bool IsShown
+        {
+            get
+            {
+                View view = this;
+                while (view != null)
+                {
+                    if (view.Visibility != ViewStates.Visible)
+                    {
+                        return false;
+                    }
+                    if (view.Parent == null)
+                    {
+                        return view._window != null;
+                    }
+                    view = view.Parent as View;
+                }
+                return false;
+            }
+        }
+
+        public int Left { get { return _left; } }
+        public int Top { get { return _top; } }
+        public int Right { get { return _right; } }
+        public int Bottom { get { return _bottom; } }
+        public int Width { get { return _right - _left; } }
+        public int Height { get { return _bottom - _top; } }
+        public int MeasuredWidth { get { return _measuredWidth; } }
+        public int MeasuredHeight { get { return _measuredHeight; } }
+
+        public ViewTreeObserver ViewTreeObserver
+        {
+            get
+            {
+                if (_window != null)
+                {
+                    return _window.Observer;
+                }
+                return _observer ?? (_observer = new ViewTreeObserver());
+            }
+        }
+
+        public event EventHandler Click;
+        public event EventHandler<LongClickEventArgs> LongClick;
+        public event EventHandler<TouchEventArgs> Touch;
+        public event EventHandler<FocusChangeEventArgs> FocusChange;
+
+        public void SetOnClickListener(IOnClickListener listener)
+        {
+            _clickListener = listener;
+            Clickable = true;
+        }
+
+        public void SetOnTouchListener(IOnTouchListener listener)
+        {
+            _touchListener = listener;
+        }
+
+        public void SetOnLongClickListener(IOnLongClickListener listener)
+        {
+            _longClickListener = listener;
+            LongClickable = true;
+        }
+
+        internal bool HasClickHandler
+        {
+            get { return Click != null || _clickListener != null; }
+        }
+
+        /// <summary>
+        /// Raises the click listener and event; false when there is none.
+        /// </summary>
+        public virtual bool PerformClick()
+        {
+            var handled = false;
+            if (_clickListener != null)
+            {
+                _clickListener.OnClick(this);
+                handled = true;
+            }
+            if (Click != null)
+            {
+                Click(this, EventArgs.Empty);
+                handled = true;
+            }
+            return handled;
+        }
+
+        public virtual bool PerformLongClick()
+        {
+            var handled = false;
+            if (_longClickListener != null)
+            {
+                handled = _longClickListener.OnLongClick(this);
+            }
+            if (LongClick != null)
+            {
+                var args = new LongClickEventArgs(true);
+                LongClick(this, args);
+                handled |= args.Handled;
+            }
+            return handled;
+        }
+
+        /// <summary>
+        /// Delivers a touch: the touch listener and event first, then OnTouchEvent.
+        /// </summary>
+        public virtual bool DispatchTouchEvent(MotionEvent e)
+        {
+            if (_touchListener != null && _touchListener.OnTouch(this, e))
+            {
+                return true;
+            }
+            if (Touch != null)
+            {
+                var args = new TouchEventArgs(true, e);
+                Touch(this, args);
+                if (args.Handled)
+                {
+                    return true;
+                }
+            }
+            return OnTouchEvent(e);
+        }
+
+        public virtual bool OnTouchEvent(MotionEvent e)
+        {
+            return false;
+        }
+
+        public virtual bool RequestFocus()
+        {
+            HasFocus = true;
+            if (FocusChange != null)
+            {
+                FocusChange(this, new FocusChangeEventArgs(true));
+            }
+            return true;
+        }
+
+        public void ClearFocus()
+        {
+            HasFocus = false;
+        }
+
+        public void SetPadding(int left, int top, int right, int bottom)
+        {
+            PaddingLeft = left;
+            PaddingTop = top;
+            PaddingRight = right;
+            PaddingBottom = bottom;
+        }
+
+        public void SetBackgroundColor(Color color)
+        {
+            Background = new ColorDrawable(color);
+        }
+
+        public void SetBackgroundResource(int resId)
+        {
+            Background = resId == 0 ? null : Resources.GetDrawable(resId);
+        }
+
+        public void SetBackgroundDrawable(Drawable drawable)
+        {
+            Background = drawable;
+        }
+
+        public virtual View FindViewById(int id)
+        {
+            return Id == id ? this : null;
+        }
+
+        public T FindViewById<T>(int id) where T : View
+        {
+            return (T)FindViewById(id);
+        }
+
+        public View FindViewWithTag(Java.Lang.Object tag)
+        {
+            return Tag == tag ? this : null;
+        }
+
+        public void Invalidate()
+        {
+        }
+
+        public void PostInvalidate()
+        {
+        }
+
+        public void PostInvalidateOnAnimation()
+        {
+        }
+
+        public virtual void RequestLayout()
+        {
+            if (_window != null)
+            {
+                _window.ScheduleTraversal();
+            }
+        }
+
+        public void ForceLayout()
+        {
+            RequestLayout();
+        }
+
+        public bool Post(Action action)
+        {
+            Android.OS.Looper.MainLooper.Post(action);
+            return true;
+        }
+
+        public bool PostDelayed(Action action, long delayMillis)
+        {
+            Android.OS.Looper.MainLooper.Post(action, delayMillis);
+            return true;
+        }
+
+        public bool RemoveCallbacks(Action action)
+        {
+            Android.OS.Looper.MainLooper.Remove(action);
+            return true;
+        }
+
+        public void StartAnimation(Android.Views.Animations.Animation animation)
+        {
+            animation.Run(this);
+        }
+
+        public void ClearAnimation()
+        {
+        }
+
+        public ViewPropertyAnimator Animate()
+        {
+            return new ViewPropertyAnimator(this);
+        }
+
+        public void GetLocationOnScreen(int[] location)
+        {
+            var x = 0;
+            var y = 0;
+            for (View view = this; view != null; view = view.Parent as View)
+            {
+                x += view.Left;
+                y += view.Top;
+            }
+            location[0] = x;
+            location[1] = y;
+        }
+
+        public void GetLocationInWindow(int[] location)
+        {
+            GetLocationOnScreen(location);
+        }
+
+        public static View Inflate(Context context, int resource, ViewGroup root)
+        {
+            return new LayoutInflater(context).Inflate(resource, root);
+        }
+
+        #region Measure and layout
+
+        public void Measure(int widthMeasureSpec, int heightMeasureSpec)
+        {
+            OnMeasure(widthMeasureSpec, heightMeasureSpec);
+        }
+
+        protected virtual void OnMeasure(int widthMeasureSpec, int heightMeasureSpec)
+        {
+            SetMeasuredDimension(GetDefaultSize(SuggestedMinimumWidth, widthMeasureSpec), GetDefaultSize(SuggestedMinimumHeight, heightMeasureSpec));
+        }
+
+        protected int SuggestedMinimumWidth
+        {
+            get { return MinimumWidth; }
+        }
+
+        protected int SuggestedMinimumHeight
+        {
+            get { return MinimumHeight; }
+        }
+
+        public static int GetDefaultSize(int size, int measureSpec)
+        {
+            return MeasureSpec.GetMode(measureSpec) == MeasureSpecMode.Unspecified ? size : MeasureSpec.GetSize(measureSpec);
+        }
+
+        public static int ResolveSize(int size, int measureSpec)
+        {
+            switch (MeasureSpec.GetMode(measureSpec))
+            {
+                case MeasureSpecMode.Exactly:
+                    return MeasureSpec.GetSize(measureSpec);
+                case MeasureSpecMode.AtMost:
+                    return Math.Min(size, MeasureSpec.GetSize(measureSpec));
+                default:
+                    return size;
+            }
+        }
+
+        protected void SetMeasuredDimension(int measuredWidth, int measuredHeight)
+        {
+            _measuredWidth = measuredWidth;
+            _measuredHeight = measuredHeight;
+        }
+
+        public void Layout(int l, int t, int r, int b)
+        {
+            var changed = l != _left || t != _top || r != _right || b != _bottom;
+            var oldWidth = Width;
+            var oldHeight = Height;
+            var oldLeft = _left;
+            var oldTop = _top;
+            var oldRight = _right;
+            var oldBottom = _bottom;
+            _left = l;
+            _top = t;
+            _right = r;
+            _bottom = b;
+            if (changed && (oldWidth != Width || oldHeight != Height))
+            {
+                OnSizeChanged(Width, Height, oldWidth, oldHeight);
+            }
+            OnLayout(changed, l, t, r, b);
+            if (changed)
+            {
+                RaiseLayoutChange(l, t, r, b, oldLeft, oldTop, oldRight, oldBottom);
+            }
+        }
+
+        protected virtual void OnLayout(bool changed, int left, int top, int right, int bottom)
+        {
+        }
+
+        protected virtual void OnSizeChanged(int w, int h, int oldw, int oldh)
+        {
+        }
+
+        public virtual void Draw(Canvas canvas)
+        {
+            OnDraw(canvas);
+        }
+
+        protected virtual void OnDraw(Canvas canvas)
+        {
+        }
+
+        #endregion
+
+        #region Window
+
+        internal virtual void DispatchAttachedToWindow(Window window)
+        {
+            _window = window;
+            if (_observer != null)
+            {
+                window.Observer.Merge(_observer);
+                _observer = null;
+            }
+            OnAttachedToWindow();
+        }
+
+        internal virtual void DispatchDetachedFromWindow()
+        {
+            OnDetachedFromWindow();
+            _window = null;
+        }
+
+        protected virtual void OnAttachedToWindow()
+        {
+        }
+
+        protected virtual void OnDetachedFromWindow()
+        {
+        }
+
+        #endregion
+
+        /// <summary>
+        /// What the device prints for this view: its state beyond type and id.
+        /// </summary>
+        internal virtual string DescribeState()
+        {
+            var parts = new List<string>();
+            if (!Enabled)
+            {
+                parts.Add("disabled");
+            }
+            if (Selected)
+            {
+                parts.Add("selected");
+            }
+            return string.Join(" ", parts);
+        }
+    }
+
+    /// <summary>
+    /// Animates a view's properties; here the end values apply at once.
+    /// </summary>
+    public sealed class ViewPropertyAnimator : Java.Lang.Object
+    {
+        readonly View _view;
+        Action _end;
+
+        internal ViewPropertyAnimator(View view)
+        {
+            _view = view;
+            _view.Post(() =>
+            {
+                if (_end != null)
+                {
+                    _end();
+                }
+            });
+        }
+
+        public ViewPropertyAnimator Alpha(float value) { _view.Alpha = value; return this; }
+        public ViewPropertyAnimator TranslationX(float value) { _view.TranslationX = value; return this; }
+        public ViewPropertyAnimator TranslationY(float value) { _view.TranslationY = value; return this; }
+        public ViewPropertyAnimator ScaleX(float value) { _view.ScaleX = value; return this; }
+        public ViewPropertyAnimator ScaleY(float value) { _view.ScaleY = value; return this; }
+        public ViewPropertyAnimator SetDuration(long duration) { return this; }
+        public ViewPropertyAnimator SetStartDelay(long delay) { return this; }
+        public ViewPropertyAnimator WithEndAction(Action action) { _end = action; return this; }
+        public void Start() { }
+        public void Cancel() { }
+    }
+}
