@@ -34,15 +34,15 @@ namespace Dravevik.Data
         /// <param name="json">Json.</param>
         public override void ReadFromJSON(JToken json)
         {
-            if ((json["status"] != null) && (json["status"].HasValues))
+            if ((json["status"] != null) && (json["status"].Type != JTokenType.Null))
             {
                 _content.Status = int.Parse(json["status"].ToString());
             }
-            if ((json["error"] != null) && (json["error"].HasValues))
+            if ((json["error"] != null) && (json["error"].Type != JTokenType.Null))
             {
                 _content.Error = json["error"].ToString();
             }
-            if ((json["message"] != null) && (json["message"].HasValues))
+            if ((json["message"] != null) && (json["message"].Type != JTokenType.Null))
             {
                 _content.Message = json["message"].ToString();
             }

@@ -104,7 +104,15 @@ namespace Dravevik.Net
             var status = 0;
 
             var client = new HttpClient();
-            var response = await client.PostAsync(Endpoint + path, body);
+            HttpResponseMessage response;
+            try
+            {
+                response = await client.PostAsync(Endpoint + path, body);
+            }
+            catch (HttpRequestException e)
+            {
+                throw new APIException(e);
+            }
 
             if (response.IsSuccessStatusCode == false)
             {

@@ -124,6 +124,7 @@ namespace Dravevik.Utils
             BenchmarkHandler benchmark;
             if (__activeBenchmarks.TryGetValue(name, out benchmark))
             {
+                benchmark.Stop();
             }
         }
     }

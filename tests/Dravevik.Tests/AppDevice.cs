@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using Android.Device;
+using Dravevik.Stubs.Server;
+using Xunit;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -11,11 +13,31 @@ namespace Dravevik.Tests
     /// </summary>
     public sealed class AppDevice : IDisposable
     {
+        static StandInServer __server;
+
+        /// <summary>
+        /// The stand-in server that every test's app is pointed at, started once.
+        /// </summary>
+        public static StandInServer Server
+        {
+            get
+            {
+                if (__server == null)
+                {
+                    __server = new StandInServer();
+                    __server.Start(0);
+                }
+                return __server;
+            }
+        }
+
         public AppDevice(bool learnedTour = true, string folder = null)
         {
             Folder = folder ?? Path.Combine(Path.GetTempPath(), "dravevik-test-" + Guid.NewGuid().ToString("N"));
             Device = new Device(Folder, Log);
             Package = Device.Install(Path.Combine(AppContext.BaseDirectory, "Dravevik.dll")).Name;
+            Server.Log = TextWriter.Synchronized(ServerLog);
+            Android.Phone.Program.PointAt(Device, Package, Server);
             if (learnedTour)
             {
                 Device.Preferences(Package).Edit().PutBoolean("UserLearnedTour", true).Commit();
@@ -27,6 +49,11 @@ namespace Dravevik.Tests
         /// </summary>
         public readonly StringWriter Log = new StringWriter();
 
+        /// <summary>
+        /// The requests the server got during this test.
+        /// </summary>
+        public readonly StringWriter ServerLog = new StringWriter();
+
         public Device Device { get; private set; }
         public string Folder { get; private set; }
         public string Package { get; private set; }
@@ -34,6 +61,16 @@ namespace Dravevik.Tests
         public string Screen
         {
             get { return Device.Screen(); }
+        }
+
+        /// <summary>
+        /// Types the sentence and picks Next, then waits for the screen that follows the parse.
+        /// </summary>
+        public void Parse(string sentence, string shows)
+        {
+            Device.Type("create_sentence", sentence);
+            Device.Menu("MenuNext");
+            Assert.True(Device.Wait(shows, 120), Screen);
         }
 
         public AppDevice Launch()

@@ -125,6 +125,7 @@ namespace Dravevik.Fragments.Creation
                             }
                         }
                         word.Slices = slices;
+                        slices.ForEach(OnProcessSlice);
 
                         // Auto Picking
                         word.SelectedSlice = slices[NumberHelper.Random(Math.Min(slices.Count, 5))];
@@ -158,6 +159,13 @@ namespace Dravevik.Fragments.Creation
                 });
             }
             catch (AggregateException e)
+            {
+                if (!_cancellationTokenSource.IsCancellationRequested)
+                {
+                    APIHelper.DisplayAPIExceptionDialog(Activity, e, OnAPIExceptionDialogRetry, OnAPIExceptionDialogCancel);
+                }
+            }
+            catch (APIException e)
             {
                 if (!_cancellationTokenSource.IsCancellationRequested)
                 {

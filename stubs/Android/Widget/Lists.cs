@@ -249,6 +249,7 @@ namespace Android.Widget
 
         readonly Observer _observer;
         readonly Dictionary<int, View> _positions = new Dictionary<int, View>();
+        readonly Dictionary<View, int> _viewTypes = new Dictionary<View, int>();
         IOnItemClickListener _itemClickListener;
         bool _layoutScheduled;
         int _firstVisiblePosition;
@@ -399,13 +400,17 @@ namespace Android.Widget
         }
 
         /// <summary>
-        /// Makes the views of the visible positions from the adapter, reusing the old ones.
+        /// Makes the views of the visible positions from the adapter, handing it old views of the
+        /// same view type to reuse, as Android's recycler does.
         /// </summary>
         protected virtual void LayoutChildren()
         {
             var adapter = RawAdapter;
             var old = new Dictionary<int, View>(_positions);
+            var scrap = old.Values.Where(v => _viewTypes.ContainsKey(v) && _viewTypes[v] >= 0).ToList();
+            var types = new Dictionary<View, int>(_viewTypes);
             _positions.Clear();
+            _viewTypes.Clear();
             RemoveAllViews();
             if (adapter == null)
             {
@@ -413,14 +418,15 @@ namespace Android.Widget
             }
             var count = adapter.Count;
             _firstVisiblePosition = Math.Max(0, Math.Min(_firstVisiblePosition, Math.Max(0, count - 1)));
-            var recycled = old.Values.ToList();
             for (var position = _firstVisiblePosition; position < Math.Min(count, _firstVisiblePosition + VisibleCount); position++)
             {
+                var type = adapter.GetItemViewType(position);
                 View convert;
-                if (!old.TryGetValue(position, out convert) || adapter.GetItemViewType(position) < 0)
+                if (!old.TryGetValue(position, out convert) || !scrap.Contains(convert) || types[convert] != type)
                 {
-                    convert = null;
+                    convert = type < 0 ? null : scrap.FirstOrDefault(v => types[v] == type);
                 }
+                scrap.Remove(convert);
                 var view = adapter.GetView(position, convert, this);
                 if (view == null)
                 {
@@ -431,9 +437,58 @@ namespace Android.Widget
                     ((ViewGroup)view.Parent).RemoveView(view);
                 }
                 _positions[position] = view;
+                _viewTypes[view] = type;
                 AddView(view);
             }
             OnChildrenLaidOut();
+        }
+
+        internal virtual int Columns
+        {
+            get { return 1; }
+        }
+
+        /// <summary>
+        /// Rows of children, each as wide as a column and as high as it asks.
+        /// </summary>
+        protected override void OnMeasure(int widthMeasureSpec, int heightMeasureSpec)
+        {
+            var width = MeasureSpec.GetSize(widthMeasureSpec);
+            var height = 0;
+            var column = 0;
+            var row = 0;
+            foreach (var child in Children)
+            {
+                var lp = child.LayoutParameters ?? GenerateDefaultLayoutParams();
+                child.Measure(MeasureSpec.MakeMeasureSpec(width / Columns, MeasureSpecMode.Exactly), lp.Height >= 0 ? MeasureSpec.MakeMeasureSpec(lp.Height, MeasureSpecMode.Exactly) : MeasureSpec.MakeMeasureSpec(0, MeasureSpecMode.Unspecified));
+                row = Math.Max(row, child.MeasuredHeight);
+                if (++column == Columns)
+                {
+                    height += row;
+                    column = 0;
+                    row = 0;
+                }
+            }
+            SetMeasuredDimension(ResolveSize(width, widthMeasureSpec), ResolveSize(height + row, heightMeasureSpec));
+        }
+
+        protected override void OnLayout(bool changed, int l, int t, int r, int b)
+        {
+            var top = 0;
+            var column = 0;
+            var row = 0;
+            foreach (var child in Children)
+            {
+                var left = column * (r - l) / Columns;
+                child.Layout(left, top, left + child.MeasuredWidth, top + child.MeasuredHeight);
+                row = Math.Max(row, child.MeasuredHeight);
+                if (++column == Columns)
+                {
+                    top += row;
+                    column = 0;
+                    row = 0;
+                }
+            }
         }
 
         internal virtual void OnChildrenLaidOut()
@@ -711,6 +766,11 @@ namespace Android.Widget
         internal override int VisibleCount
         {
             get { return base.VisibleCount / 2 * Math.Max(1, NumColumns); }
+        }
+
+        internal override int Columns
+        {
+            get { return Math.Max(1, NumColumns); }
         }
     }
 }
