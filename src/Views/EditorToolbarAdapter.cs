@@ -109,8 +109,7 @@ namespace Dravevik.Views
 			var item = base.InstantiateItem(container, position);
 
 			var fragment = item as Fragment;
-			// Dictionary.Add throws if the same position is instantiated twice.
-			if (fragment != null) _tags.Add(position, fragment.Tag);
+			if (fragment != null) _tags[position] = fragment.Tag;
 
 			return item;
 		}

@@ -200,8 +200,7 @@ namespace Dravevik.Views
 		{
 			base.DestroyItem(container, position, @object);
 
-			// Assumes the pager object is a View, not the fragment this adapter creates.
-			View view = (View)@object;
+			View view = ((Fragment)@object).View;
 			((ViewGroup)container).RemoveView(view);
 
 			view = null;

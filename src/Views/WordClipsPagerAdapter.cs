@@ -267,7 +267,7 @@ namespace Dravevik.Views
 								holder.Video.Source = async () =>
 								{
 									using (var client = new HttpClient(new NativeMessageHandler()))
-									using (var stream = await client.GetStreamAsync("http://videos.example/en/sincronizado/white/ayuda.m4v"))
+									using (var stream = await client.GetStreamAsync(holder.Slice.VideoSDUrl))
 									{
 										await holder.Video.SaveFromStreamAsync(stream);
 									}

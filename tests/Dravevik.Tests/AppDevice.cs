@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using Dravevik.Models.Creation;
 using Android.Device;
 using Dravevik.Stubs.Server;
 using Xunit;
@@ -14,6 +17,7 @@ namespace Dravevik.Tests
     public sealed class AppDevice : IDisposable
     {
         static StandInServer __server;
+        readonly TextWriter _console;
 
         /// <summary>
         /// The stand-in server that every test's app is pointed at, started once.
@@ -33,6 +37,8 @@ namespace Dravevik.Tests
 
         public AppDevice(bool learnedTour = true, string folder = null)
         {
+            _console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(Output));
             Folder = folder ?? Path.Combine(Path.GetTempPath(), "dravevik-test-" + Guid.NewGuid().ToString("N"));
             Device = new Device(Folder, Log);
             Package = Device.Install(Path.Combine(AppContext.BaseDirectory, "Dravevik.dll")).Name;
@@ -54,7 +60,25 @@ namespace Dravevik.Tests
         /// </summary>
         public readonly StringWriter ServerLog = new StringWriter();
 
+        /// <summary>
+        /// What the app and the stand-ins printed (the player, analytics, ...) during this test.
+        /// </summary>
+        public readonly StringWriter Output = new StringWriter();
+
         public Device Device { get; private set; }
+
+        /// <summary>
+        /// The sequence of the creation screen showing now.
+        /// </summary>
+        public SequenceModel Sequence
+        {
+            get
+            {
+                var activity = (Android.Support.V4.App.FragmentActivity)Device.TopActivity;
+                var fragment = activity.SupportFragmentManager.Fragments.Last();
+                return (SequenceModel)typeof(Fragments.Creation.BaseFragment).GetField("_sequence", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(fragment);
+            }
+        }
         public string Folder { get; private set; }
         public string Package { get; private set; }
 
@@ -90,6 +114,7 @@ namespace Dravevik.Tests
 
         public void Dispose()
         {
+            Console.SetOut(_console);
             Device.Dispose();
             try
             {

@@ -210,9 +210,13 @@ namespace Android.Content.Res
             return GetColor(id);
         }
 
+        /// <summary>
+        /// A drawable, or a colour resource as a colour drawable.
+        /// </summary>
         public Android.Graphics.Drawables.Drawable GetDrawable(int id)
         {
-            var element = Value(id, "Drawable");
+            var name = NameOf(id);
+            var element = Value(id, name != null && name.Value.Key == "Color" ? "Color" : "Drawable");
             return new Android.Graphics.Drawables.ColorDrawable(Android.Graphics.Color.ParseColor(Resolve(element.Value.Trim())));
         }
 

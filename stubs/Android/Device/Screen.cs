@@ -164,33 +164,34 @@ namespace Android.Device
         /// <summary>
         /// The first shown view with that id name on the top activity, or in its open dialog.
         /// </summary>
-        public View FindView(string idName)
+        public View FindView(string idName, int index = 1)
         {
             return Looper.MainLooper.Invoke(() =>
             {
+                var found = new List<View>();
                 var dialog = TopDialog;
                 if (dialog != null && dialog.Content != null)
                 {
-                    var inDialog = Find(dialog.Content, idName);
-                    if (inDialog != null)
-                    {
-                        return inDialog;
-                    }
+                    Find(dialog.Content, idName, found);
                 }
                 var activity = TopActivity;
-                return activity == null || activity.Window.Content == null ? null : Find(activity.Window.Content, idName);
+                if (activity != null && activity.Window.Content != null)
+                {
+                    Find(activity.Window.Content, idName, found);
+                }
+                return found.Count >= index ? found[index - 1] : null;
             });
         }
 
-        View Find(View view, string idName)
+        void Find(View view, string idName, List<View> found)
         {
             if (view.Visibility != ViewStates.Visible)
             {
-                return null;
+                return;
             }
             if (view.Id != 0 && NameOf(view.Context, view.Id) == idName)
             {
-                return view;
+                found.Add(view);
             }
             IEnumerable<View> children;
             var pager = view as Android.Support.V4.View.ViewPager;
@@ -212,18 +213,13 @@ namespace Android.Device
             }
             foreach (var child in children)
             {
-                var found = Find(child, idName);
-                if (found != null)
-                {
-                    return found;
-                }
+                Find(child, idName, found);
             }
-            return null;
         }
 
-        View RequireView(string idName)
+        View RequireView(string idName, int index = 1)
         {
-            var view = FindView(idName);
+            var view = FindView(idName, index);
             if (view == null)
             {
                 throw new ArgumentException("No view " + idName + " on the screen");
@@ -236,9 +232,11 @@ namespace Android.Device
         #region Commands
 
         /// <summary>
-        /// Taps a view, or an open dialog's button (positive, negative, neutral).
+        /// Taps a view (the index-th shown with that id), or an open dialog's button (positive,
+        /// negative, neutral). The click goes to the view or the nearest ancestor that takes
+        /// clicks, as a touch does.
         /// </summary>
-        public void Tap(string idName)
+        public void Tap(string idName, int index = 1)
         {
             var alert = TopDialog as AlertDialog;
             var button = idName == "positive" ? AlertDialog.ButtonPositive : idName == "negative" ? AlertDialog.ButtonNegative : idName == "neutral" ? AlertDialog.ButtonNeutral : 0;
@@ -247,7 +245,7 @@ namespace Android.Device
                 Run(() => alert.Tap(button));
                 return;
             }
-            var view = RequireView(idName);
+            var view = RequireView(idName, index);
             Run(() =>
             {
                 if (!view.Enabled)
@@ -257,7 +255,16 @@ namespace Android.Device
                 var now = SystemClock.UptimeMillis();
                 var handled = view.DispatchTouchEvent(MotionEvent.Obtain(now, now, MotionEventActions.Down, 1, 1, 0));
                 view.DispatchTouchEvent(MotionEvent.Obtain(now, now + 50, MotionEventActions.Up, 1, 1, 0));
-                if (!view.PerformClick() && !handled)
+                var target = view;
+                while (target != null && !target.HasClickHandler && !(target.Parent is AdapterView))
+                {
+                    target = target.Parent as View;
+                }
+                if (target != null && target.HasClickHandler)
+                {
+                    target.PerformClick();
+                }
+                else if (!handled)
                 {
                     ClickInList(view);
                 }
@@ -493,7 +500,7 @@ namespace Android.Device
             var rest = parts.Length > 2 ? parts[2] : null;
             switch (parts[0])
             {
-                case "tap": Tap(argument); break;
+                case "tap": Tap(argument, rest == null ? 1 : int.Parse(rest)); break;
                 case "type": Type(argument, rest ?? string.Empty); break;
                 case "item": Item(argument, int.Parse(rest)); break;
                 case "hold": Hold(argument, int.Parse(rest)); break;

@@ -532,7 +532,8 @@ namespace Android.Support.V4.App
     using View = Android.Views.View;
 
     /// <summary>
-    /// Pages that are fragments, removed (their state kept) when the pager destroys them.
+    /// Pages that are fragments, removed (their state kept) when the pager destroys them. As in the
+    /// support library the app was written against, the View overloads do the work.
     /// </summary>
     public abstract class FragmentStatePagerAdapter : Android.Support.V4.View.PagerAdapter
     {
@@ -548,7 +549,7 @@ namespace Android.Support.V4.App
 
         public abstract Fragment GetItem(int position);
 
-        public override Java.Lang.Object InstantiateItem(ViewGroup container, int position)
+        public override Java.Lang.Object InstantiateItem(View container, int position)
         {
             if (_fragments.Count > position && _fragments[position] != null)
             {
@@ -570,7 +571,7 @@ namespace Android.Support.V4.App
             return fragment;
         }
 
-        public override void DestroyItem(ViewGroup container, int position, Java.Lang.Object @object)
+        public override void DestroyItem(View container, int position, Java.Lang.Object @object)
         {
             if (_transaction == null)
             {
@@ -583,7 +584,7 @@ namespace Android.Support.V4.App
             _transaction.Remove((Fragment)@object);
         }
 
-        public override void SetPrimaryItem(ViewGroup container, int position, Java.Lang.Object @object)
+        public override void SetPrimaryItem(View container, int position, Java.Lang.Object @object)
         {
             var fragment = (Fragment)@object;
             if (fragment != _primary)
@@ -602,7 +603,7 @@ namespace Android.Support.V4.App
             }
         }
 
-        public override void FinishUpdate(ViewGroup container)
+        public override void FinishUpdate(View container)
         {
             if (_transaction != null)
             {
@@ -639,7 +640,7 @@ namespace Android.Support.V4.App
             return position;
         }
 
-        public override Java.Lang.Object InstantiateItem(ViewGroup container, int position)
+        public override Java.Lang.Object InstantiateItem(View container, int position)
         {
             if (_transaction == null)
             {
@@ -664,7 +665,7 @@ namespace Android.Support.V4.App
             return fragment;
         }
 
-        public override void DestroyItem(ViewGroup container, int position, Java.Lang.Object @object)
+        public override void DestroyItem(View container, int position, Java.Lang.Object @object)
         {
             if (_transaction == null)
             {
@@ -673,7 +674,7 @@ namespace Android.Support.V4.App
             _transaction.Detach((Fragment)@object);
         }
 
-        public override void SetPrimaryItem(ViewGroup container, int position, Java.Lang.Object @object)
+        public override void SetPrimaryItem(View container, int position, Java.Lang.Object @object)
         {
             var fragment = (Fragment)@object;
             if (fragment != _primary)
@@ -692,7 +693,7 @@ namespace Android.Support.V4.App
             }
         }
 
-        public override void FinishUpdate(ViewGroup container)
+        public override void FinishUpdate(View container)
         {
             if (_transaction != null)
             {

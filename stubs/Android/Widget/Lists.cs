@@ -295,17 +295,14 @@ namespace Android.Widget
             get { return RawAdapter == null ? 0 : RawAdapter.Count; }
         }
 
+        int _visibleCount = 1;
+
         /// <summary>
-        /// How many positions fit on screen: what the view's height holds at the minimum item
-        /// height, at least one row.
+        /// How many positions the last layout put on screen.
         /// </summary>
-        internal virtual int VisibleCount
+        internal int VisibleCount
         {
-            get
-            {
-                var height = Height > 0 ? Height : Android.Device.Device.ScreenHeight;
-                return Math.Max(1, height / Math.Max(1, (int)(48 * Android.Device.Device.ScreenDensity)));
-            }
+            get { return _visibleCount; }
         }
 
         public int FirstVisiblePosition
@@ -418,7 +415,12 @@ namespace Android.Widget
             }
             var count = adapter.Count;
             _firstVisiblePosition = Math.Max(0, Math.Min(_firstVisiblePosition, Math.Max(0, count - 1)));
-            for (var position = _firstVisiblePosition; position < Math.Min(count, _firstVisiblePosition + VisibleCount); position++)
+            var height = Height > 0 ? Height : Android.Device.Device.ScreenHeight;
+            var width = Width > 0 ? Width : Android.Device.Device.ScreenWidth;
+            var filled = 0;
+            var row = 0;
+            _visibleCount = 0;
+            for (var position = _firstVisiblePosition; position < count && filled < height; position++)
             {
                 var type = adapter.GetItemViewType(position);
                 View convert;
@@ -439,6 +441,14 @@ namespace Android.Widget
                 _positions[position] = view;
                 _viewTypes[view] = type;
                 AddView(view);
+                var lp = view.LayoutParameters ?? GenerateDefaultLayoutParams();
+                view.Measure(MeasureSpec.MakeMeasureSpec(width / Columns, MeasureSpecMode.Exactly), lp.Height >= 0 ? MeasureSpec.MakeMeasureSpec(lp.Height, MeasureSpecMode.Exactly) : MeasureSpec.MakeMeasureSpec(0, MeasureSpecMode.Unspecified));
+                row = Math.Max(row, Math.Max(1, view.MeasuredHeight));
+                if (++_visibleCount % Columns == 0)
+                {
+                    filled += row;
+                    row = 0;
+                }
             }
             OnChildrenLaidOut();
         }
@@ -761,11 +771,6 @@ namespace Android.Widget
         public void SetNumColumns(int numColumns)
         {
             NumColumns = numColumns;
-        }
-
-        internal override int VisibleCount
-        {
-            get { return base.VisibleCount / 2 * Math.Max(1, NumColumns); }
         }
 
         internal override int Columns

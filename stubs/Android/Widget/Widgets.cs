@@ -187,7 +187,16 @@ namespace Android.Widget
 
         internal override string DescribeState()
         {
-            return base.DescribeState();
+            var state = base.DescribeState();
+            if (Typeface != null)
+            {
+                state += " font " + Typeface;
+            }
+            if (CurrentTextColor != 0)
+            {
+                state += " color " + CurrentTextColor;
+            }
+            return state.Trim();
         }
     }
 

@@ -74,8 +74,8 @@ namespace Dravevik.Fragments.Creation.Customise
 			_adapter.SelectedItem = model;
 			if (viewHolder != null)
 			{
-				// Tapping the current track again toggles play. After Stop, Start is called
-				// without preparing again, which MediaPlayer's state rules reject.
+				// Tapping the current track again toggles play; a stopped player is prepared
+				// again before it starts.
 				if (_soundtrack == model)
 				{
 					if (_player.IsPlaying)
@@ -84,6 +84,7 @@ namespace Dravevik.Fragments.Creation.Customise
 					}
 					else
 					{
+						_player.Prepare();
 						_player.Start();
 					}
 				}

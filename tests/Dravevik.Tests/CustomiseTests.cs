@@ -1,0 +1,96 @@
+using System;
+using System.IO;
+using System.Linq;
+using Dravevik.Utils;
+using Xunit;
+
+namespace Dravevik.Tests
+{
+    /// <summary>
+    /// Jobs 6 to 9 on the customise screen: clips, fonts, soundtracks and the gallery.
+    /// </summary>
+    public class CustomiseTests
+    {
+        [Fact]
+        public void ClipsPageFetchMoreAndTheSelectedOnePlaysItsOwnVideo()
+        {
+            using (var phone = new AppDevice().Launch())
+            {
+                phone.Parse("One two three four five", "customise_window");
+                phone.Device.Swipe("customise_window", 5);
+                phone.Device.Swipe("customise_window", 1);
+                Assert.Contains("sentence_card_word \"One\"", phone.Screen);
+
+                phone.Device.Scroll("sentence_card_list", 9);
+                Assert.Contains("/api/v1/slices/more {\"word\":\"One\",\"exclude\":[\"a3eaed7dc259e4c5d3eabe8dc700a1b4\",\"slice-one-1\"", phone.ServerLog.ToString());
+                Assert.Contains("q=One&limit=5&offset=5", phone.ServerLog.ToString());
+
+                var word = phone.Sequence.Words[0];
+                phone.Device.Item("sentence_card_list", 3);
+                var chosen = word.SelectedSlice;
+                Assert.Same(word.Slices[1], chosen);
+
+                phone.Device.Item("sentence_card_list", 3);
+                var saved = Global.Cache.FetchPath("creation", "slices", chosen.Id, "low.mp4");
+                Assert.Contains("GET " + chosen.VideoSDUrl, phone.ServerLog.ToString());
+                Assert.True(File.Exists(saved));
+                Assert.Contains("[MediaPlayer] play " + saved, phone.Output.ToString());
+            }
+        }
+
+        [Fact]
+        public void FontAndSoundtrackChoicesApply()
+        {
+            using (var phone = new AppDevice().Launch())
+            {
+                phone.Parse("Big dog", "customise_window");
+
+                phone.Device.Tap("item_icon", 3);
+                phone.Device.Tap("NameTextView", 2);
+                Assert.Same(FontHelper.Fonts[1], phone.Sequence.Font);
+                Assert.Contains("NameTextView \"Sans Bold\" font DejaVuSans-Bold.ttf color #ff1e88e5", phone.Screen);
+                Assert.Contains("sentence_card_word \"Big\" font DejaVuSans-Bold.ttf", phone.Screen);
+
+                phone.Device.Tap("item_icon", 4);
+                phone.Device.Tap("nameTextView", 2);
+                phone.Device.Tap("nameTextView", 2);
+                phone.Device.Tap("nameTextView", 2);
+                Assert.Same(SoundtrackHelper.Soundtracks[1], phone.Sequence.Soundtrack);
+                var player = string.Join("\n", phone.Output.ToString().Split('\n').Where(line => line.StartsWith("[MediaPlayer]")));
+                Assert.Matches("play .*soundtrack2.m4a\\s+\\[MediaPlayer\\] stop .*soundtrack2.m4a\\s+\\[MediaPlayer\\] play .*soundtrack2.m4a", player);
+                Assert.DoesNotContain("state", player);
+            }
+        }
+
+        [Fact]
+        public void GalleryOpensFoldersAndInsertsTheVideo()
+        {
+            using (var phone = new AppDevice())
+            {
+                var clips = Path.Combine(phone.Device.SdcardPath, "Dravevik", "Clips");
+                Directory.CreateDirectory(clips);
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "Assets", "soundtracks", "soundtrack1.m4a"), Path.Combine(clips, "a.mp4"));
+                phone.Launch().Parse("Big dog", "customise_window");
+
+                phone.Device.Tap("item_icon", 2);
+                Assert.Contains("path_text_view \"All Videos\"", phone.Screen);
+                Assert.Contains("path_text_view \"Clips\"", phone.Screen);
+
+                phone.Device.Tap("path_text_view", 2);
+                Assert.True(phone.Device.Wait("type_image_view"));
+                phone.Device.Item("grid_view", 0);
+                var word = phone.Sequence.Words[0];
+                Assert.Equal(Path.Combine(clips, "a.mp4"), word.Slices[0].LocalPath);
+                Assert.Same(word.Slices[0], word.SelectedSlice);
+
+                phone.Device.Back();
+                Assert.Contains("path_text_view \"All Videos\"", phone.Screen);
+
+                phone.Device.Tap("item_icon", 4);
+                phone.Device.Tap("item_icon", 2);
+                Assert.Contains("customise_drawer_panel page 1/3", phone.Screen);
+                Assert.DoesNotContain("stopped", phone.Screen);
+            }
+        }
+    }
+}
