@@ -41,6 +41,7 @@ namespace Dravevik.Tests
             Console.SetOut(TextWriter.Synchronized(Output));
             Folder = folder ?? Path.Combine(Path.GetTempPath(), "dravevik-test-" + Guid.NewGuid().ToString("N"));
             Device = new Device(Folder, Log);
+            Device.Install(Path.Combine(AppContext.BaseDirectory, "com.facebook.orca.dll"));
             Package = Device.Install(Path.Combine(AppContext.BaseDirectory, "Dravevik.dll")).Name;
             Server.Log = TextWriter.Synchronized(ServerLog);
             Android.Phone.Program.PointAt(Device, Package, Server);

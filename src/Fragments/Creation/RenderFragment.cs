@@ -170,7 +170,7 @@ namespace Dravevik.Fragments.Creation
                         {
                             if (_fragment != null && _fragment.IsAdded)
                             {
-                                Global.Tracker.Track("Failed to Build Dravevik", new KeyValuePair<string, object>("Dravevik GUID", _fragment._dravevik.Id.ToString()), new KeyValuePair<string, object>("Number of Words", _fragment._sequence.Words.Count), new KeyValuePair<string, object>("Sentence", _fragment._sequence.Sentence), new KeyValuePair<string, object>("Failure", "Word"));
+                                Global.Tracker.Track("Failed to Build Dravevik", new KeyValuePair<string, object>("Dravevik GUID", (_fragment._dravevik?.Id ?? Guid.Empty).ToString()), new KeyValuePair<string, object>("Number of Words", _fragment._sequence.Words.Count), new KeyValuePair<string, object>("Sentence", _fragment._sequence.Sentence), new KeyValuePair<string, object>("Failure", "Word"));
 
                                 EnvironmentHelper.DisplayDialog(Resource.Drawable.IconWarning, Resource.String.UploadSingleWordFailure, OnErrorDialogPositiveButtonClicked);
                             }
@@ -182,7 +182,7 @@ namespace Dravevik.Fragments.Creation
                         {
                             if (_fragment != null && _fragment.IsAdded)
                             {
-                                Global.Tracker.Track("Failed to Build Dravevik", new KeyValuePair<string, object>("Dravevik GUID", _fragment._dravevik.Id.ToString()), new KeyValuePair<string, object>("Number of Words", _fragment._sequence.Words.Count), new KeyValuePair<string, object>("Sentence", _fragment._sequence.Sentence), new KeyValuePair<string, object>("Failure", "Dravevik"));
+                                Global.Tracker.Track("Failed to Build Dravevik", new KeyValuePair<string, object>("Dravevik GUID", (_fragment._dravevik?.Id ?? Guid.Empty).ToString()), new KeyValuePair<string, object>("Number of Words", _fragment._sequence.Words.Count), new KeyValuePair<string, object>("Sentence", _fragment._sequence.Sentence), new KeyValuePair<string, object>("Failure", "Dravevik"));
 
                                 EnvironmentHelper.DisplayDialog(Resource.Drawable.IconWarning, Resource.String.AssemblyDravevikFailure, OnErrorDialogPositiveButtonClicked);
                             }

@@ -484,8 +484,37 @@ namespace Android.Net
     /// <summary>
     /// An immutable URI reference.
     /// </summary>
-    public class Uri : Java.Lang.Object
+    public class Uri : Java.Lang.Object, Android.OS.IParcelable
     {
+        public int DescribeContents()
+        {
+            return 0;
+        }
+
+        public void WriteToParcel(Android.OS.Parcel dest, Android.OS.ParcelableWriteFlags flags)
+        {
+            dest.WriteString(_text);
+        }
+
+        [Java.Interop.ExportField("CREATOR")]
+        static Android.OS.IParcelableCreator InitializeCreator()
+        {
+            return new UriCreator();
+        }
+
+        sealed class UriCreator : Java.Lang.Object, Android.OS.IParcelableCreator
+        {
+            public Java.Lang.Object CreateFromParcel(Android.OS.Parcel source)
+            {
+                return Parse(source.ReadString());
+            }
+
+            public Java.Lang.Object[] NewArray(int size)
+            {
+                return new Java.Lang.Object[size];
+            }
+        }
+
         readonly string _text;
         readonly System.Uri _uri;
 

@@ -44,6 +44,7 @@ namespace Android.Device
             Directory.CreateDirectory(SdcardPath);
             _log = log ?? Console.Out;
             __current = this;
+            Application.Context = null;
             SharedPreferences.CloseAll();
             using (var ready = new ManualResetEventSlim())
             {
@@ -142,7 +143,12 @@ namespace Android.Device
                 var application = (Application)Activator.CreateInstance(package.ApplicationType, new object[] { IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer });
                 application._package = package;
                 package.Application = application;
-                Application.Context = application;
+                if (Application.Context == null)
+                {
+                    // Each app has its own process on a phone; here the first app started keeps
+                    // the static context, and other apps must not use it.
+                    Application.Context = application;
+                }
                 application.OnCreate();
             }
             return package.Application;

@@ -34,8 +34,10 @@ namespace Android.Device
         {
             Assembly = assembly;
             Directory = Path.GetDirectoryName(assembly.Location);
+            // The manifest beside the assembly is the one its resource ids were made from; an app
+            // with no Resource class (another app in the same folder) is named by its assembly.
             var manifest = Path.Combine(Directory, "Properties", "AndroidManifest.xml");
-            if (File.Exists(manifest))
+            if (File.Exists(manifest) && assembly.GetTypes().Any(t => t.Name == "Resource" && t.GetNestedTypes().Any(n => n.Name == "Id")))
             {
                 var root = XDocument.Load(manifest).Root;
                 Name = (string)root.Attribute("package");

@@ -34,6 +34,7 @@ namespace Android.Phone
             using (var device = new Android.Device.Device(folder))
             {
                 server.Start(port);
+                device.Install(Path.Combine(AppContext.BaseDirectory, "com.facebook.orca.dll"));
                 var app = device.Install(Path.Combine(AppContext.BaseDirectory, "Dravevik.dll"));
                 PointAt(device, app.Name, server);
                 device.Launch(app.Name);
