@@ -104,7 +104,7 @@ namespace Dravevik.Net
         void OnRegisterGoogleCloudMessaging()
         {
             var gcm = Android.Gms.Gcm.GoogleCloudMessaging.GetInstance(Application.Context);
-            gcm.Register(new[] { "YOUR_GCM_SENDER_ID" });
+            RegisterPushNotifications(gcm.Register(new[] { "YOUR_GCM_SENDER_ID" }));
         }
 
         /// <summary>

@@ -18,12 +18,15 @@ namespace Dravevik
 
 		public partial class Array
 		{
-			public const int font_ids = 0x7f040003;
-			public const int font_paths = 0x7f040005;
-			public const int font_titles = 0x7f040004;
-			public const int soundtrack_ids = 0x7f040000;
-			public const int soundtrack_paths = 0x7f040002;
-			public const int soundtrack_titles = 0x7f040001;
+			public const int api_environment_titles = 0x7f050006;
+			public const int api_environment_values = 0x7f050007;
+			public const int ffmpeg_log_levels = 0x7f050008;
+			public const int font_ids = 0x7f050003;
+			public const int font_paths = 0x7f050005;
+			public const int font_titles = 0x7f050004;
+			public const int soundtrack_ids = 0x7f050000;
+			public const int soundtrack_paths = 0x7f050002;
+			public const int soundtrack_titles = 0x7f050001;
 		}
 
 		public partial class Attribute
@@ -42,117 +45,117 @@ namespace Dravevik
 
 		public partial class Color
 		{
-			public const int Blue = 0x7f050004;
-			public const int Gray = 0x7f050005;
-			public const int Overlay = 0x7f05000a;
-			public const int colorAccent = 0x7f050002;
-			public const int dark_blue = 0x7f050006;
-			public const int dravevik_red = 0x7f050001;
-			public const int dravevik_yellow = 0x7f050000;
-			public const int light_border = 0x7f050007;
-			public const int listcell_text_color = 0x7f050008;
-			public const int listcell_text_color_highlighted = 0x7f050009;
-			public const int purple = 0x7f050003;
-			public const int transparent_black_20 = 0x7f05000b;
+			public const int Blue = 0x7f060004;
+			public const int Gray = 0x7f060005;
+			public const int Overlay = 0x7f06000a;
+			public const int colorAccent = 0x7f060002;
+			public const int dark_blue = 0x7f060006;
+			public const int dravevik_red = 0x7f060001;
+			public const int dravevik_yellow = 0x7f060000;
+			public const int light_border = 0x7f060007;
+			public const int listcell_text_color = 0x7f060008;
+			public const int listcell_text_color_highlighted = 0x7f060009;
+			public const int purple = 0x7f060003;
+			public const int transparent_black_20 = 0x7f06000b;
 		}
 
 		public partial class Dimension
 		{
-			public const int min_item_height = 0x7f060000;
-			public const int min_toolbar_size = 0x7f060001;
+			public const int min_item_height = 0x7f070000;
+			public const int min_toolbar_size = 0x7f070001;
 		}
 
 		public partial class Drawable
 		{
-			public const int Camera_PermissionPopUpIcon = 0x7f070000;
-			public const int GetStartedLogo = 0x7f070001;
-			public const int IconWarning = 0x7f070002;
-			public const int Play = 0x7f070003;
-			public const int RoundOverlay = 0x7f070004;
-			public const int TourStep1 = 0x7f070005;
-			public const int TourStep2 = 0x7f070006;
-			public const int TourStep3 = 0x7f070007;
-			public const int TourStep4 = 0x7f070008;
-			public const int dialog_error_background = 0x7f070009;
-			public const int editor_1_fonts = 0x7f07000a;
-			public const int editor_1_fonts_active = 0x7f07000b;
-			public const int editor_2_skin = 0x7f07000c;
-			public const int editor_2_skin_active = 0x7f07000d;
-			public const int editor_3_backgrounds = 0x7f07000e;
-			public const int editor_3_backgrounds_active = 0x7f07000f;
-			public const int editor_4_soundtracks = 0x7f070010;
-			public const int editor_4_soundtracks_active = 0x7f070011;
-			public const int ic_play = 0x7f070012;
-			public const int picture = 0x7f070013;
-			public const int player_play = 0x7f070014;
-			public const int preview_soundtracks = 0x7f070015;
+			public const int Camera_PermissionPopUpIcon = 0x7f080000;
+			public const int GetStartedLogo = 0x7f080001;
+			public const int IconWarning = 0x7f080002;
+			public const int Play = 0x7f080003;
+			public const int RoundOverlay = 0x7f080004;
+			public const int TourStep1 = 0x7f080005;
+			public const int TourStep2 = 0x7f080006;
+			public const int TourStep3 = 0x7f080007;
+			public const int TourStep4 = 0x7f080008;
+			public const int dialog_error_background = 0x7f080009;
+			public const int editor_1_fonts = 0x7f08000a;
+			public const int editor_1_fonts_active = 0x7f08000b;
+			public const int editor_2_skin = 0x7f08000c;
+			public const int editor_2_skin_active = 0x7f08000d;
+			public const int editor_3_backgrounds = 0x7f08000e;
+			public const int editor_3_backgrounds_active = 0x7f08000f;
+			public const int editor_4_soundtracks = 0x7f080010;
+			public const int editor_4_soundtracks_active = 0x7f080011;
+			public const int ic_play = 0x7f080012;
+			public const int picture = 0x7f080013;
+			public const int player_play = 0x7f080014;
+			public const int preview_soundtracks = 0x7f080015;
 		}
 
 		public partial class Id
 		{
-			public const int ActionDone = 0x7f0a003e;
-			public const int BackgroundImageView = 0x7f0a0027;
-			public const int GetStartedButton = 0x7f0a0036;
-			public const int LabelState = 0x7f0a0026;
-			public const int LabelTrimFrom = 0x7f0a0029;
-			public const int LabelTrimTo = 0x7f0a002a;
-			public const int MenuFeedback = 0x7f0a003d;
-			public const int MenuNext = 0x7f0a0039;
-			public const int MenuPreview = 0x7f0a003b;
-			public const int MenuSettings = 0x7f0a003c;
-			public const int NameTextView = 0x7f0a0007;
-			public const int PreviewVideoView = 0x7f0a0008;
-			public const int ProgressBar = 0x7f0a000a;
-			public const int PublishButton = 0x7f0a003a;
-			public const int ShareButton = 0x7f0a0009;
-			public const int StateTextView = 0x7f0a000b;
-			public const int TitleTextView = 0x7f0a0033;
-			public const int Toolbar = 0x7f0a002c;
-			public const int VideoPlayer = 0x7f0a0028;
-			public const int VideoSeeker = 0x7f0a002b;
-			public const int ViewPager = 0x7f0a0034;
-			public const int ViewPagerIndicator = 0x7f0a0035;
-			public const int WebView = 0x7f0a002d;
-			public const int activity_trim_fragment_container = 0x7f0a0006;
-			public const int always = 0x7f0a0000;
-			public const int background_image_view = 0x7f0a001f;
-			public const int camera_camera_view = 0x7f0a000c;
-			public const int camera_record_button = 0x7f0a000f;
-			public const int camera_record_status = 0x7f0a000d;
-			public const int camera_switch_button = 0x7f0a000e;
-			public const int collapseActionView = 0x7f0a0001;
-			public const int count_text_view = 0x7f0a0021;
-			public const int create_character_count = 0x7f0a0013;
-			public const int create_character_overflow = 0x7f0a0014;
-			public const int create_character_progress = 0x7f0a0012;
-			public const int create_sentence = 0x7f0a0011;
-			public const int customise_drawer = 0x7f0a0016;
-			public const int customise_drawer_panel = 0x7f0a0018;
-			public const int customise_drawer_toolbar = 0x7f0a0017;
-			public const int customise_window = 0x7f0a0015;
-			public const int frame = 0x7f0a0032;
-			public const int gift_pop_up_cancel_button = 0x7f0a001c;
-			public const int gift_pop_up_icon = 0x7f0a001a;
-			public const int gift_pop_up_label = 0x7f0a001b;
-			public const int gift_pop_up_ok_button = 0x7f0a001d;
-			public const int grid_view = 0x7f0a0010;
-			public const int ifRoom = 0x7f0a0002;
-			public const int item_icon = 0x7f0a001e;
-			public const int lvSentence = 0x7f0a0037;
-			public const int nameTextView = 0x7f0a0025;
-			public const int never = 0x7f0a0003;
-			public const int overlay_layout = 0x7f0a0023;
-			public const int parse_state = 0x7f0a0019;
-			public const int path_text_view = 0x7f0a0020;
-			public const int sentence_card_bottom_mask = 0x7f0a0030;
-			public const int sentence_card_list = 0x7f0a002e;
-			public const int sentence_card_top_mask = 0x7f0a002f;
-			public const int sentence_card_word = 0x7f0a0031;
-			public const int soundPlayerView = 0x7f0a0024;
-			public const int toolbar = 0x7f0a0005;
-			public const int type_image_view = 0x7f0a0022;
-			public const int vvPlayer = 0x7f0a0038;
-			public const int withText = 0x7f0a0004;
+			public const int ActionDone = 0x7f0b003e;
+			public const int BackgroundImageView = 0x7f0b0027;
+			public const int GetStartedButton = 0x7f0b0036;
+			public const int LabelState = 0x7f0b0026;
+			public const int LabelTrimFrom = 0x7f0b0029;
+			public const int LabelTrimTo = 0x7f0b002a;
+			public const int MenuFeedback = 0x7f0b003d;
+			public const int MenuNext = 0x7f0b0039;
+			public const int MenuPreview = 0x7f0b003b;
+			public const int MenuSettings = 0x7f0b003c;
+			public const int NameTextView = 0x7f0b0007;
+			public const int PreviewVideoView = 0x7f0b0008;
+			public const int ProgressBar = 0x7f0b000a;
+			public const int PublishButton = 0x7f0b003a;
+			public const int ShareButton = 0x7f0b0009;
+			public const int StateTextView = 0x7f0b000b;
+			public const int TitleTextView = 0x7f0b0033;
+			public const int Toolbar = 0x7f0b002c;
+			public const int VideoPlayer = 0x7f0b0028;
+			public const int VideoSeeker = 0x7f0b002b;
+			public const int ViewPager = 0x7f0b0034;
+			public const int ViewPagerIndicator = 0x7f0b0035;
+			public const int WebView = 0x7f0b002d;
+			public const int activity_trim_fragment_container = 0x7f0b0006;
+			public const int always = 0x7f0b0000;
+			public const int background_image_view = 0x7f0b001f;
+			public const int camera_camera_view = 0x7f0b000c;
+			public const int camera_record_button = 0x7f0b000f;
+			public const int camera_record_status = 0x7f0b000d;
+			public const int camera_switch_button = 0x7f0b000e;
+			public const int collapseActionView = 0x7f0b0001;
+			public const int count_text_view = 0x7f0b0021;
+			public const int create_character_count = 0x7f0b0013;
+			public const int create_character_overflow = 0x7f0b0014;
+			public const int create_character_progress = 0x7f0b0012;
+			public const int create_sentence = 0x7f0b0011;
+			public const int customise_drawer = 0x7f0b0016;
+			public const int customise_drawer_panel = 0x7f0b0018;
+			public const int customise_drawer_toolbar = 0x7f0b0017;
+			public const int customise_window = 0x7f0b0015;
+			public const int frame = 0x7f0b0032;
+			public const int gift_pop_up_cancel_button = 0x7f0b001c;
+			public const int gift_pop_up_icon = 0x7f0b001a;
+			public const int gift_pop_up_label = 0x7f0b001b;
+			public const int gift_pop_up_ok_button = 0x7f0b001d;
+			public const int grid_view = 0x7f0b0010;
+			public const int ifRoom = 0x7f0b0002;
+			public const int item_icon = 0x7f0b001e;
+			public const int lvSentence = 0x7f0b0037;
+			public const int nameTextView = 0x7f0b0025;
+			public const int never = 0x7f0b0003;
+			public const int overlay_layout = 0x7f0b0023;
+			public const int parse_state = 0x7f0b0019;
+			public const int path_text_view = 0x7f0b0020;
+			public const int sentence_card_bottom_mask = 0x7f0b0030;
+			public const int sentence_card_list = 0x7f0b002e;
+			public const int sentence_card_top_mask = 0x7f0b002f;
+			public const int sentence_card_word = 0x7f0b0031;
+			public const int soundPlayerView = 0x7f0b0024;
+			public const int toolbar = 0x7f0b0005;
+			public const int type_image_view = 0x7f0b0022;
+			public const int vvPlayer = 0x7f0b0038;
+			public const int withText = 0x7f0b0004;
 		}
 
 		public partial class Layout
@@ -186,64 +189,74 @@ namespace Dravevik
 
 		public partial class Menu
 		{
-			public const int Create = 0x7f090000;
-			public const int CreateMenu = 0x7f090001;
-			public const int CreationPreview = 0x7f090002;
-			public const int CustomiseMenu = 0x7f090003;
-			public const int DefaultMenu = 0x7f090004;
-			public const int TourMenu = 0x7f090005;
-			public const int TrimMenu = 0x7f090006;
+			public const int Create = 0x7f0a0000;
+			public const int CreateMenu = 0x7f0a0001;
+			public const int CreationPreview = 0x7f0a0002;
+			public const int CustomiseMenu = 0x7f0a0003;
+			public const int DefaultMenu = 0x7f0a0004;
+			public const int TourMenu = 0x7f0a0005;
+			public const int TrimMenu = 0x7f0a0006;
 		}
 
 		public partial class String
 		{
-			public const int ActionDone = 0x7f08002e;
-			public const int AssemblyDravevikFailure = 0x7f080019;
-			public const int BuildingDravevik = 0x7f080015;
-			public const int BuildingServiceDisconnected = 0x7f080017;
-			public const int BuildingThumbnail = 0x7f080016;
-			public const int BuildingWord = 0x7f080014;
-			public const int Camera_PermissionPopUpCloseButton = 0x7f080022;
-			public const int Camera_PermissionPopUpLabel = 0x7f080021;
-			public const int DialogCancel = 0x7f08001e;
-			public const int DialogOk = 0x7f08001f;
-			public const int DialogRetry = 0x7f08001d;
-			public const int GenericConnectionErrorMessage = 0x7f08001a;
-			public const int GenericRequestErrorMessage = 0x7f08001b;
-			public const int GenericServerErrorMessage = 0x7f08001c;
-			public const int GetStartedButton = 0x7f080028;
-			public const int LoadingFont = 0x7f080011;
-			public const int LoadingSoundtrack = 0x7f080012;
-			public const int LoadingWord = 0x7f080013;
-			public const int MenuFeedback = 0x7f08002c;
-			public const int MenuNext = 0x7f080029;
-			public const int MenuPreview = 0x7f08002a;
-			public const int MenuSettings = 0x7f08002b;
-			public const int Preview = 0x7f08000f;
-			public const int PublishButton = 0x7f08002d;
-			public const int Render = 0x7f08000e;
-			public const int StartingService = 0x7f080010;
-			public const int TourTitle1 = 0x7f080023;
-			public const int TourTitle2 = 0x7f080024;
-			public const int TourTitle3 = 0x7f080025;
-			public const int TourTitle4 = 0x7f080026;
-			public const int TourTitle5 = 0x7f080027;
-			public const int UploadSingleWordFailure = 0x7f080018;
-			public const int create_action_cancel_negative_btn = 0x7f080006;
-			public const int create_action_cancel_positive_btn = 0x7f080005;
-			public const int create_action_cancel_warning_desc = 0x7f080004;
-			public const int create_action_cancel_warning_title = 0x7f080003;
-			public const int create_character_overflow = 0x7f080002;
-			public const int create_yours = 0x7f080001;
-			public const int dravevik = 0x7f080000;
-			public const int editor_background = 0x7f08000b;
-			public const int editor_font = 0x7f08000c;
-			public const int editor_skin = 0x7f08000a;
-			public const int editor_soundtrack = 0x7f08000d;
-			public const int parse_prepare_state = 0x7f080008;
-			public const int parse_title = 0x7f080007;
-			public const int select_clips = 0x7f080009;
-			public const int trim_rendering = 0x7f080020;
+			public const int ActionDone = 0x7f090038;
+			public const int AssemblyDravevikFailure = 0x7f090019;
+			public const int BuildingDravevik = 0x7f090015;
+			public const int BuildingServiceDisconnected = 0x7f090017;
+			public const int BuildingThumbnail = 0x7f090016;
+			public const int BuildingWord = 0x7f090014;
+			public const int Camera_PermissionPopUpCloseButton = 0x7f09002c;
+			public const int Camera_PermissionPopUpLabel = 0x7f09002b;
+			public const int DialogCancel = 0x7f09001e;
+			public const int DialogOk = 0x7f09001f;
+			public const int DialogRetry = 0x7f09001d;
+			public const int GenericConnectionErrorMessage = 0x7f09001a;
+			public const int GenericRequestErrorMessage = 0x7f09001b;
+			public const int GenericServerErrorMessage = 0x7f09001c;
+			public const int GetStartedButton = 0x7f090032;
+			public const int LoadingFont = 0x7f090011;
+			public const int LoadingSoundtrack = 0x7f090012;
+			public const int LoadingWord = 0x7f090013;
+			public const int MenuFeedback = 0x7f090036;
+			public const int MenuNext = 0x7f090033;
+			public const int MenuPreview = 0x7f090034;
+			public const int MenuSettings = 0x7f090035;
+			public const int Preview = 0x7f09000f;
+			public const int PublishButton = 0x7f090037;
+			public const int Render = 0x7f09000e;
+			public const int StartingService = 0x7f090010;
+			public const int TourTitle1 = 0x7f09002d;
+			public const int TourTitle2 = 0x7f09002e;
+			public const int TourTitle3 = 0x7f09002f;
+			public const int TourTitle4 = 0x7f090030;
+			public const int TourTitle5 = 0x7f090031;
+			public const int UploadSingleWordFailure = 0x7f090018;
+			public const int create_action_cancel_negative_btn = 0x7f090006;
+			public const int create_action_cancel_positive_btn = 0x7f090005;
+			public const int create_action_cancel_warning_desc = 0x7f090004;
+			public const int create_action_cancel_warning_title = 0x7f090003;
+			public const int create_character_overflow = 0x7f090002;
+			public const int create_yours = 0x7f090001;
+			public const int dravevik = 0x7f090000;
+			public const int editor_background = 0x7f09000b;
+			public const int editor_font = 0x7f09000c;
+			public const int editor_skin = 0x7f09000a;
+			public const int editor_soundtrack = 0x7f09000d;
+			public const int parse_prepare_state = 0x7f090008;
+			public const int parse_title = 0x7f090007;
+			public const int select_clips = 0x7f090009;
+			public const int settings_about = 0x7f090025;
+			public const int settings_api_custom_endpoint = 0x7f090022;
+			public const int settings_api_environment = 0x7f090021;
+			public const int settings_developer = 0x7f090020;
+			public const int settings_ffmpeg_log_level = 0x7f090024;
+			public const int settings_ffmpeg_threads = 0x7f090023;
+			public const int settings_privacy = 0x7f090028;
+			public const int settings_privacy_url = 0x7f090029;
+			public const int settings_terms = 0x7f090026;
+			public const int settings_terms_url = 0x7f090027;
+			public const int trim_rendering = 0x7f09002a;
 		}
 
 		public partial class Styleable
@@ -261,6 +274,11 @@ namespace Dravevik
 			public static int[] SpacerView = new int[] { 0x7f010007, 0x7f010008 };
 			public const int SpacerView_orientation = 1;
 			public const int SpacerView_percentage = 0;
+		}
+
+		public partial class Xml
+		{
+			public const int settings = 0x7f040000;
 		}
 	}
 }

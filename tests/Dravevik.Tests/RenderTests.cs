@@ -33,6 +33,7 @@ namespace Dravevik.Tests
                 var duration = double.Parse(probe.Split("duration=")[1].Trim(), System.Globalization.CultureInfo.InvariantCulture);
                 Assert.InRange(duration, phone.Sequence.Words.Sum(word => word.Duration) - 0.1, phone.Sequence.Words.Sum(word => word.Duration) + 0.1);
 
+                Assert.Contains("[Mixpanel] Track \"Preview\"", phone.Output.ToString());
                 phone.Device.Menu("PublishButton");
                 Assert.Contains("[Messenger] shared " + video + " type video/mp4 app YOUR_FACEBOOK_APP_ID metadata \"Hello big world\"", phone.Output.ToString());
                 Assert.True(File.Exists(Path.Combine(phone.Folder, "data", "com.facebook.orca", "files", Path.GetFileName(video))));

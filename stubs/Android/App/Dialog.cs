@@ -134,6 +134,21 @@ namespace Android.App
         internal int _icon;
         internal readonly string[] _buttons = new string[3];
         internal readonly EventHandler<DialogClickEventArgs>[] _handlers = new EventHandler<DialogClickEventArgs>[3];
+        internal string[] _items;
+        internal int _checkedItem = -1;
+        internal EventHandler<DialogClickEventArgs> _itemHandler;
+
+        /// <summary>
+        /// Taps an item of the dialog's list: its handler gets this dialog as sender.
+        /// </summary>
+        public void Choose(int which)
+        {
+            _checkedItem = which;
+            if (_itemHandler != null)
+            {
+                _itemHandler(this, new DialogClickEventArgs(which));
+            }
+        }
 
         /// <summary>
         /// Android's button constants: positive -1, negative -2, neutral -3.
@@ -214,6 +229,14 @@ namespace Android.App
             public Builder SetIcon(int iconId) { _dialog._icon = iconId; return this; }
             public Builder SetCancelable(bool cancelable) { _dialog.SetCancelable(cancelable); return this; }
             public Builder SetView(View view) { _dialog.SetContentView(view); return this; }
+
+            public Builder SetSingleChoiceItems(string[] items, int checkedItem, EventHandler<DialogClickEventArgs> handler)
+            {
+                _dialog._items = items;
+                _dialog._checkedItem = checkedItem;
+                _dialog._itemHandler = handler;
+                return this;
+            }
             public Builder SetView(int layoutResId) { _dialog.SetContentView(layoutResId); return this; }
 
             public Builder SetPositiveButton(int textId, EventHandler<DialogClickEventArgs> handler)

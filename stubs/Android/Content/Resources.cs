@@ -177,6 +177,10 @@ namespace Android.Content.Res
 
         public string GetString(int id)
         {
+            if (id == Android.Resource.String.Ok || id == Android.Resource.String.Cancel)
+            {
+                return id == Android.Resource.String.Ok ? "OK" : "Cancel";
+            }
             return Resolve(Value(id, "String").Value);
         }
 
@@ -605,6 +609,13 @@ namespace Android
         {
             public const int Home = 0x0102002c;
             public const int Content = 0x01020002;
+            public const int Edit = 0x01020003;
+        }
+
+        public static class String
+        {
+            public const int Cancel = 0x01040000;
+            public const int Ok = 0x0104000a;
         }
     }
 }

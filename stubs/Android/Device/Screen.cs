@@ -62,6 +62,10 @@ namespace Android.Device
                         {
                             text.AppendLine("  message \"" + alert._message + "\"");
                         }
+                        for (var i = 0; alert._items != null && i < alert._items.Length; i++)
+                        {
+                            text.AppendLine("  #" + i + " \"" + alert._items[i] + "\"" + (i == alert._checkedItem ? " checked" : string.Empty));
+                        }
                         foreach (var button in new[] { AlertDialog.ButtonPositive, AlertDialog.ButtonNegative, AlertDialog.ButtonNeutral })
                         {
                             if (alert.ButtonText(button) != null)
@@ -95,6 +99,10 @@ namespace Android.Device
             {
                 return "home";
             }
+            if (id == Android.Resource.Id.Edit)
+            {
+                return "edit";
+            }
             var name = context.Resources.NameOf(id);
             return name == null ? id.ToString() : name.Value.Value;
         }
@@ -110,9 +118,9 @@ namespace Android.Device
                 return;
             }
             var line = new List<string> { view.GetType().Name };
-            if (view.Id != 0 && view.Id != -1)
+            if (view.IdName != null || (view.Id != 0 && view.Id != -1))
             {
-                line.Add(NameOf(view.Context, view.Id));
+                line.Add(view.IdName ?? NameOf(view.Context, view.Id));
             }
             var textView = view as TextView;
             if (textView != null && (textView.Text.Length > 0 || view is EditText))
@@ -189,7 +197,7 @@ namespace Android.Device
             {
                 return;
             }
-            if (view.Id != 0 && NameOf(view.Context, view.Id) == idName)
+            if ((view.IdName ?? (view.Id == 0 ? null : NameOf(view.Context, view.Id))) == idName)
             {
                 found.Add(view);
             }
@@ -329,6 +337,12 @@ namespace Android.Device
         /// </summary>
         public void Item(string idName, int position)
         {
+            var alert = TopDialog as AlertDialog;
+            if (idName == "dialog" && alert != null)
+            {
+                Run(() => alert.Choose(position));
+                return;
+            }
             var list = RequireView(idName) as AdapterView;
             if (list == null)
             {

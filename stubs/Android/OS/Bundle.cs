@@ -411,7 +411,7 @@ namespace Android.OS
 
         public override string ToString()
         {
-            return "Bundle[" + string.Join(", ", _values.Select(pair => pair.Key + "=" + pair.Value)) + "]";
+            return "Bundle[" + string.Join(", ", _values.Select(pair => pair.Key + "=" + (pair.Value is string[] ? "[" + string.Join(", ", (string[])pair.Value) + "]" : pair.Value))) + "]";
         }
     }
 

@@ -687,6 +687,14 @@ namespace Android.Views
         #endregion
 
         /// <summary>
+        /// The name the device shows and finds this view by, when it is not its id's.
+        /// </summary>
+        internal virtual string IdName
+        {
+            get { return null; }
+        }
+
+        /// <summary>
         /// What the device prints for this view: its state beyond type and id.
         /// </summary>
         internal virtual string DescribeState()
