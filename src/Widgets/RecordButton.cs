@@ -91,6 +91,8 @@ namespace Dravevik.Widgets {
 								VideoCaptureStopped (this, null);
 							}
 						}
+					} else if (ImageCapture != null) {
+						ImageCapture (this, EventArgs.Empty);
 					}
 
 					break;
@@ -104,6 +106,11 @@ namespace Dravevik.Widgets {
 		/// Handle the state changes when the pressed elapsed time is exceeded.
 		/// </summary>
 		private void OnPressedElapsed() {
+			// A press released before it became a recording was a picture: stop checking.
+			if (!_triggered && !IsActive) {
+				return;
+			}
+
 			if (!_triggered && DateTime.Now.Subtract (_pressedAt).TotalMilliseconds >= PressedElapsed) {
 				// START CHECK
 				if (VideoCaptureStarted != null) {

@@ -361,16 +361,41 @@ namespace Android.Device
         }
 
         /// <summary>
-        /// Scrolls a list so that a position is the first shown.
+        /// Scrolls a list so that a position is the first shown; in a horizontal scroll view (the
+        /// view or one inside it), scrolls the position-th item of its content (spaces aside) to
+        /// where the first one was.
         /// </summary>
         public void Scroll(string idName, int position)
         {
-            var list = RequireView(idName) as AbsListView;
-            if (list == null)
+            var view = RequireView(idName);
+            var list = view as AbsListView;
+            if (list != null)
             {
-                throw new ArgumentException(idName + " is not a list");
+                Run(() => list.ScrollToPosition(position));
+                return;
             }
-            Run(() => list.ScrollToPosition(position));
+            var scroller = Descendants(view).OfType<HorizontalScrollView>().FirstOrDefault();
+            if (scroller == null)
+            {
+                throw new ArgumentException(idName + " does not scroll");
+            }
+            Run(() =>
+            {
+                var items = ((ViewGroup)scroller.GetChildAt(0)).Children.Where(child => !(child is Space)).ToList();
+                scroller.ScrollTo(items[position].Left - items[0].Left, 0);
+            });
+        }
+
+        static IEnumerable<View> Descendants(View view)
+        {
+            yield return view;
+            if (view is ViewGroup)
+            {
+                foreach (var child in ((ViewGroup)view).Children.SelectMany(Descendants))
+                {
+                    yield return child;
+                }
+            }
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace Android.Support.V7.App
             _actionBar = new ActionBar(this, toolbar);
             if (toolbar.Title == null)
             {
-                toolbar.Title = Title;
+                toolbar.Title = base.Title;
             }
         }
 

@@ -431,12 +431,17 @@ namespace Android.Views
             return _content == null ? null : _content.FindViewById(id);
         }
 
+        /// <summary>
+        /// Layout passes run at most once a frame, as with the display's vsync.
+        /// </summary>
+        const long FrameMillis = 16;
+
         internal void ScheduleTraversal()
         {
             if (!_traversalScheduled && Android.OS.Looper.MainLooper != null)
             {
                 _traversalScheduled = true;
-                Android.OS.Looper.MainLooper.Post(PerformTraversal);
+                Android.OS.Looper.MainLooper.Post(PerformTraversal, FrameMillis);
             }
         }
 

@@ -691,6 +691,18 @@ namespace Android.Widget
 
         public bool FillViewport { get; set; }
 
+        /// <summary>
+        /// The content is as wide as it asks, however wide the view.
+        /// </summary>
+        protected override void OnMeasure(int widthMeasureSpec, int heightMeasureSpec)
+        {
+            foreach (var child in Children)
+            {
+                child.Measure(MeasureSpec.MakeMeasureSpec(0, MeasureSpecMode.Unspecified), GetChildMeasureSpec(heightMeasureSpec, 0, child.LayoutParameters == null ? LayoutParams.MatchParent : child.LayoutParameters.Height));
+            }
+            SetMeasuredDimension(MeasureSpec.GetSize(widthMeasureSpec), ResolveSize(Children.Select(child => child.MeasuredHeight).DefaultIfEmpty(0).Max(), heightMeasureSpec));
+        }
+
         public void ScrollTo(int x, int y)
         {
             ScrollX = x;
