@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Dravevik.Utils;
 using Xunit;
 
@@ -22,8 +23,8 @@ namespace Dravevik.Tests
                 Assert.Contains("sentence_card_word \"One\"", phone.Screen);
 
                 phone.Device.Scroll("sentence_card_list", 9);
+                Assert.True(SpinWait.SpinUntil(() => phone.ServerLog.ToString().Contains("q=One&limit=5&offset=5"), 30000));
                 Assert.Contains("/api/v1/slices/more {\"word\":\"One\",\"exclude\":[\"a3eaed7dc259e4c5d3eabe8dc700a1b4\",\"slice-one-1\"", phone.ServerLog.ToString());
-                Assert.Contains("q=One&limit=5&offset=5", phone.ServerLog.ToString());
 
                 var word = phone.Sequence.Words[0];
                 phone.Device.Item("sentence_card_list", 3);
@@ -32,9 +33,9 @@ namespace Dravevik.Tests
 
                 phone.Device.Item("sentence_card_list", 3);
                 var saved = Global.Cache.FetchPath("creation", "slices", chosen.Id, "low.mp4");
+                Assert.True(SpinWait.SpinUntil(() => phone.Output.ToString().Contains("[MediaPlayer] play " + saved), 30000));
                 Assert.Contains("GET " + chosen.VideoSDUrl, phone.ServerLog.ToString());
                 Assert.True(File.Exists(saved));
-                Assert.Contains("[MediaPlayer] play " + saved, phone.Output.ToString());
             }
         }
 
@@ -73,6 +74,7 @@ namespace Dravevik.Tests
                 phone.Launch().Parse("Big dog", "customise_window");
 
                 phone.Device.Tap("item_icon", 2);
+                Assert.True(phone.Device.Wait("path_text_view"));
                 Assert.Contains("path_text_view \"All Videos\"", phone.Screen);
                 Assert.Contains("path_text_view \"Clips\"", phone.Screen);
 
@@ -84,6 +86,7 @@ namespace Dravevik.Tests
                 Assert.Same(word.Slices[0], word.SelectedSlice);
 
                 phone.Device.Back();
+                Assert.True(phone.Device.Wait("path_text_view"));
                 Assert.Contains("path_text_view \"All Videos\"", phone.Screen);
 
                 phone.Device.Tap("item_icon", 4);

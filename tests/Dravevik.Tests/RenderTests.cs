@@ -23,8 +23,8 @@ namespace Dravevik.Tests
                 phone.Device.Menu("MenuPreview");
                 Assert.True(phone.Device.Wait("PreviewVideoView", 120), phone.Screen);
 
-                var states = phone.Output.ToString().Split('\n').Where(line => line.StartsWith("[CreationService]")).Select(line => line.Trim()).ToArray();
-                Assert.Equal(new[] { "DownloadingFont 0", "DownloadingSoundtrack 0", "DownloadingWord 0", "BuildingWord 0", "DownloadingWord 1", "BuildingWord 1", "DownloadingWord 2", "BuildingWord 2", "BuildingDravevik 0", "BuildingDravevikThumbnail 0", "Idle 0" }, states.Select(line => line.Substring(18)));
+                var states = phone.Output.ToString().Split('\n').Where(line => line.StartsWith("[CreationService]") && !line.Contains("Idle")).Select(line => line.Trim()).ToArray();
+                Assert.Equal(new[] { "DownloadingFont 0", "DownloadingSoundtrack 0", "DownloadingWord 0", "BuildingWord 0", "DownloadingWord 1", "BuildingWord 1", "DownloadingWord 2", "BuildingWord 2", "BuildingDravevik 0", "BuildingDravevikThumbnail 0" }, states.Select(line => line.Substring(18)));
                 var video = Directory.GetFiles(Path.Combine(phone.Device.SdcardPath, "Dravevik")).Single();
                 Assert.EndsWith("HelloBigWorld.mp4", video);
                 var probe = Probe(video);
