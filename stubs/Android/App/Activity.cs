@@ -11,7 +11,6 @@ namespace Android.App
     public enum Result
     {
         Canceled = 0,
-        FirstUser = 1,
         Ok = -1
     }
 
@@ -21,10 +20,6 @@ namespace Android.App
     public class Application : ContextWrapper
     {
         static Application __context;
-
-        public Application()
-        {
-        }
 
         public Application(IntPtr handle, Android.Runtime.JniHandleOwnership transfer)
         {
@@ -49,10 +44,6 @@ namespace Android.App
         }
 
         public virtual void OnTerminate()
-        {
-        }
-
-        public virtual void OnLowMemory()
         {
         }
     }
@@ -81,41 +72,17 @@ namespace Android.App
         {
         }
 
-        public Activity(IntPtr handle, Android.Runtime.JniHandleOwnership transfer)
-        {
-        }
-
         public Intent Intent { get; set; }
-
-        public Application Application
-        {
-            get { return (Application)Package.Application; }
-        }
 
         public Window Window
         {
             get { return _window ?? (_window = new Window(this)); }
         }
 
-        public bool IsFinishing
-        {
-            get { return _finishing; }
-        }
-
-        public bool IsDestroyed
-        {
-            get { return _state == Android.Device.ActivityState.Destroyed; }
-        }
-
         public virtual string Title
         {
             get { return _title; }
             set { _title = value; }
-        }
-
-        public void SetTitle(int titleId)
-        {
-            Title = Resources.GetString(titleId);
         }
 
         public LayoutInflater LayoutInflater
@@ -161,14 +128,6 @@ namespace Android.App
         }
 
         protected virtual void OnDestroy()
-        {
-        }
-
-        protected virtual void OnNewIntent(Intent intent)
-        {
-        }
-
-        protected virtual void OnSaveInstanceState(Bundle outState)
         {
         }
 
@@ -277,11 +236,6 @@ namespace Android.App
             return false;
         }
 
-        internal virtual bool DispatchActivityResult(int requestCode, Result resultCode, Intent data)
-        {
-            return false;
-        }
-
         internal void PerformCreate(Bundle state) { OnCreate(state); OnPostCreate(state); }
         internal void PerformStart() { OnStart(); }
         internal void PerformRestart() { OnRestart(); }
@@ -301,15 +255,6 @@ namespace Android.App
         {
         }
 
-        public Service(IntPtr handle, Android.Runtime.JniHandleOwnership transfer)
-        {
-        }
-
-        public Application Application
-        {
-            get { return (Application)Package.Application; }
-        }
-
         public virtual void OnCreate()
         {
         }
@@ -324,45 +269,15 @@ namespace Android.App
             return false;
         }
 
-        public virtual StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
-        {
-            return StartCommandResult.Sticky;
-        }
-
         public virtual void OnDestroy()
         {
         }
-
-        public void StopSelf()
-        {
-            Android.Device.Device.Current.StopService(this);
-        }
-    }
-
-    public enum StartCommandResult
-    {
-        NotSticky = 2,
-        Sticky = 1,
-        RedeliverIntent = 3
-    }
-
-    [Flags]
-    public enum StartCommandFlags
-    {
-        None = 0,
-        Redelivery = 1,
-        Retry = 2
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ApplicationAttribute : Attribute
     {
         public bool AllowBackup { get; set; }
-        public string Label { get; set; }
-        public string Icon { get; set; }
-        public string Theme { get; set; }
-        public bool Debuggable { get; set; }
-        public bool LargeHeap { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -370,26 +285,14 @@ namespace Android.App
     {
         public string Label { get; set; }
         public bool MainLauncher { get; set; }
-        public string Icon { get; set; }
-        public string Theme { get; set; }
-        public string Name { get; set; }
         public Type ParentActivity { get; set; }
         public Android.Content.PM.ScreenOrientation ScreenOrientation { get; set; }
-        public Android.Content.PM.ConfigChanges ConfigurationChanges { get; set; }
-        public Android.Content.PM.LaunchMode LaunchMode { get; set; }
-        public SoftInput WindowSoftInputMode { get; set; }
-        public bool NoHistory { get; set; }
-        public bool Exported { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ServiceAttribute : Attribute
     {
-        public string Name { get; set; }
-        public string Label { get; set; }
         public string Process { get; set; }
-        public bool Exported { get; set; }
-        public bool Enabled { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -403,22 +306,6 @@ namespace Android.App
         public string[] Actions { get; private set; }
         public string[] Categories { get; set; }
         public string DataScheme { get; set; }
-        public string DataHost { get; set; }
-        public string DataPath { get; set; }
-        public string DataPathPrefix { get; set; }
         public string DataMimeType { get; set; }
-        public string Label { get; set; }
-        public int Priority { get; set; }
-    }
-}
-
-namespace Android.Content.PM
-{
-    public enum LaunchMode
-    {
-        Multiple = 0,
-        SingleTop = 1,
-        SingleTask = 2,
-        SingleInstance = 3
     }
 }

@@ -20,10 +20,6 @@ namespace Android.App
             _context = context;
         }
 
-        public Dialog(Context context, int theme) : this(context)
-        {
-        }
-
         public Context Context
         {
             get { return _context; }
@@ -74,14 +70,6 @@ namespace Android.App
             _cancelable = flag;
         }
 
-        public void SetCanceledOnTouchOutside(bool cancel)
-        {
-        }
-
-        public virtual void SetTitle(int titleId)
-        {
-        }
-
         public virtual void Show()
         {
             if (!IsShowing)
@@ -111,16 +99,6 @@ namespace Android.App
                 CancelEvent(this, EventArgs.Empty);
             }
             Dismiss();
-        }
-
-        public void Hide()
-        {
-            Dismiss();
-        }
-
-        internal virtual string Describe()
-        {
-            return "Dialog";
         }
     }
 
@@ -161,21 +139,6 @@ namespace Android.App
         {
         }
 
-        public void SetMessage(string message)
-        {
-            _message = message;
-        }
-
-        public void SetTitle(string title)
-        {
-            _title = title;
-        }
-
-        public override void SetTitle(int titleId)
-        {
-            _title = Context.Resources.GetString(titleId);
-        }
-
         public void SetButton(int whichButton, string text, EventHandler<DialogClickEventArgs> handler)
         {
             _buttons[-1 - whichButton] = text;
@@ -213,19 +176,9 @@ namespace Android.App
                 _dialog = new AlertDialog(context);
             }
 
-            public Builder(Context context, int theme) : this(context)
-            {
-            }
-
-            public Context Context
-            {
-                get { return _dialog.Context; }
-            }
-
             public Builder SetTitle(int titleId) { _dialog._title = _dialog.Context.Resources.GetString(titleId); return this; }
             public Builder SetTitle(string title) { _dialog._title = title; return this; }
             public Builder SetMessage(int messageId) { _dialog._message = _dialog.Context.Resources.GetString(messageId); return this; }
-            public Builder SetMessage(string message) { _dialog._message = message; return this; }
             public Builder SetIcon(int iconId) { _dialog._icon = iconId; return this; }
             public Builder SetCancelable(bool cancelable) { _dialog.SetCancelable(cancelable); return this; }
             public Builder SetView(View view) { _dialog.SetContentView(view); return this; }
@@ -237,7 +190,6 @@ namespace Android.App
                 _dialog._itemHandler = handler;
                 return this;
             }
-            public Builder SetView(int layoutResId) { _dialog.SetContentView(layoutResId); return this; }
 
             public Builder SetPositiveButton(int textId, EventHandler<DialogClickEventArgs> handler)
             {
@@ -258,12 +210,6 @@ namespace Android.App
             public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler)
             {
                 _dialog.SetButton(ButtonNegative, text, handler);
-                return this;
-            }
-
-            public Builder SetNeutralButton(int textId, EventHandler<DialogClickEventArgs> handler)
-            {
-                _dialog.SetButton(ButtonNeutral, _dialog.Context.Resources.GetString(textId), handler);
                 return this;
             }
 

@@ -16,17 +16,10 @@ namespace Android.Content
     {
         public const string LayoutInflaterService = "layout_inflater";
         public const string InputMethodService = "input_method";
-        public const string WindowService = "window";
-        public const string ActivityService = "activity";
-        public const string AudioService = "audio";
 
         internal Android.Device.InstalledPackage _package;
 
         public Context()
-        {
-        }
-
-        public Context(IntPtr handle, Android.Runtime.JniHandleOwnership transfer)
         {
         }
 
@@ -80,24 +73,9 @@ namespace Android.Content
             get { return new Java.IO.File(Package.DataDirectory("files")); }
         }
 
-        public virtual Java.IO.File ExternalCacheDir
-        {
-            get { return CacheDir; }
-        }
-
-        public virtual Java.IO.File GetExternalFilesDir(string type)
-        {
-            return FilesDir;
-        }
-
         public string GetString(int resId)
         {
             return Resources.GetString(resId);
-        }
-
-        public string GetString(int resId, params Java.Lang.Object[] formatArgs)
-        {
-            return Resources.GetString(resId, formatArgs);
         }
 
         public virtual Java.Lang.Object GetSystemService(string name)
@@ -133,16 +111,6 @@ namespace Android.Content
             Android.Device.Device.Current.UnbindService(connection);
         }
 
-        public virtual ComponentName StartService(Intent service)
-        {
-            return Android.Device.Device.Current.StartService(this, service);
-        }
-
-        public virtual bool StopService(Intent service)
-        {
-            return Android.Device.Device.Current.StopService(service);
-        }
-
         public virtual ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode)
         {
             return Android.Device.SharedPreferences.Open(Path.Combine(Package.DataDirectory("shared_prefs"), name + ".xml"));
@@ -159,16 +127,11 @@ namespace Android.Content
         public ContextWrapper()
         {
         }
-
-        public ContextWrapper(IntPtr handle, Android.Runtime.JniHandleOwnership transfer)
-        {
-        }
     }
 
     [Flags]
     public enum Bind
     {
-        None = 0,
         AutoCreate = 1
     }
 
@@ -212,8 +175,6 @@ namespace Android.Content
 
     public interface IDialogInterface : Android.Runtime.IJavaObject
     {
-        void Dismiss();
-        void Cancel();
     }
 
     public class DialogClickEventArgs : EventArgs
@@ -228,13 +189,9 @@ namespace Android.Content
 
     public interface ISharedPreferences : Android.Runtime.IJavaObject
     {
-        IDictionary<string, object> All { get; }
         bool Contains(string key);
         string GetString(string key, string defValue);
         bool GetBoolean(string key, bool defValue);
-        int GetInt(string key, int defValue);
-        long GetLong(string key, long defValue);
-        float GetFloat(string key, float defValue);
         ISharedPreferencesEditor Edit();
         void RegisterOnSharedPreferenceChangeListener(ISharedPreferencesOnSharedPreferenceChangeListener listener);
         void UnregisterOnSharedPreferenceChangeListener(ISharedPreferencesOnSharedPreferenceChangeListener listener);
@@ -244,11 +201,6 @@ namespace Android.Content
     {
         ISharedPreferencesEditor PutString(string key, string value);
         ISharedPreferencesEditor PutBoolean(string key, bool value);
-        ISharedPreferencesEditor PutInt(string key, int value);
-        ISharedPreferencesEditor PutLong(string key, long value);
-        ISharedPreferencesEditor PutFloat(string key, float value);
-        ISharedPreferencesEditor Remove(string key);
-        ISharedPreferencesEditor Clear();
         bool Commit();
         void Apply();
     }
@@ -274,17 +226,12 @@ namespace Android.Content
         public const string CategoryBrowsable = "android.intent.category.BROWSABLE";
         public const string ExtraEmail = "android.intent.extra.EMAIL";
         public const string ExtraSubject = "android.intent.extra.SUBJECT";
-        public const string ExtraText = "android.intent.extra.TEXT";
         public const string ExtraStream = "android.intent.extra.STREAM";
         public const string ExtraIntent = "android.intent.extra.INTENT";
         public const string ExtraTitle = "android.intent.extra.TITLE";
 
         Bundle _extras;
         readonly List<string> _categories = new List<string>();
-
-        public Intent()
-        {
-        }
 
         public Intent(string action)
         {
@@ -329,21 +276,6 @@ namespace Android.Content
             get { return Data == null ? null : Data.Scheme; }
         }
 
-        public string DataString
-        {
-            get { return Data == null ? null : Data.ToString(); }
-        }
-
-        public ICollection<string> Categories
-        {
-            get { return _categories; }
-        }
-
-        public Bundle Extras
-        {
-            get { return _extras == null ? null : new Bundle(_extras); }
-        }
-
         internal Bundle RawExtras
         {
             get { return _extras; }
@@ -355,34 +287,19 @@ namespace Android.Content
             return _extras ?? (_extras = new Bundle());
         }
 
-        public Intent SetAction(string action) { Action = action; return this; }
         public Intent SetData(Android.Net.Uri data) { Data = data; return this; }
         public Intent SetType(string type) { Type = type; return this; }
-        public Intent SetDataAndType(Android.Net.Uri data, string type) { Data = data; Type = type; return this; }
         public Intent SetPackage(string packageName) { Package = packageName; return this; }
-        public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
         public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
         public Intent AddCategory(string category) { _categories.Add(category); return this; }
-        public Intent SetComponent(ComponentName component) { Component = component; return this; }
 
         public Intent PutExtra(string name, string value) { EnsureExtras().PutString(name, value); return this; }
         public Intent PutExtra(string name, string[] value) { EnsureExtras().PutStringArray(name, value); return this; }
         public Intent PutExtra(string name, int value) { EnsureExtras().PutInt(name, value); return this; }
-        public Intent PutExtra(string name, long value) { EnsureExtras().PutLong(name, value); return this; }
-        public Intent PutExtra(string name, float value) { EnsureExtras().PutFloat(name, value); return this; }
-        public Intent PutExtra(string name, bool value) { EnsureExtras().PutBoolean(name, value); return this; }
         public Intent PutExtra(string name, IParcelable value) { EnsureExtras().PutParcelable(name, value); return this; }
-        public Intent PutExtra(string name, Bundle value) { EnsureExtras().PutBundle(name, value); return this; }
-        public Intent PutExtras(Bundle extras) { EnsureExtras().PutAll(extras); return this; }
 
-        public bool HasExtra(string name) { return _extras != null && _extras.ContainsKey(name); }
         public string GetStringExtra(string name) { return _extras == null ? null : _extras.GetString(name); }
-        public string[] GetStringArrayExtra(string name) { return _extras == null ? null : _extras.GetStringArray(name); }
         public int GetIntExtra(string name, int defaultValue) { return _extras == null ? defaultValue : _extras.GetInt(name, defaultValue); }
-        public long GetLongExtra(string name, long defaultValue) { return _extras == null ? defaultValue : _extras.GetLong(name, defaultValue); }
-        public float GetFloatExtra(string name, float defaultValue) { return _extras == null ? defaultValue : _extras.GetFloat(name, defaultValue); }
-        public bool GetBooleanExtra(string name, bool defaultValue) { return _extras == null ? defaultValue : _extras.GetBoolean(name, defaultValue); }
-        public Bundle GetBundleExtra(string name) { return _extras == null ? null : _extras.GetBundle(name); }
         public Java.Lang.Object GetParcelableExtra(string name) { return _extras == null ? null : _extras.GetParcelable(name) as Java.Lang.Object; }
 
         public static Intent CreateChooser(Intent target, string title)
@@ -472,9 +389,6 @@ namespace Android.Content
     public enum ActivityFlags
     {
         NewTask = 0x10000000,
-        ClearTop = 0x04000000,
-        SingleTop = 0x20000000,
-        NoHistory = 0x40000000,
         GrantReadUriPermission = 1
     }
 }
@@ -543,24 +457,9 @@ namespace Android.Net
             }
         }
 
-        public string Host
-        {
-            get { return _uri == null || _uri.IsFile ? null : _uri.Host; }
-        }
-
         public string Path
         {
             get { return _uri == null ? null : System.Uri.UnescapeDataString(_uri.AbsolutePath); }
-        }
-
-        public string Query
-        {
-            get { return _uri == null || _uri.Query.Length == 0 ? null : System.Uri.UnescapeDataString(_uri.Query.Substring(1)); }
-        }
-
-        public string LastPathSegment
-        {
-            get { return Path == null ? null : Path.TrimEnd('/').Split('/').Last(); }
         }
 
         /// <summary>

@@ -85,11 +85,6 @@ namespace Android.Content.Res
             get { return _metrics; }
         }
 
-        public Configuration Configuration
-        {
-            get { return new Configuration(); }
-        }
-
         internal string Directory
         {
             get { return _directory; }
@@ -110,16 +105,6 @@ namespace Android.Content.Res
                 return new KeyValuePair<string, string>("Id", "home");
             }
             return null;
-        }
-
-        public string GetResourceEntryName(int id)
-        {
-            var name = NameOf(id);
-            if (name == null)
-            {
-                throw new NotFoundException("Resource ID #0x" + id.ToString("x"));
-            }
-            return name.Value.Value;
         }
 
         /// <summary>
@@ -184,34 +169,14 @@ namespace Android.Content.Res
             return Resolve(Value(id, "String").Value);
         }
 
-        public string GetString(int id, params Java.Lang.Object[] formatArgs)
-        {
-            return string.Format(GetString(id), formatArgs);
-        }
-
-        public Java.Lang.ICharSequence GetText(int id)
-        {
-            return new Java.Lang.String(GetString(id));
-        }
-
         public string[] GetStringArray(int id)
         {
             return Value(id, "Array").Elements("item").Select(item => Resolve(item.Value)).ToArray();
         }
 
-        public int[] GetIntArray(int id)
-        {
-            return GetStringArray(id).Select(int.Parse).ToArray();
-        }
-
         public Android.Graphics.Color GetColor(int id)
         {
             return Android.Graphics.Color.ParseColor(Resolve(Value(id, "Color").Value.Trim()));
-        }
-
-        public Android.Graphics.Color GetColor(int id, Theme theme)
-        {
-            return GetColor(id);
         }
 
         /// <summary>
@@ -224,11 +189,6 @@ namespace Android.Content.Res
             return new Android.Graphics.Drawables.ColorDrawable(Android.Graphics.Color.ParseColor(Resolve(element.Value.Trim())));
         }
 
-        public Android.Graphics.Drawables.Drawable GetDrawable(int id, Theme theme)
-        {
-            return GetDrawable(id);
-        }
-
         public float GetDimension(int id)
         {
             return ParseDimension(Resolve(Value(id, "Dimension").Value.Trim()));
@@ -237,21 +197,6 @@ namespace Android.Content.Res
         public int GetDimensionPixelSize(int id)
         {
             return (int)Math.Round(GetDimension(id));
-        }
-
-        public int GetDimensionPixelOffset(int id)
-        {
-            return (int)GetDimension(id);
-        }
-
-        public int GetInteger(int id)
-        {
-            return int.Parse(Value(id, "Integer").Value.Trim(), CultureInfo.InvariantCulture);
-        }
-
-        public bool GetBoolean(int id)
-        {
-            return bool.Parse(Value(id, "Boolean").Value.Trim());
         }
 
         /// <summary>
@@ -307,11 +252,6 @@ namespace Android.Content.Res
                 }
                 return new TypedArray(_resources, values);
             }
-
-            public TypedArray ObtainStyledAttributes(int[] attrs)
-            {
-                return new TypedArray(_resources, new string[attrs.Length]);
-            }
         }
 
         public class NotFoundException : Java.Lang.RuntimeException
@@ -336,21 +276,6 @@ namespace Android.Content.Res
             _values = values;
         }
 
-        public int Length()
-        {
-            return _values.Length;
-        }
-
-        public int IndexCount
-        {
-            get { return _values.Count(value => value != null); }
-        }
-
-        public bool HasValue(int index)
-        {
-            return _values[index] != null;
-        }
-
         string Text(int index)
         {
             return index < _values.Length && _values[index] != null ? _resources.Resolve(_values[index]) : null;
@@ -360,11 +285,6 @@ namespace Android.Content.Res
         {
             var text = Text(index);
             return text == null ? defValue : int.Parse(text, CultureInfo.InvariantCulture);
-        }
-
-        public int GetInteger(int index, int defValue)
-        {
-            return GetInt(index, defValue);
         }
 
         public float GetFloat(int index, float defValue)
@@ -384,27 +304,10 @@ namespace Android.Content.Res
             return Text(index);
         }
 
-        public float GetDimension(int index, float defValue)
-        {
-            var text = Text(index);
-            return text == null ? defValue : _resources.ParseDimension(text);
-        }
-
         public int GetDimensionPixelSize(int index, int defValue)
         {
             var text = Text(index);
             return text == null ? defValue : (int)Math.Round(_resources.ParseDimension(text));
-        }
-
-        public float GetFraction(int index, int @base, int pbase, float defValue)
-        {
-            var text = Text(index);
-            if (text == null)
-            {
-                return defValue;
-            }
-            var percent = text.EndsWith("%p") ? pbase : @base;
-            return float.Parse(text.TrimEnd('%', 'p'), CultureInfo.InvariantCulture) / 100f * percent;
         }
 
         public int GetResourceId(int index, int defValue)
@@ -417,31 +320,6 @@ namespace Android.Content.Res
             var id = GetResourceId(index, 0);
             return id == 0 ? null : _resources.GetDrawable(id);
         }
-
-        public Android.Graphics.Color GetColor(int index, int defValue)
-        {
-            var text = Text(index);
-            return text == null ? new Android.Graphics.Color(defValue) : Android.Graphics.Color.ParseColor(text);
-        }
-
-        public void Recycle()
-        {
-        }
-    }
-
-    public sealed class Configuration : Java.Lang.Object
-    {
-        public Orientation Orientation
-        {
-            get { return Orientation.Portrait; }
-        }
-    }
-
-    public enum Orientation
-    {
-        Undefined = 0,
-        Portrait = 1,
-        Landscape = 2
     }
 
     /// <summary>
@@ -476,12 +354,6 @@ namespace Android.Content.Res
             var path = PathOf(fileName);
             return new AssetFileDescriptor(path, 0, new FileInfo(path).Length);
         }
-
-        public string[] List(string path)
-        {
-            var directory = Path.Combine(_directory, path);
-            return System.IO.Directory.Exists(directory) ? System.IO.Directory.GetFileSystemEntries(directory).Select(Path.GetFileName).ToArray() : new string[0];
-        }
     }
 
     public sealed class AssetFileDescriptor : Java.Lang.Object
@@ -496,11 +368,6 @@ namespace Android.Content.Res
         public Java.IO.FileDescriptor FileDescriptor { get; private set; }
         public long StartOffset { get; private set; }
         public long Length { get; private set; }
-        public long DeclaredLength { get { return Length; } }
-
-        public void Close()
-        {
-        }
     }
 }
 
@@ -508,24 +375,12 @@ namespace Android.Content.PM
 {
     public enum ScreenOrientation
     {
-        Unspecified = -1,
-        Landscape = 0,
-        Portrait = 1,
-        Sensor = 4
-    }
-
-    [Flags]
-    public enum ConfigChanges
-    {
-        Orientation = 0x80,
-        ScreenSize = 0x400,
-        KeyboardHidden = 0x20
+        Portrait = 1
     }
 
     [Flags]
     public enum PackageInfoFlags
     {
-        Activities = 1
     }
 
     /// <summary>
@@ -533,9 +388,6 @@ namespace Android.Content.PM
     /// </summary>
     public class PackageManager : Java.Lang.Object
     {
-        public const string FeatureCamera = "android.hardware.camera";
-        public const string FeatureCameraFront = "android.hardware.camera.front";
-
         readonly Android.Device.InstalledPackage _package;
 
         internal PackageManager(Android.Device.InstalledPackage package)
@@ -563,11 +415,6 @@ namespace Android.Content.PM
         public PackageInfo GetPackageInfo(string packageName, int flags)
         {
             return GetPackageInfo(packageName, (PackageInfoFlags)flags);
-        }
-
-        public bool HasSystemFeature(string name)
-        {
-            return name == FeatureCamera || name == FeatureCameraFront;
         }
 
         public class NameNotFoundException : Java.Lang.Exception
@@ -608,7 +455,6 @@ namespace Android
         public static class Id
         {
             public const int Home = 0x0102002c;
-            public const int Content = 0x01020002;
             public const int Edit = 0x01020003;
         }
 

@@ -78,11 +78,6 @@ namespace Android.Device
         }
         public System.Exception Crash { get; private set; }
 
-        public IReadOnlyList<InstalledPackage> Packages
-        {
-            get { return _packages; }
-        }
-
         internal void Log(string message)
         {
             lock (_log)

@@ -202,17 +202,6 @@ namespace Android.Device
             }
         }
 
-        public IDictionary<string, object> All
-        {
-            get
-            {
-                lock (_lock)
-                {
-                    return new Dictionary<string, object>(_values);
-                }
-            }
-        }
-
         public bool Contains(string key)
         {
             lock (_lock)
@@ -240,9 +229,6 @@ namespace Android.Device
 
         public string GetString(string key, string defValue) { return Get(key, defValue); }
         public bool GetBoolean(string key, bool defValue) { return Get(key, defValue); }
-        public int GetInt(string key, int defValue) { return Get(key, defValue); }
-        public long GetLong(string key, long defValue) { return Get(key, defValue); }
-        public float GetFloat(string key, float defValue) { return Get(key, defValue); }
 
         public Android.Content.ISharedPreferencesEditor Edit()
         {
@@ -265,15 +251,11 @@ namespace Android.Device
             }
         }
 
-        void Apply(Dictionary<string, object> changes, bool clear)
+        void Apply(Dictionary<string, object> changes)
         {
             List<Android.Content.ISharedPreferencesOnSharedPreferenceChangeListener> listeners;
             lock (_lock)
             {
-                if (clear)
-                {
-                    _values.Clear();
-                }
                 foreach (var change in changes)
                 {
                     if (change.Value == null)
@@ -327,7 +309,6 @@ namespace Android.Device
         {
             readonly SharedPreferences _preferences;
             readonly Dictionary<string, object> _changes = new Dictionary<string, object>();
-            bool _clear;
 
             public Editor(SharedPreferences preferences)
             {
@@ -336,15 +317,10 @@ namespace Android.Device
 
             public Android.Content.ISharedPreferencesEditor PutString(string key, string value) { _changes[key] = value; return this; }
             public Android.Content.ISharedPreferencesEditor PutBoolean(string key, bool value) { _changes[key] = value; return this; }
-            public Android.Content.ISharedPreferencesEditor PutInt(string key, int value) { _changes[key] = value; return this; }
-            public Android.Content.ISharedPreferencesEditor PutLong(string key, long value) { _changes[key] = value; return this; }
-            public Android.Content.ISharedPreferencesEditor PutFloat(string key, float value) { _changes[key] = value; return this; }
-            public Android.Content.ISharedPreferencesEditor Remove(string key) { _changes[key] = null; return this; }
-            public Android.Content.ISharedPreferencesEditor Clear() { _clear = true; return this; }
 
             public bool Commit()
             {
-                _preferences.Apply(_changes, _clear);
+                _preferences.Apply(_changes);
                 return true;
             }
 

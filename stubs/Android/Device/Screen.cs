@@ -576,10 +576,5 @@ namespace Android.OS
         {
             return __clock.ElapsedMilliseconds;
         }
-
-        public static long ElapsedRealtime()
-        {
-            return __clock.ElapsedMilliseconds;
-        }
     }
 }

@@ -93,41 +93,5 @@ namespace Android.Device
                 }
             });
         }
-
-        internal ComponentName StartService(Context context, Intent intent)
-        {
-            var type = ResolveService(intent);
-            if (type == null)
-            {
-                return null;
-            }
-            Looper.MainLooper.Post(() => EnsureService(type).Service.OnStartCommand(intent, StartCommandFlags.None, 1));
-            return new ComponentName(context.PackageName, type.FullName);
-        }
-
-        internal bool StopService(Intent intent)
-        {
-            var type = ResolveService(intent);
-            return type != null && StopService(type);
-        }
-
-        internal bool StopService(Service service)
-        {
-            return StopService(service.GetType());
-        }
-
-        bool StopService(Type type)
-        {
-            Looper.MainLooper.Post(() =>
-            {
-                RunningService running;
-                if (_services.TryGetValue(type, out running) && running.Connections.Count == 0)
-                {
-                    running.Service.OnDestroy();
-                    _services.Remove(type);
-                }
-            });
-            return true;
-        }
     }
 }

@@ -18,10 +18,6 @@ namespace Android.Graphics
             _argb = argb;
         }
 
-        public Color(int r, int g, int b) : this(255, r, g, b)
-        {
-        }
-
         public Color(int a, int r, int g, int b)
         {
             _argb = ((a & 0xff) << 24) | ((r & 0xff) << 16) | ((g & 0xff) << 8) | (b & 0xff);
@@ -32,29 +28,9 @@ namespace Android.Graphics
         public byte G { get { return (byte)(_argb >> 8); } }
         public byte B { get { return (byte)_argb; } }
 
-        public int ToArgb()
-        {
-            return _argb;
-        }
-
         public static Color Black { get { return new Color(unchecked((int)0xff000000)); } }
         public static Color White { get { return new Color(unchecked((int)0xffffffff)); } }
         public static Color Transparent { get { return new Color(0); } }
-        public static Color Gray { get { return new Color(unchecked((int)0xff888888)); } }
-        public static Color Blue { get { return new Color(unchecked((int)0xff0000ff)); } }
-        public static Color Red { get { return new Color(unchecked((int)0xffff0000)); } }
-        public static Color Green { get { return new Color(unchecked((int)0xff00ff00)); } }
-        public static Color Yellow { get { return new Color(unchecked((int)0xffffff00)); } }
-
-        public static Color Argb(int alpha, int red, int green, int blue)
-        {
-            return new Color(alpha, red, green, blue);
-        }
-
-        public static Color Rgb(int red, int green, int blue)
-        {
-            return new Color(red, green, blue);
-        }
 
         /// <summary>
         /// Parses #RGB, #ARGB, #RRGGBB and #AARRGGBB.
@@ -79,11 +55,6 @@ namespace Android.Graphics
             return color._argb;
         }
 
-        public static explicit operator Color(int argb)
-        {
-            return new Color(argb);
-        }
-
         internal SKColor ToSKColor()
         {
             return new SKColor(R, G, B, A);
@@ -97,10 +68,7 @@ namespace Android.Graphics
 
     public enum TypefaceStyle
     {
-        Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        BoldItalic = 3
+        Normal = 0
     }
 
     /// <summary>
@@ -121,8 +89,6 @@ namespace Android.Graphics
         /// </summary>
         public string Source { get; private set; }
 
-        public static readonly Typeface Default = new Typeface(SKTypeface.Default, "default");
-
         public static Typeface CreateFromAsset(Android.Content.Res.AssetManager mgr, string path)
         {
             return CreateFromFile(mgr.PathOf(path));
@@ -136,11 +102,6 @@ namespace Android.Graphics
                 throw new Java.Lang.RuntimeException("native typeface cannot be made");
             }
             return new Typeface(native, path);
-        }
-
-        public static Typeface Create(Typeface family, TypefaceStyle style)
-        {
-            return family ?? Default;
         }
 
         public override string ToString()
@@ -159,12 +120,6 @@ namespace Android.Graphics
             Jpeg = 0,
             Png = 1,
             Webp = 2
-        }
-
-        public sealed class Config : Java.Lang.Object
-        {
-            public static readonly Config Argb8888 = new Config();
-            public static readonly Config Rgb565 = new Config();
         }
 
         internal Bitmap(SKBitmap native)
@@ -189,11 +144,6 @@ namespace Android.Graphics
             get { return Native == null; }
         }
 
-        public int ByteCount
-        {
-            get { return Native.ByteCount; }
-        }
-
         public void Recycle()
         {
             if (Native != null)
@@ -201,19 +151,6 @@ namespace Android.Graphics
                 Native.Dispose();
                 Native = null;
             }
-        }
-
-        public int GetPixel(int x, int y)
-        {
-            var color = Native.GetPixel(x, y);
-            return new Color(color.Alpha, color.Red, color.Green, color.Blue);
-        }
-
-        public static Bitmap CreateBitmap(int width, int height, Config config)
-        {
-            var native = new SKBitmap(width, height);
-            native.Erase(SKColors.Transparent);
-            return new Bitmap(native);
         }
 
         /// <summary>
@@ -232,16 +169,6 @@ namespace Android.Graphics
                 canvas.DrawBitmap(source.Native, region, new SKRect(0, 0, width, height));
             }
             return new Bitmap(result);
-        }
-
-        public static Bitmap CreateBitmap(Bitmap source, int x, int y, int width, int height)
-        {
-            return CreateBitmap(source, x, y, width, height, null, false);
-        }
-
-        public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter)
-        {
-            return new Bitmap(src.Native.Resize(new SKImageInfo(dstWidth, dstHeight), new SKSamplingOptions(SKFilterMode.Linear)));
         }
 
         /// <summary>
@@ -271,10 +198,6 @@ namespace Android.Graphics
             public int OutWidth { get; set; }
             public int OutHeight { get; set; }
             public string OutMimeType { get; set; }
-            public Bitmap.Config InPreferredConfig { get; set; }
-            public bool InPurgeable { get; set; }
-            public bool InInputShareable { get; set; }
-            public bool InDither { get; set; }
         }
 
         public static Bitmap DecodeFile(string pathName)
@@ -367,9 +290,6 @@ namespace Android.Graphics
             _native = new SKCanvas(bitmap.Native);
         }
 
-        public int Width { get; private set; }
-        public int Height { get; private set; }
-
         public void DrawColor(Color color)
         {
             _native.Clear(color.ToSKColor());
@@ -380,64 +300,14 @@ namespace Android.Graphics
             _native.DrawRect(new SKRect(left, top, right, bottom), paint.Native);
         }
 
-        public void DrawRect(Rect r, Paint paint)
-        {
-            DrawRect(r.Left, r.Top, r.Right, r.Bottom, paint);
-        }
-
-        public void DrawRect(RectF r, Paint paint)
-        {
-            DrawRect(r.Left, r.Top, r.Right, r.Bottom, paint);
-        }
-
         public void DrawCircle(float cx, float cy, float radius, Paint paint)
         {
             _native.DrawCircle(cx, cy, radius, paint.Native);
         }
 
-        public void DrawLine(float startX, float startY, float stopX, float stopY, Paint paint)
-        {
-            _native.DrawLine(startX, startY, stopX, stopY, paint.Native);
-        }
-
-        public void DrawText(string text, float x, float y, Paint paint)
-        {
-            _native.DrawText(text, x, y, paint.Font, paint.Native);
-        }
-
         public void DrawBitmap(Bitmap bitmap, float left, float top, Paint paint)
         {
             _native.DrawBitmap(bitmap.Native, left, top, paint == null ? null : paint.Native);
-        }
-
-        public void DrawBitmap(Bitmap bitmap, Rect src, Rect dst, Paint paint)
-        {
-            _native.DrawBitmap(bitmap.Native, src == null ? new SKRect(0, 0, bitmap.Width, bitmap.Height) : src.ToSKRect(), dst.ToSKRect(), paint == null ? null : paint.Native);
-        }
-
-        public int Save()
-        {
-            return _native.Save();
-        }
-
-        public void Restore()
-        {
-            _native.Restore();
-        }
-
-        public void Translate(float dx, float dy)
-        {
-            _native.Translate(dx, dy);
-        }
-
-        public void Scale(float sx, float sy)
-        {
-            _native.Scale(sx, sy);
-        }
-
-        public void Rotate(float degrees)
-        {
-            _native.RotateDegrees(degrees);
         }
     }
 
@@ -455,35 +325,13 @@ namespace Android.Graphics
                 Native = native;
             }
 
-            public static readonly Style Fill = new Style(SKPaintStyle.Fill);
             public static readonly Style Stroke = new Style(SKPaintStyle.Stroke);
-            public static readonly Style FillAndStroke = new Style(SKPaintStyle.StrokeAndFill);
-        }
-
-        public enum Align
-        {
-            Left = 0,
-            Center = 1,
-            Right = 2
-        }
-
-        [Flags]
-        public enum PaintFlags
-        {
-            AntiAlias = 1
         }
 
         internal readonly SKPaint Native = new SKPaint();
-        internal readonly SKFont Font = new SKFont();
-        Typeface _typeface;
 
         public Paint()
         {
-        }
-
-        public Paint(PaintFlags flags)
-        {
-            Native.IsAntialias = (flags & PaintFlags.AntiAlias) != 0;
         }
 
         public Color Color
@@ -498,155 +346,18 @@ namespace Android.Graphics
             set { Native.Color = Native.Color.WithAlpha((byte)value); }
         }
 
-        public float StrokeWidth
-        {
-            get { return Native.StrokeWidth; }
-            set { Native.StrokeWidth = value; }
-        }
-
-        public bool AntiAlias
-        {
-            get { return Native.IsAntialias; }
-            set { Native.IsAntialias = value; }
-        }
-
-        public float TextSize
-        {
-            get { return Font.Size; }
-            set { Font.Size = value; }
-        }
-
         public void SetStyle(Style style)
         {
             Native.Style = style.Native;
-        }
-
-        public void SetARGB(int a, int r, int g, int b)
-        {
-            Native.Color = new SKColor((byte)r, (byte)g, (byte)b, (byte)a);
-        }
-
-        public void SetAntiAlias(bool aa)
-        {
-            Native.IsAntialias = aa;
-        }
-
-        public Typeface SetTypeface(Typeface typeface)
-        {
-            _typeface = typeface;
-            Font.Typeface = typeface == null ? null : typeface.Native;
-            return typeface;
-        }
-
-        public float MeasureText(string text)
-        {
-            return Font.MeasureText(text);
         }
     }
 
     public class Point : Java.Lang.Object
     {
-        public Point()
-        {
-        }
-
-        public Point(int x, int y)
-        {
-            X = x;
-            Y = y;
-        }
-
-        public int X { get; set; }
-        public int Y { get; set; }
-    }
-
-    public class PointF : Java.Lang.Object
-    {
-        public PointF()
-        {
-        }
-
-        public PointF(float x, float y)
-        {
-            X = x;
-            Y = y;
-        }
-
-        public float X { get; set; }
-        public float Y { get; set; }
     }
 
     public class Rect : Java.Lang.Object
     {
-        public Rect()
-        {
-        }
-
-        public Rect(int left, int top, int right, int bottom)
-        {
-            Left = left;
-            Top = top;
-            Right = right;
-            Bottom = bottom;
-        }
-
-        public int Left { get; set; }
-        public int Top { get; set; }
-        public int Right { get; set; }
-        public int Bottom { get; set; }
-
-        public int Width()
-        {
-            return Right - Left;
-        }
-
-        public int Height()
-        {
-            return Bottom - Top;
-        }
-
-        public void Set(int left, int top, int right, int bottom)
-        {
-            Left = left;
-            Top = top;
-            Right = right;
-            Bottom = bottom;
-        }
-
-        internal SKRect ToSKRect()
-        {
-            return new SKRect(Left, Top, Right, Bottom);
-        }
-    }
-
-    public class RectF : Java.Lang.Object
-    {
-        public RectF()
-        {
-        }
-
-        public RectF(float left, float top, float right, float bottom)
-        {
-            Left = left;
-            Top = top;
-            Right = right;
-            Bottom = bottom;
-        }
-
-        public float Left { get; set; }
-        public float Top { get; set; }
-        public float Right { get; set; }
-        public float Bottom { get; set; }
-
-        public float Width()
-        {
-            return Right - Left;
-        }
-
-        public float Height()
-        {
-            return Bottom - Top;
-        }
     }
 
     /// <summary>
@@ -661,58 +372,15 @@ namespace Android.Graphics
             Native = Native.PostConcat(SKMatrix.CreateRotationDegrees(degrees));
             return true;
         }
-
-        public bool PostRotate(float degrees, float px, float py)
-        {
-            Native = Native.PostConcat(SKMatrix.CreateRotationDegrees(degrees, px, py));
-            return true;
-        }
-
-        public bool PostScale(float sx, float sy)
-        {
-            Native = Native.PostConcat(SKMatrix.CreateScale(sx, sy));
-            return true;
-        }
-
-        public bool PostTranslate(float dx, float dy)
-        {
-            Native = Native.PostConcat(SKMatrix.CreateTranslation(dx, dy));
-            return true;
-        }
-
-        public void SetScale(float sx, float sy)
-        {
-            Native = SKMatrix.CreateScale(sx, sy);
-        }
-
-        public void Reset()
-        {
-            Native = SKMatrix.Identity;
-        }
     }
 
     public class ColorFilter : Java.Lang.Object
     {
     }
 
-    public static class PorterDuff
-    {
-        public enum Mode
-        {
-            Clear = 0,
-            Src = 1,
-            SrcOver = 3,
-            SrcIn = 5,
-            Multiply = 13
-        }
-    }
-
     public enum Format
     {
-        Opaque = -1,
-        Transparent = -2,
         Translucent = -3,
-        Unknown = 0,
         Rgb565 = 4
     }
 }
@@ -724,18 +392,6 @@ namespace Android.Graphics.Drawables
     /// </summary>
     public abstract class Drawable : Java.Lang.Object
     {
-        public virtual int IntrinsicWidth
-        {
-            get { return -1; }
-        }
-
-        public virtual int IntrinsicHeight
-        {
-            get { return -1; }
-        }
-
-        public Rect Bounds { get; private set; } = new Rect();
-
         public virtual int Opacity
         {
             get { return (int)Format.Translucent; }
@@ -749,11 +405,6 @@ namespace Android.Graphics.Drawables
 
         public virtual void SetColorFilter(ColorFilter cf)
         {
-        }
-
-        public void SetBounds(int left, int top, int right, int bottom)
-        {
-            Bounds = new Rect(left, top, right, bottom);
         }
 
         public void InvalidateSelf()
@@ -780,10 +431,6 @@ namespace Android.Graphics.Drawables
 
     public class ColorDrawable : Drawable
     {
-        public ColorDrawable()
-        {
-        }
-
         public ColorDrawable(Color color)
         {
             Color = color;
@@ -804,22 +451,7 @@ namespace Android.Graphics.Drawables
             Bitmap = bitmap;
         }
 
-        public BitmapDrawable(Bitmap bitmap)
-        {
-            Bitmap = bitmap;
-        }
-
         public Bitmap Bitmap { get; private set; }
-
-        public override int IntrinsicWidth
-        {
-            get { return Bitmap == null || Bitmap.IsRecycled ? -1 : Bitmap.Width; }
-        }
-
-        public override int IntrinsicHeight
-        {
-            get { return Bitmap == null || Bitmap.IsRecycled ? -1 : Bitmap.Height; }
-        }
 
         public override void Draw(Canvas canvas)
         {

@@ -10,19 +10,8 @@ namespace Java.Lang
     /// </summary>
     public class Object : IDisposable, Android.Runtime.IJavaObject
     {
-        bool _disposed;
-
         public Object()
         {
-        }
-
-        public Object(IntPtr handle, Android.Runtime.JniHandleOwnership transfer)
-        {
-        }
-
-        public IntPtr Handle
-        {
-            get { return _disposed ? IntPtr.Zero : new IntPtr(1); }
         }
 
         /// <summary>
@@ -33,38 +22,18 @@ namespace Java.Lang
             get { return Class.ForType(GetType()); }
         }
 
-        public T JavaCast<T>() where T : class
-        {
-            return this as T;
-        }
-
         public void Dispose()
         {
             Dispose(true);
-            _disposed = true;
         }
 
         protected virtual void Dispose(bool disposing)
         {
         }
 
-        public virtual int GetHashCodeJava()
-        {
-            return GetHashCode();
-        }
-
         public static implicit operator Object(int value) { return new Boxed(value); }
-        public static implicit operator Object(long value) { return new Boxed(value); }
-        public static implicit operator Object(float value) { return new Boxed(value); }
-        public static implicit operator Object(double value) { return new Boxed(value); }
-        public static implicit operator Object(bool value) { return new Boxed(value); }
         public static implicit operator Object(string value) { return value == null ? null : new String(value); }
         public static explicit operator int(Object value) { return Convert.ToInt32(((Boxed)value).Value); }
-        public static explicit operator long(Object value) { return Convert.ToInt64(((Boxed)value).Value); }
-        public static explicit operator float(Object value) { return Convert.ToSingle(((Boxed)value).Value); }
-        public static explicit operator double(Object value) { return Convert.ToDouble(((Boxed)value).Value); }
-        public static explicit operator bool(Object value) { return (bool)((Boxed)value).Value; }
-        public static explicit operator string(Object value) { return value == null ? null : value.ToString(); }
     }
 
     /// <summary>
@@ -121,11 +90,6 @@ namespace Java.Lang
             }
         }
 
-        public Type Type
-        {
-            get { return _type; }
-        }
-
         /// <summary>
         /// Lower-cased namespace and the type's name, as Xamarin names the Java peers of managed
         /// types.
@@ -133,11 +97,6 @@ namespace Java.Lang
         public string Name
         {
             get { return (_type.Namespace ?? string.Empty).ToLowerInvariant() + "." + _type.Name.Split('`')[0]; }
-        }
-
-        public string SimpleName
-        {
-            get { return _type.Name.Split('`')[0]; }
         }
 
         public ClassLoader ClassLoader
@@ -204,8 +163,6 @@ namespace Java.Lang
 
     public interface ICharSequence : IEnumerable<char>
     {
-        int Length();
-        char CharAt(int index);
     }
 
     /// <summary>
@@ -218,16 +175,6 @@ namespace Java.Lang
         public String(string value)
         {
             _value = value ?? string.Empty;
-        }
-
-        public int Length()
-        {
-            return _value.Length;
-        }
-
-        public char CharAt(int index)
-        {
-            return _value[index];
         }
 
         public IEnumerator<char> GetEnumerator()
@@ -244,45 +191,10 @@ namespace Java.Lang
         {
             return _value;
         }
-
-        public static implicit operator String(string value)
-        {
-            return value == null ? null : new String(value);
-        }
-    }
-
-    public interface IRunnable
-    {
-        void Run();
-    }
-
-    /// <summary>
-    /// A runnable that calls an action.
-    /// </summary>
-    public class Runnable : Object, IRunnable
-    {
-        readonly Action _action;
-
-        public Runnable(Action action)
-        {
-            _action = action;
-        }
-
-        public virtual void Run()
-        {
-            if (_action != null)
-            {
-                _action();
-            }
-        }
     }
 
     public class Throwable : System.Exception
     {
-        public Throwable()
-        {
-        }
-
         public Throwable(string message) : base(message)
         {
         }
@@ -295,10 +207,6 @@ namespace Java.Lang
 
     public class Exception : Throwable
     {
-        public Exception()
-        {
-        }
-
         public Exception(string message) : base(message)
         {
         }
@@ -306,10 +214,6 @@ namespace Java.Lang
 
     public class RuntimeException : Exception
     {
-        public RuntimeException()
-        {
-        }
-
         public RuntimeException(string message) : base(message)
         {
         }
@@ -328,14 +232,6 @@ namespace Java.Lang
         {
         }
     }
-
-    public static class JavaSystem
-    {
-        public static long CurrentTimeMillis()
-        {
-            return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        }
-    }
 }
 
 namespace Java.IO
@@ -352,50 +248,9 @@ namespace Java.IO
             _path = path;
         }
 
-        public File(File parent, string name)
-        {
-            _path = System.IO.Path.Combine(parent.AbsolutePath, name);
-        }
-
         public string AbsolutePath
         {
             get { return System.IO.Path.GetFullPath(_path); }
-        }
-
-        public string Path
-        {
-            get { return _path; }
-        }
-
-        public string Name
-        {
-            get { return System.IO.Path.GetFileName(_path); }
-        }
-
-        public bool Exists()
-        {
-            return System.IO.File.Exists(_path) || System.IO.Directory.Exists(_path);
-        }
-
-        public bool Mkdirs()
-        {
-            System.IO.Directory.CreateDirectory(_path);
-            return true;
-        }
-
-        public bool Delete()
-        {
-            if (System.IO.File.Exists(_path))
-            {
-                System.IO.File.Delete(_path);
-                return true;
-            }
-            return false;
-        }
-
-        public long Length()
-        {
-            return System.IO.File.Exists(_path) ? new System.IO.FileInfo(_path).Length : 0;
         }
 
         public override string ToString()
@@ -456,33 +311,21 @@ namespace Android.Runtime
 {
     public interface IJavaObject : IDisposable
     {
-        IntPtr Handle { get; }
     }
 
     public enum JniHandleOwnership
     {
-        DoNotTransfer = 0,
-        TransferLocalRef = 1,
-        TransferGlobalRef = 2
+        DoNotTransfer = 0
     }
 
     [AttributeUsage(AttributeTargets.All)]
     public sealed class PreserveAttribute : Attribute
     {
         public bool AllMembers { get; set; }
-        public bool Conditional { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue)]
     public sealed class GeneratedEnumAttribute : Attribute
     {
-    }
-
-    public static class Extensions
-    {
-        public static T JavaCast<T>(this IJavaObject instance) where T : class
-        {
-            return instance as T;
-        }
     }
 }

@@ -66,11 +66,6 @@ namespace Android.Gms.Gcm
                 return id;
             }
         }
-
-        public void Unregister()
-        {
-            Console.WriteLine("[GCM] unregistered");
-        }
     }
 }
 
@@ -122,9 +117,6 @@ namespace Android.Views
     {
         public interface IOnScaleGestureListener : Android.Runtime.IJavaObject
         {
-            bool OnScale(ScaleGestureDetector detector);
-            bool OnScaleBegin(ScaleGestureDetector detector);
-            void OnScaleEnd(ScaleGestureDetector detector);
         }
 
         public class SimpleOnScaleGestureListener : Java.Lang.Object, IOnScaleGestureListener
@@ -132,15 +124,6 @@ namespace Android.Views
             public virtual bool OnScale(ScaleGestureDetector detector)
             {
                 return false;
-            }
-
-            public virtual bool OnScaleBegin(ScaleGestureDetector detector)
-            {
-                return true;
-            }
-
-            public virtual void OnScaleEnd(ScaleGestureDetector detector)
-            {
             }
         }
 
@@ -159,11 +142,6 @@ namespace Android.Views
         public bool IsInProgress
         {
             get { return false; }
-        }
-
-        public bool OnTouchEvent(MotionEvent e)
-        {
-            return false;
         }
     }
 
@@ -207,11 +185,6 @@ namespace Android.Views
             var time = (_last.EventTime - _first.EventTime) / (float)units;
             XVelocity = (_last.GetX() - _first.GetX()) / time;
             YVelocity = (_last.GetY() - _first.GetY()) / time;
-        }
-
-        public float GetYVelocity(int id)
-        {
-            return YVelocity;
         }
 
         public void Clear()

@@ -10,8 +10,7 @@ namespace Android.OS
     [Flags]
     public enum ParcelableWriteFlags
     {
-        None = 0,
-        ReturnValue = 1
+        None = 0
     }
 
     public interface IParcelable : Android.Runtime.IJavaObject
@@ -39,20 +38,9 @@ namespace Android.OS
             return new Parcel();
         }
 
-        public int DataPosition()
-        {
-            return _position;
-        }
-
         public void SetDataPosition(int position)
         {
             _position = position;
-        }
-
-        public void Recycle()
-        {
-            _values.Clear();
-            _position = 0;
         }
 
         object Read()
@@ -102,16 +90,6 @@ namespace Android.OS
         public float ReadFloat()
         {
             return (float)Read();
-        }
-
-        public void WriteDouble(double value)
-        {
-            _values.Add(value);
-        }
-
-        public double ReadDouble()
-        {
-            return (double)Read();
         }
 
         public void WriteParcelable(IParcelable value, ParcelableWriteFlags flags)
@@ -257,45 +235,14 @@ namespace Android.OS
             }
         }
 
-        public ICollection<string> KeySet()
-        {
-            return _values.Keys.ToList();
-        }
-
         public bool IsEmpty
         {
             get { return _values.Count == 0; }
         }
 
-        public int Size()
-        {
-            return _values.Count;
-        }
-
-        public bool ContainsKey(string key)
-        {
-            return _values.ContainsKey(key);
-        }
-
-        public void Remove(string key)
-        {
-            _values.Remove(key);
-        }
-
-        public void Clear()
-        {
-            _values.Clear();
-        }
-
         public void SetClassLoader(Java.Lang.ClassLoader loader)
         {
             _classLoader = loader;
-        }
-
-        public object Get(string key)
-        {
-            object value;
-            return _values.TryGetValue(key, out value) ? value : null;
         }
 
         internal void Put(string key, object value)
@@ -315,39 +262,16 @@ namespace Android.OS
 
         public void PutString(string key, string value) { Put(key, value); }
         public string GetString(string key) { return Get<string>(key, null); }
-        public string GetString(string key, string defaultValue) { return Get(key, defaultValue); }
         public void PutInt(string key, int value) { Put(key, value); }
         public int GetInt(string key) { return Get(key, 0); }
         public int GetInt(string key, int defaultValue) { return Get(key, defaultValue); }
-        public void PutLong(string key, long value) { Put(key, value); }
-        public long GetLong(string key) { return Get(key, 0L); }
-        public long GetLong(string key, long defaultValue) { return Get(key, defaultValue); }
         public void PutFloat(string key, float value) { Put(key, value); }
         public float GetFloat(string key) { return Get(key, 0f); }
-        public float GetFloat(string key, float defaultValue) { return Get(key, defaultValue); }
-        public void PutDouble(string key, double value) { Put(key, value); }
-        public double GetDouble(string key) { return Get(key, 0d); }
         public void PutBoolean(string key, bool value) { Put(key, value); }
-        public bool GetBoolean(string key) { return Get(key, false); }
         public bool GetBoolean(string key, bool defaultValue) { return Get(key, defaultValue); }
         public void PutStringArray(string key, string[] value) { Put(key, value); }
-        public string[] GetStringArray(string key) { return Get<string[]>(key, null); }
-        public void PutIntArray(string key, int[] value) { Put(key, value); }
-        public int[] GetIntArray(string key) { return Get<int[]>(key, null); }
-        public void PutBundle(string key, Bundle value) { Put(key, value); }
-        public Bundle GetBundle(string key) { return Get<Bundle>(key, null); }
         public void PutParcelable(string key, IParcelable value) { Put(key, value); }
         public IParcelable GetParcelable(string key) { return Get<IParcelable>(key, null); }
-        public void PutParcelableArray(string key, IParcelable[] value) { Put(key, value); }
-        public IParcelable[] GetParcelableArray(string key) { return Get<IParcelable[]>(key, null); }
-
-        public void PutAll(Bundle other)
-        {
-            foreach (var pair in other._values)
-            {
-                _values[pair.Key] = pair.Value;
-            }
-        }
 
         public int DescribeContents()
         {
@@ -417,14 +341,7 @@ namespace Android.OS
 
     public enum BuildVersionCodes
     {
-        IceCreamSandwich = 14,
-        IceCreamSandwichMr1 = 15,
-        JellyBean = 16,
-        JellyBeanMr1 = 17,
-        JellyBeanMr2 = 18,
-        Kitkat = 19,
         Lollipop = 21,
-        LollipopMr1 = 22,
         M = 23
     }
 
@@ -438,7 +355,6 @@ namespace Android.OS
         public const string Hardware = "standin";
         public const string Brand = "standin";
         public const string Board = "standin";
-        public const string Device = "standin";
         public const string CpuAbi = "x86_64";
         public const string CpuAbi2 = "";
 
@@ -454,24 +370,9 @@ namespace Android.OS
     /// </summary>
     public static class Environment
     {
-        public const string MediaMounted = "mounted";
-        public static string DirectoryDcim = "DCIM";
-        public static string DirectoryMovies = "Movies";
-        public static string DirectoryPictures = "Pictures";
-
         public static Java.IO.File ExternalStorageDirectory
         {
             get { return new Java.IO.File(Android.Device.Device.Current.SdcardPath); }
-        }
-
-        public static string ExternalStorageState
-        {
-            get { return MediaMounted; }
-        }
-
-        public static Java.IO.File GetExternalStoragePublicDirectory(string type)
-        {
-            return new Java.IO.File(System.IO.Path.Combine(Android.Device.Device.Current.SdcardPath, type));
         }
     }
 }

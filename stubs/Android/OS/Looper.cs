@@ -56,11 +56,6 @@ namespace Android.OS
             SynchronizationContext.SetSynchronizationContext(new LooperSynchronizationContext(__main));
         }
 
-        public Thread Thread
-        {
-            get { return _thread; }
-        }
-
         public bool IsCurrentThread
         {
             get { return Thread.CurrentThread == _thread; }
@@ -250,7 +245,6 @@ namespace Android.OS
     public class Handler : Java.Lang.Object
     {
         readonly Looper _looper;
-        readonly Action<Message> _callback;
 
         public Handler() : this(Looper.MyLooper())
         {
@@ -265,22 +259,8 @@ namespace Android.OS
             _looper = looper;
         }
 
-        public Handler(Action<Message> handler) : this()
-        {
-            _callback = handler;
-        }
-
-        public Looper Looper
-        {
-            get { return _looper; }
-        }
-
         public virtual void HandleMessage(Message msg)
         {
-            if (_callback != null)
-            {
-                _callback(msg);
-            }
         }
 
         public bool Post(Action action)
@@ -289,33 +269,10 @@ namespace Android.OS
             return true;
         }
 
-        public bool Post(Java.Lang.IRunnable runnable)
-        {
-            _looper.Post(runnable.Run);
-            return true;
-        }
-
         public bool PostDelayed(Action action, long delayMillis)
         {
             _looper.Post(action, delayMillis);
             return true;
-        }
-
-        public bool PostDelayed(Java.Lang.IRunnable runnable, long delayMillis)
-        {
-            _looper.Post(runnable.Run, delayMillis);
-            return true;
-        }
-
-        public void RemoveCallbacks(Action action)
-        {
-            _looper.Remove(action);
-        }
-
-        public Message ObtainMessage(int what)
-        {
-            var message = Message.Obtain(this, what);
-            return message;
         }
 
         public bool SendMessage(Message msg)
@@ -328,16 +285,6 @@ namespace Android.OS
             msg.Target = this;
             _looper.Post(() => HandleMessage(msg), delayMillis);
             return true;
-        }
-
-        public bool SendEmptyMessage(int what)
-        {
-            return SendMessage(Message.Obtain(this, what));
-        }
-
-        public bool SendEmptyMessageDelayed(int what, long delayMillis)
-        {
-            return SendMessageDelayed(Message.Obtain(this, what), delayMillis);
         }
     }
 
@@ -355,7 +302,6 @@ namespace Android.OS
         public int What { get; set; }
         public int Arg1 { get; set; }
         public int Arg2 { get; set; }
-        public Java.Lang.Object Obj { get; set; }
         public Messenger ReplyTo { get; set; }
         public Handler Target { get; set; }
 
@@ -370,19 +316,9 @@ namespace Android.OS
             return _data;
         }
 
-        public static Message Obtain()
-        {
-            return new Message();
-        }
-
         public static Message Obtain(Handler handler, int what)
         {
             return new Message { Target = handler, What = what };
-        }
-
-        public void SendToTarget()
-        {
-            Target.SendMessage(this);
         }
     }
 

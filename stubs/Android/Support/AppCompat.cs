@@ -22,10 +22,6 @@ namespace Android.Support.V7.App
         {
         }
 
-        public AppCompatActivity(IntPtr handle, Android.Runtime.JniHandleOwnership transfer)
-        {
-        }
-
         public ActionBar SupportActionBar
         {
             get { return _actionBar; }
@@ -82,12 +78,6 @@ namespace Android.Support.V7.App
         public bool ShowsHomeAsUp { get; private set; }
         public bool ShowsTitle { get; private set; }
 
-        public string Title
-        {
-            get { return _toolbar.Title; }
-            set { _toolbar.Title = value; }
-        }
-
         public void SetTitle(int resId)
         {
             _toolbar.SetTitle(resId);
@@ -106,24 +96,6 @@ namespace Android.Support.V7.App
         {
             ShowsTitle = showTitle;
         }
-
-        public void SetDisplayShowHomeEnabled(bool showHome)
-        {
-        }
-
-        public void SetHomeAsUpIndicator(int resId)
-        {
-        }
-
-        public void Hide()
-        {
-            _toolbar.Visibility = ViewStates.Gone;
-        }
-
-        public void Show()
-        {
-            _toolbar.Visibility = ViewStates.Visible;
-        }
     }
 }
 
@@ -134,20 +106,11 @@ namespace Android.Support.V7.Widget
     /// </summary>
     public class Toolbar : Android.Views.ViewGroup
     {
-        public Toolbar(Context context) : base(context)
-        {
-        }
-
         public Toolbar(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
 
-        public Toolbar(Context context, IAttributeSet attrs, int defStyle) : base(context, attrs, defStyle)
-        {
-        }
-
         public string Title { get; set; }
-        public string Subtitle { get; set; }
 
         public void SetTitle(int resId)
         {
@@ -172,8 +135,6 @@ namespace Android.Support.V4.View
     {
         public const int PositionUnchanged = -1;
         public const int PositionNone = -2;
-
-        internal event EventHandler Changed;
 
         public abstract int Count { get; }
         public abstract bool IsViewFromObject(View view, Java.Lang.Object @object);
@@ -239,19 +200,6 @@ namespace Android.Support.V4.View
         {
             return 1f;
         }
-
-        public virtual IParcelable SaveState()
-        {
-            return null;
-        }
-
-        public virtual void NotifyDataSetChanged()
-        {
-            if (Changed != null)
-            {
-                Changed(this, EventArgs.Empty);
-            }
-        }
     }
 
     /// <summary>
@@ -316,8 +264,6 @@ namespace Android.Support.V4.View
         }
 
         public const int ScrollStateIdle = 0;
-        public const int ScrollStateDragging = 1;
-        public const int ScrollStateSettling = 2;
 
         readonly Dictionary<int, Java.Lang.Object> _items = new Dictionary<int, Java.Lang.Object>();
         readonly List<IOnPageChangeListener> _listeners = new List<IOnPageChangeListener>();
@@ -325,10 +271,6 @@ namespace Android.Support.V4.View
         int _currentItem;
         int _offscreenPageLimit = 1;
         bool _populateScheduled;
-
-        public ViewPager(Context context) : base(context)
-        {
-        }
 
         public ViewPager(Context context, IAttributeSet attrs) : base(context, attrs)
         {
@@ -347,7 +289,6 @@ namespace Android.Support.V4.View
             {
                 if (_adapter != null)
                 {
-                    _adapter.Changed -= OnAdapterChanged;
                     _adapter.StartUpdate(this);
                     foreach (var item in _items.ToList())
                     {
@@ -360,7 +301,6 @@ namespace Android.Support.V4.View
                 _currentItem = 0;
                 if (_adapter != null)
                 {
-                    _adapter.Changed += OnAdapterChanged;
                     SchedulePopulate();
                 }
             }
@@ -415,16 +355,6 @@ namespace Android.Support.V4.View
             }
         }
 
-        public void AddOnPageChangeListener(IOnPageChangeListener listener)
-        {
-            _listeners.Add(listener);
-        }
-
-        public void RemoveOnPageChangeListener(IOnPageChangeListener listener)
-        {
-            _listeners.Remove(listener);
-        }
-
         public void SetOnPageChangeListener(IOnPageChangeListener listener)
         {
             _listeners.Clear();
@@ -432,21 +362,6 @@ namespace Android.Support.V4.View
             {
                 _listeners.Add(listener);
             }
-        }
-
-        void OnAdapterChanged(object sender, EventArgs e)
-        {
-            foreach (var item in _items.ToList())
-            {
-                if (_adapter.GetItemPosition(item.Value) == PagerAdapter.PositionNone)
-                {
-                    _adapter.StartUpdate(this);
-                    _adapter.DestroyItem(this, item.Key, item.Value);
-                    _adapter.FinishUpdate(this);
-                    _items.Remove(item.Key);
-                }
-            }
-            SchedulePopulate();
         }
 
         void SchedulePopulate()
@@ -515,11 +430,6 @@ namespace Android.Support.V4.View
             }
         }
 
-        public int PageCount
-        {
-            get { return _items.Count; }
-        }
-
         internal override string DescribeState()
         {
             return (base.DescribeState() + " page " + (_currentItem + 1) + "/" + (_adapter == null ? 0 : _adapter.Count)).Trim();
@@ -582,96 +492,6 @@ namespace Android.Support.V4.App
                 _fragments[position] = null;
             }
             _transaction.Remove((Fragment)@object);
-        }
-
-        public override void SetPrimaryItem(View container, int position, Java.Lang.Object @object)
-        {
-            var fragment = (Fragment)@object;
-            if (fragment != _primary)
-            {
-                if (_primary != null)
-                {
-                    _primary.SetMenuVisibility(false);
-                    _primary.UserVisibleHint = false;
-                }
-                if (fragment != null)
-                {
-                    fragment.SetMenuVisibility(true);
-                    fragment.UserVisibleHint = true;
-                }
-                _primary = fragment;
-            }
-        }
-
-        public override void FinishUpdate(View container)
-        {
-            if (_transaction != null)
-            {
-                _transaction.CommitNowAllowingStateLoss();
-                _transaction = null;
-            }
-        }
-
-        public override bool IsViewFromObject(View view, Java.Lang.Object @object)
-        {
-            return ((Fragment)@object).View == view;
-        }
-    }
-
-    /// <summary>
-    /// Pages that are fragments, detached (kept) when the pager destroys them.
-    /// </summary>
-    public abstract class FragmentPagerAdapter : Android.Support.V4.View.PagerAdapter
-    {
-        readonly FragmentManager _manager;
-        readonly Dictionary<long, Fragment> _fragments = new Dictionary<long, Fragment>();
-        FragmentTransaction _transaction;
-        Fragment _primary;
-
-        protected FragmentPagerAdapter(FragmentManager fm)
-        {
-            _manager = fm;
-        }
-
-        public abstract Fragment GetItem(int position);
-
-        public virtual long GetItemId(int position)
-        {
-            return position;
-        }
-
-        public override Java.Lang.Object InstantiateItem(View container, int position)
-        {
-            if (_transaction == null)
-            {
-                _transaction = _manager.BeginTransaction();
-            }
-            Fragment fragment;
-            if (_fragments.TryGetValue(GetItemId(position), out fragment))
-            {
-                _transaction.Attach(fragment);
-            }
-            else
-            {
-                fragment = GetItem(position);
-                _fragments[GetItemId(position)] = fragment;
-                _transaction.Add(container.Id, fragment);
-            }
-            if (fragment != _primary)
-            {
-                fragment.SetMenuVisibility(false);
-                fragment.UserVisibleHint = false;
-            }
-            return fragment;
-        }
-
-        public override void DestroyItem(View container, int position, Java.Lang.Object @object)
-        {
-            if (_transaction == null)
-            {
-                _transaction = _manager.BeginTransaction();
-            }
-            _transaction.Detach((Fragment)@object);
         }
 
         public override void SetPrimaryItem(View container, int position, Java.Lang.Object @object)

@@ -35,17 +35,11 @@ namespace Android.Support.V4.App
         internal FragmentManager _childManager;
         internal int _containerId;
         internal bool _removing;
-        internal bool _detached;
-        internal bool _hidden;
         internal bool _menuVisible = true;
         View _view;
         bool _userVisibleHint = true;
 
         public Fragment()
-        {
-        }
-
-        public Fragment(IntPtr handle, Android.Runtime.JniHandleOwnership transfer)
         {
         }
 
@@ -73,13 +67,7 @@ namespace Android.Support.V4.App
 
         public Bundle Arguments { get; set; }
         public string Tag { get; internal set; }
-        public bool RetainInstance { get; set; }
         public bool HasOptionsMenu { get; set; }
-
-        public int Id
-        {
-            get { return _containerId; }
-        }
 
         public View View
         {
@@ -89,41 +77,6 @@ namespace Android.Support.V4.App
         public bool IsAdded
         {
             get { return _manager != null && !_removing && _state >= FragmentState.Created; }
-        }
-
-        public bool IsDetached
-        {
-            get { return _detached; }
-        }
-
-        public bool IsRemoving
-        {
-            get { return _removing; }
-        }
-
-        public bool IsHidden
-        {
-            get { return _hidden; }
-        }
-
-        public bool IsResumed
-        {
-            get { return _state == FragmentState.Resumed; }
-        }
-
-        public bool IsVisible
-        {
-            get { return IsAdded && !_hidden && _view != null && _view.Visibility == ViewStates.Visible; }
-        }
-
-        public FragmentManager FragmentManager
-        {
-            get { return _manager; }
-        }
-
-        public Fragment ParentFragment
-        {
-            get { return _manager == null ? null : _manager.ParentFragment; }
         }
 
         /// <summary>
@@ -143,11 +96,6 @@ namespace Android.Support.V4.App
         public void SetMenuVisibility(bool menuVisible)
         {
             _menuVisible = menuVisible;
-        }
-
-        public string GetString(int resId)
-        {
-            return Resources.GetString(resId);
         }
 
         public void StartActivity(Intent intent)
@@ -238,10 +186,6 @@ namespace Android.Support.V4.App
             return false;
         }
 
-        public virtual void OnHiddenChanged(bool hidden)
-        {
-        }
-
         internal void SetView(View view)
         {
             _view = view;
@@ -278,11 +222,6 @@ namespace Android.Support.V4.App
             return this;
         }
 
-        public FragmentTransaction Add(Fragment fragment, string tag)
-        {
-            return Add(0, fragment, tag);
-        }
-
         public FragmentTransaction Replace(int containerViewId, Fragment fragment)
         {
             return Replace(containerViewId, fragment, null);
@@ -307,53 +246,9 @@ namespace Android.Support.V4.App
             return this;
         }
 
-        public FragmentTransaction Detach(Fragment fragment)
-        {
-            _operations.Add(() => _manager.DetachFragment(fragment));
-            return this;
-        }
-
-        public FragmentTransaction Attach(Fragment fragment)
-        {
-            _operations.Add(() => _manager.AttachFragment(fragment));
-            return this;
-        }
-
-        public FragmentTransaction Show(Fragment fragment)
-        {
-            _operations.Add(() => _manager.SetHidden(fragment, false));
-            return this;
-        }
-
-        public FragmentTransaction Hide(Fragment fragment)
-        {
-            _operations.Add(() => _manager.SetHidden(fragment, true));
-            return this;
-        }
-
         public FragmentTransaction SetCustomAnimations(int enter, int exit)
         {
             return this;
-        }
-
-        public FragmentTransaction SetCustomAnimations(int enter, int exit, int popEnter, int popExit)
-        {
-            return this;
-        }
-
-        public FragmentTransaction SetTransition(int transit)
-        {
-            return this;
-        }
-
-        public FragmentTransaction AddToBackStack(string name)
-        {
-            return this;
-        }
-
-        public bool IsEmpty
-        {
-            get { return _operations.Count == 0; }
         }
 
         public int Commit()
@@ -420,11 +315,6 @@ namespace Android.Support.V4.App
             get { return _activity ?? (_parent._manager == null ? null : _parent._manager.Activity); }
         }
 
-        internal Fragment ParentFragment
-        {
-            get { return _parent; }
-        }
-
         public IList<Fragment> Fragments
         {
             get { return _fragments.ToList(); }
@@ -433,16 +323,6 @@ namespace Android.Support.V4.App
         public FragmentTransaction BeginTransaction()
         {
             return new FragmentTransaction(this);
-        }
-
-        public Fragment FindFragmentById(int id)
-        {
-            return _fragments.LastOrDefault(f => f._containerId == id);
-        }
-
-        public Fragment FindFragmentByTag(string tag)
-        {
-            return _fragments.LastOrDefault(f => f.Tag == tag);
         }
 
         public bool ExecutePendingTransactions()
@@ -519,31 +399,6 @@ namespace Android.Support.V4.App
             fragment._manager = null;
         }
 
-        internal void DetachFragment(Fragment fragment)
-        {
-            fragment._detached = true;
-            MoveToState(fragment, FragmentState.Created);
-            InvalidateMenu(fragment);
-        }
-
-        internal void AttachFragment(Fragment fragment)
-        {
-            fragment._detached = false;
-            MoveToState(fragment, _state);
-            InvalidateMenu(fragment);
-        }
-
-        internal void SetHidden(Fragment fragment, bool hidden)
-        {
-            fragment._hidden = hidden;
-            if (fragment.View != null)
-            {
-                fragment.View.Visibility = hidden ? ViewStates.Gone : ViewStates.Visible;
-            }
-            fragment.OnHiddenChanged(hidden);
-            InvalidateMenu(fragment);
-        }
-
         void InvalidateMenu(Fragment fragment)
         {
             if (fragment.HasOptionsMenu && Activity != null)
@@ -574,10 +429,6 @@ namespace Android.Support.V4.App
 
         internal void MoveToState(Fragment fragment, FragmentState target)
         {
-            if (fragment._detached && target > FragmentState.Created)
-            {
-                target = FragmentState.Created;
-            }
             var activity = Activity;
             while (fragment._state < target)
             {
@@ -598,10 +449,6 @@ namespace Android.Support.V4.App
                             if (container != null)
                             {
                                 container.AddView(view);
-                            }
-                            if (fragment._hidden)
-                            {
-                                view.Visibility = ViewStates.Gone;
                             }
                             fragment.OnViewCreated(view, null);
                         }
@@ -668,7 +515,7 @@ namespace Android.Support.V4.App
         {
             foreach (var fragment in _fragments.ToList())
             {
-                if (fragment.IsAdded && !fragment._hidden && !fragment._detached && fragment._menuVisible)
+                if (fragment.IsAdded && fragment._menuVisible)
                 {
                     if (fragment.HasOptionsMenu)
                     {
@@ -706,10 +553,6 @@ namespace Android.Support.V4.App
         FragmentManager _fragmentManager;
 
         public FragmentActivity()
-        {
-        }
-
-        public FragmentActivity(IntPtr handle, Android.Runtime.JniHandleOwnership transfer)
         {
         }
 

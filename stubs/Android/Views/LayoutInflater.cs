@@ -24,16 +24,6 @@ namespace Android.Views
             _context = context;
         }
 
-        public Context Context
-        {
-            get { return _context; }
-        }
-
-        public static LayoutInflater From(Context context)
-        {
-            return new LayoutInflater(context);
-        }
-
         internal static XElement LoadXml(Context context, string folder, int resource)
         {
             var resources = context.Resources;
@@ -171,24 +161,15 @@ namespace Android.Views
     public interface IMenuItem : Android.Runtime.IJavaObject
     {
         int ItemId { get; }
-        string TitleFormatted { get; }
-        bool IsEnabled { get; }
-        bool IsVisible { get; }
         IMenuItem SetEnabled(bool enabled);
         IMenuItem SetVisible(bool visible);
-        IMenuItem SetTitle(string title);
-        IMenuItem SetTitle(int title);
-        IMenuItem SetIcon(int iconRes);
     }
 
     public interface IMenu : Android.Runtime.IJavaObject
     {
-        int Size();
-        IMenuItem GetItem(int index);
         IMenuItem FindItem(int id);
         IMenuItem Add(int groupId, int itemId, int order, string title);
         void Clear();
-        void RemoveItem(int id);
     }
 
     /// <summary>
@@ -214,9 +195,6 @@ namespace Android.Views
 
         public IMenuItem SetEnabled(bool enabled) { IsEnabled = enabled; return this; }
         public IMenuItem SetVisible(bool visible) { IsVisible = visible; return this; }
-        public IMenuItem SetTitle(string title) { TitleFormatted = title; return this; }
-        public IMenuItem SetTitle(int title) { TitleFormatted = _context.Resources.GetString(title); return this; }
-        public IMenuItem SetIcon(int iconRes) { return this; }
     }
 
     /// <summary>
@@ -238,10 +216,8 @@ namespace Android.Views
         }
 
         public int Size() { return _items.Count; }
-        public IMenuItem GetItem(int index) { return _items[index]; }
         public IMenuItem FindItem(int id) { return _items.FirstOrDefault(item => item.ItemId == id); }
         public void Clear() { _items.Clear(); }
-        public void RemoveItem(int id) { _items.RemoveAll(item => item.ItemId == id); }
 
         public IMenuItem Add(int groupId, int itemId, int order, string title)
         {
@@ -291,8 +267,6 @@ namespace Android.Util
 {
     public interface IAttributeSet : Android.Runtime.IJavaObject
     {
-        int AttributeCount { get; }
-        string GetAttributeValue(string namespaceUri, string name);
     }
 
     /// <summary>
@@ -308,11 +282,6 @@ namespace Android.Util
         {
             _element = element;
             _resources = resources;
-        }
-
-        public int AttributeCount
-        {
-            get { return _element.Attributes().Count(); }
         }
 
         public string GetAttributeValue(string namespaceUri, string name)
@@ -466,42 +435,23 @@ namespace Android.Util
             }
         }
     }
-
-    public static class Log
-    {
-        public static int Debug(string tag, string message) { Console.WriteLine("D/{0}: {1}", tag, message); return 0; }
-        public static int Info(string tag, string message) { Console.WriteLine("I/{0}: {1}", tag, message); return 0; }
-        public static int Warn(string tag, string message) { Console.WriteLine("W/{0}: {1}", tag, message); return 0; }
-        public static int Error(string tag, string message) { Console.WriteLine("E/{0}: {1}", tag, message); return 0; }
-        public static int Verbose(string tag, string message) { Console.WriteLine("V/{0}: {1}", tag, message); return 0; }
-    }
 }
 
 namespace Android.Views.InputMethods
 {
     public enum ShowFlags
     {
-        Implicit = 1,
         Forced = 2
     }
 
     [Flags]
     public enum HideSoftInputFlags
     {
-        None = 0,
-        ImplicitOnly = 1,
-        NotAlways = 2
     }
 
     public enum ImeAction
     {
-        Unspecified = 0,
-        None = 1,
-        Go = 2,
-        Search = 3,
-        Send = 4,
-        Next = 5,
-        Done = 6
+        Next = 5
     }
 
     /// <summary>
@@ -523,11 +473,6 @@ namespace Android.Views.InputMethods
         {
             IsKeyboardShown = false;
             return true;
-        }
-
-        public void ToggleSoftInput(ShowFlags showFlags, HideSoftInputFlags hideFlags)
-        {
-            IsKeyboardShown = !IsKeyboardShown;
         }
     }
 }
@@ -561,7 +506,6 @@ namespace Android.Views.Animations
 
         public long Duration { get; set; }
         public bool FillAfter { get; set; }
-        public int RepeatCount { get; set; }
 
         public event EventHandler<AnimationStartEventArgs> AnimationStart;
         public event EventHandler<AnimationEndEventArgs> AnimationEnd;
@@ -586,21 +530,6 @@ namespace Android.Views.Animations
     {
         public AlphaAnimation(float fromAlpha, float toAlpha)
         {
-        }
-    }
-
-    public class TranslateAnimation : Animation
-    {
-        public TranslateAnimation(float fromXDelta, float toXDelta, float fromYDelta, float toYDelta)
-        {
-        }
-    }
-
-    public static class AnimationUtils
-    {
-        public static Animation LoadAnimation(Android.Content.Context context, int id)
-        {
-            return new Animation();
         }
     }
 }

@@ -20,19 +20,8 @@ namespace Android.Views
     [Flags]
     public enum GravityFlags
     {
-        NoGravity = 0,
-        Left = 3,
-        Right = 5,
-        Top = 48,
-        Bottom = 80,
-        CenterVertical = 16,
         CenterHorizontal = 1,
-        Center = 17,
-        FillVertical = 112,
-        FillHorizontal = 7,
-        Fill = 119,
-        Start = 8388611,
-        End = 8388613
+        Center = 17
     }
 
     public enum MeasureSpecMode
@@ -44,9 +33,6 @@ namespace Android.Views
 
     public interface IViewParent : Android.Runtime.IJavaObject
     {
-        IViewParent Parent { get; }
-        void RequestLayout();
-        void RequestDisallowInterceptTouchEvent(bool disallowIntercept);
     }
 
     /// <summary>
@@ -54,16 +40,6 @@ namespace Android.Views
     /// </summary>
     public partial class View : Java.Lang.Object
     {
-        public interface IOnClickListener : Android.Runtime.IJavaObject
-        {
-            void OnClick(View v);
-        }
-
-        public interface IOnLongClickListener : Android.Runtime.IJavaObject
-        {
-            bool OnLongClick(View v);
-        }
-
         public interface IOnTouchListener : Android.Runtime.IJavaObject
         {
             bool OnTouch(View v, MotionEvent e);
@@ -123,9 +99,7 @@ namespace Android.Views
         ViewStates _visibility = ViewStates.Visible;
         ViewGroup.LayoutParams _layoutParams;
         ViewTreeObserver _observer;
-        IOnClickListener _clickListener;
         IOnTouchListener _touchListener;
-        IOnLongClickListener _longClickListener;
         internal IViewParent _parent;
         internal Window _window;
         internal readonly IAttributeSet _attributes;
@@ -150,11 +124,6 @@ namespace Android.Views
             {
                 xml.ApplyTo(this);
             }
-        }
-
-        public View(IntPtr handle, Android.Runtime.JniHandleOwnership transfer)
-        {
-            _context = Android.App.Application.Context;
         }
 
         public Context Context
@@ -191,22 +160,11 @@ namespace Android.Views
         }
 
         public bool Clickable { get; set; }
-        public bool LongClickable { get; set; }
         public bool Focusable { get; set; }
-        public bool FocusableInTouchMode { get; set; }
         public virtual bool Selected { get; set; }
-        public bool Activated { get; set; }
         public bool Pressed { get; set; }
-        public float Alpha { get; set; } = 1f;
         public float TranslationX { get; set; }
         public float TranslationY { get; set; }
-        public float ScaleX { get; set; } = 1f;
-        public float ScaleY { get; set; } = 1f;
-        public float Rotation { get; set; }
-        public float PivotX { get; set; }
-        public float PivotY { get; set; }
-        public bool KeepScreenOn { get; set; }
-        public string ContentDescription { get; set; }
         public int PaddingLeft { get; private set; }
         public int PaddingTop { get; private set; }
         public int PaddingRight { get; private set; }
@@ -225,11 +183,6 @@ namespace Android.Views
             get { return _measuredHeight; }
         }
 
-        public int MeasuredWidthAndState
-        {
-            get { return _measuredWidth; }
-        }
-
         public void SetWillNotDraw(bool willNotDraw)
         {
         }
@@ -237,31 +190,6 @@ namespace Android.Views
         public void SetMinimumWidth(int minWidth)
         {
             MinimumWidth = minWidth;
-        }
-
-        public void SetMinimumHeight(int minHeight)
-        {
-            MinimumHeight = minHeight;
-        }
-
-        public float GetX()
-        {
-            return _left + TranslationX;
-        }
-
-        public float GetY()
-        {
-            return _top + TranslationY;
-        }
-
-        public void SetX(float x)
-        {
-            TranslationX = x - _left;
-        }
-
-        public void SetY(float y)
-        {
-            TranslationY = y - _top;
         }
 
         public virtual ViewGroup.LayoutParams LayoutParameters
@@ -279,19 +207,6 @@ namespace Android.Views
             get { return _parent; }
         }
 
-        public View RootView
-        {
-            get
-            {
-                View view = this;
-                while (view.Parent is View)
-                {
-                    view = (View)view.Parent;
-                }
-                return view;
-            }
-        }
-
         public Android.OS.IBinder WindowToken
         {
             get { return _window == null ? null : _window.Token; }
@@ -300,30 +215,6 @@ namespace Android.Views
         public bool IsAttachedToWindow
         {
             get { return _window != null; }
-        }
-
-        /// <summary>
-        /// Visible here and in every ancestor, and attached to a window.
-        /// </summary>
-        public bool IsShown
-        {
-            get
-            {
-                View view = this;
-                while (view != null)
-                {
-                    if (view.Visibility != ViewStates.Visible)
-                    {
-                        return false;
-                    }
-                    if (view.Parent == null)
-                    {
-                        return view._window != null;
-                    }
-                    view = view.Parent as View;
-                }
-                return false;
-            }
         }
 
         public int Left { get { return _left; } }
@@ -352,54 +243,32 @@ namespace Android.Views
         public event EventHandler<TouchEventArgs> Touch;
         public event EventHandler<FocusChangeEventArgs> FocusChange;
 
-        public void SetOnClickListener(IOnClickListener listener)
-        {
-            _clickListener = listener;
-            Clickable = true;
-        }
-
         public void SetOnTouchListener(IOnTouchListener listener)
         {
             _touchListener = listener;
         }
 
-        public void SetOnLongClickListener(IOnLongClickListener listener)
-        {
-            _longClickListener = listener;
-            LongClickable = true;
-        }
-
         internal bool HasClickHandler
         {
-            get { return Click != null || _clickListener != null; }
+            get { return Click != null; }
         }
 
         /// <summary>
-        /// Raises the click listener and event; false when there is none.
+        /// Raises the click event; false when there is no handler.
         /// </summary>
         public virtual bool PerformClick()
         {
-            var handled = false;
-            if (_clickListener != null)
-            {
-                _clickListener.OnClick(this);
-                handled = true;
-            }
             if (Click != null)
             {
                 Click(this, EventArgs.Empty);
-                handled = true;
+                return true;
             }
-            return handled;
+            return false;
         }
 
         public virtual bool PerformLongClick()
         {
             var handled = false;
-            if (_longClickListener != null)
-            {
-                handled = _longClickListener.OnLongClick(this);
-            }
             if (LongClick != null)
             {
                 var args = new LongClickEventArgs(true);
@@ -445,11 +314,6 @@ namespace Android.Views
             return true;
         }
 
-        public void ClearFocus()
-        {
-            HasFocus = false;
-        }
-
         public void SetPadding(int left, int top, int right, int bottom)
         {
             PaddingLeft = left;
@@ -468,11 +332,6 @@ namespace Android.Views
             Background = resId == 0 ? null : Resources.GetDrawable(resId);
         }
 
-        public void SetBackgroundDrawable(Drawable drawable)
-        {
-            Background = drawable;
-        }
-
         public virtual View FindViewById(int id)
         {
             return Id == id ? this : null;
@@ -483,20 +342,7 @@ namespace Android.Views
             return (T)FindViewById(id);
         }
 
-        public View FindViewWithTag(Java.Lang.Object tag)
-        {
-            return Tag == tag ? this : null;
-        }
-
         public void Invalidate()
-        {
-        }
-
-        public void PostInvalidate()
-        {
-        }
-
-        public void PostInvalidateOnAnimation()
         {
         }
 
@@ -525,42 +371,9 @@ namespace Android.Views
             return true;
         }
 
-        public bool RemoveCallbacks(Action action)
-        {
-            Android.OS.Looper.MainLooper.Remove(action);
-            return true;
-        }
-
         public void StartAnimation(Android.Views.Animations.Animation animation)
         {
             animation.Run(this);
-        }
-
-        public void ClearAnimation()
-        {
-        }
-
-        public ViewPropertyAnimator Animate()
-        {
-            return new ViewPropertyAnimator(this);
-        }
-
-        public void GetLocationOnScreen(int[] location)
-        {
-            var x = 0;
-            var y = 0;
-            for (View view = this; view != null; view = view.Parent as View)
-            {
-                x += view.Left;
-                y += view.Top;
-            }
-            location[0] = x;
-            location[1] = y;
-        }
-
-        public void GetLocationInWindow(int[] location)
-        {
-            GetLocationOnScreen(location);
         }
 
         public static View Inflate(Context context, int resource, ViewGroup root)
@@ -646,11 +459,6 @@ namespace Android.Views
         {
         }
 
-        public virtual void Draw(Canvas canvas)
-        {
-            OnDraw(canvas);
-        }
-
         protected virtual void OnDraw(Canvas canvas)
         {
         }
@@ -710,37 +518,5 @@ namespace Android.Views
             }
             return string.Join(" ", parts);
         }
-    }
-
-    /// <summary>
-    /// Animates a view's properties; here the end values apply at once.
-    /// </summary>
-    public sealed class ViewPropertyAnimator : Java.Lang.Object
-    {
-        readonly View _view;
-        Action _end;
-
-        internal ViewPropertyAnimator(View view)
-        {
-            _view = view;
-            _view.Post(() =>
-            {
-                if (_end != null)
-                {
-                    _end();
-                }
-            });
-        }
-
-        public ViewPropertyAnimator Alpha(float value) { _view.Alpha = value; return this; }
-        public ViewPropertyAnimator TranslationX(float value) { _view.TranslationX = value; return this; }
-        public ViewPropertyAnimator TranslationY(float value) { _view.TranslationY = value; return this; }
-        public ViewPropertyAnimator ScaleX(float value) { _view.ScaleX = value; return this; }
-        public ViewPropertyAnimator ScaleY(float value) { _view.ScaleY = value; return this; }
-        public ViewPropertyAnimator SetDuration(long duration) { return this; }
-        public ViewPropertyAnimator SetStartDelay(long delay) { return this; }
-        public ViewPropertyAnimator WithEndAction(Action action) { _end = action; return this; }
-        public void Start() { }
-        public void Cancel() { }
     }
 }

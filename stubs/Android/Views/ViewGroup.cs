@@ -16,19 +16,12 @@ namespace Android.Views
         public class LayoutParams : Java.Lang.Object
         {
             public const int MatchParent = -1;
-            public const int FillParent = -1;
             public const int WrapContent = -2;
 
             public LayoutParams(int width, int height)
             {
                 Width = width;
                 Height = height;
-            }
-
-            public LayoutParams(LayoutParams source)
-            {
-                Width = source.Width;
-                Height = source.Height;
             }
 
             public int Width { get; set; }
@@ -38,10 +31,6 @@ namespace Android.Views
         public class MarginLayoutParams : LayoutParams
         {
             public MarginLayoutParams(int width, int height) : base(width, height)
-            {
-            }
-
-            public MarginLayoutParams(LayoutParams source) : base(source)
             {
             }
 
@@ -73,18 +62,9 @@ namespace Android.Views
         {
         }
 
-        public ViewGroup(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer)
-        {
-        }
-
         public int ChildCount
         {
             get { return _children.Count; }
-        }
-
-        IViewParent IViewParent.Parent
-        {
-            get { return Parent; }
         }
 
         public View GetChildAt(int index)
@@ -110,16 +90,6 @@ namespace Android.Views
         public virtual void AddView(View child, int index)
         {
             AddView(child, index, child.LayoutParameters ?? GenerateDefaultLayoutParams());
-        }
-
-        public virtual void AddView(View child, LayoutParams @params)
-        {
-            AddView(child, -1, @params);
-        }
-
-        public virtual void AddView(View child, int width, int height)
-        {
-            AddView(child, -1, new LayoutParams(width, height));
         }
 
         public virtual void AddView(View child, int index, LayoutParams @params)
@@ -153,11 +123,6 @@ namespace Android.Views
             }
         }
 
-        public void RemoveViewAt(int index)
-        {
-            RemoveView(_children[index]);
-        }
-
         public virtual void RemoveAllViews()
         {
             foreach (var child in _children.ToList())
@@ -180,15 +145,6 @@ namespace Android.Views
         protected virtual LayoutParams GenerateDefaultLayoutParams()
         {
             return new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
-        }
-
-        public void RequestDisallowInterceptTouchEvent(bool disallowIntercept)
-        {
-        }
-
-        public virtual bool OnInterceptTouchEvent(MotionEvent ev)
-        {
-            return false;
         }
 
         public override View FindViewById(int id)
@@ -286,61 +242,18 @@ namespace Android.Views
         }
     }
 
-    public interface IWindowManager : Android.Runtime.IJavaObject
-    {
-        Display DefaultDisplay { get; }
-    }
-
-    public sealed class Display : Java.Lang.Object
-    {
-        public int Width { get { return Android.Device.Device.ScreenWidth; } }
-        public int Height { get { return Android.Device.Device.ScreenHeight; } }
-
-        public void GetSize(Android.Graphics.Point outSize)
-        {
-            outSize.X = Width;
-            outSize.Y = Height;
-        }
-
-        public void GetMetrics(DisplayMetrics outMetrics)
-        {
-        }
-
-        public SurfaceOrientation Rotation
-        {
-            get { return SurfaceOrientation.Rotation0; }
-        }
-    }
-
-    public enum SurfaceOrientation
-    {
-        Rotation0 = 0,
-        Rotation90 = 1,
-        Rotation180 = 2,
-        Rotation270 = 3
-    }
-
     [Flags]
     public enum WindowManagerFlags
     {
-        KeepScreenOn = 128,
-        Fullscreen = 1024,
-        DrawsSystemBarBackgrounds = -2147483648,
-        TranslucentStatus = 67108864
+        DrawsSystemBarBackgrounds = -2147483648
     }
 
     [Flags]
     public enum SoftInput
     {
-        StateUnspecified = 0,
-        StateUnchanged = 1,
-        StateHidden = 2,
         StateAlwaysHidden = 3,
-        StateVisible = 4,
         StateAlwaysVisible = 5,
-        AdjustUnspecified = 0,
         AdjustResize = 16,
-        AdjustPan = 32,
         AdjustNothing = 48
     }
 
@@ -373,11 +286,6 @@ namespace Android.Views
             get { return _token; }
         }
 
-        public View DecorView
-        {
-            get { return _content; }
-        }
-
         internal View Content
         {
             get { return _content; }
@@ -388,23 +296,9 @@ namespace Android.Views
             Flags |= flags;
         }
 
-        public void ClearFlags(WindowManagerFlags flags)
-        {
-            Flags &= ~flags;
-        }
-
-        public void SetFlags(WindowManagerFlags flags, WindowManagerFlags mask)
-        {
-            Flags = (Flags & ~mask) | (flags & mask);
-        }
-
         public void SetSoftInputMode(SoftInput mode)
         {
             SoftInputMode = mode;
-        }
-
-        public void SetStatusBarColor(Android.Graphics.Color color)
-        {
         }
 
         public void SetBackgroundDrawable(Android.Graphics.Drawables.Drawable drawable)
@@ -471,24 +365,7 @@ namespace Android.Views
             void OnGlobalLayout();
         }
 
-        public interface IOnPreDrawListener : Android.Runtime.IJavaObject
-        {
-            bool OnPreDraw();
-        }
-
         readonly List<IOnGlobalLayoutListener> _listeners = new List<IOnGlobalLayoutListener>();
-        readonly List<EventHandler> _handlers = new List<EventHandler>();
-
-        public bool IsAlive
-        {
-            get { return true; }
-        }
-
-        public event EventHandler GlobalLayout
-        {
-            add { _handlers.Add(value); }
-            remove { _handlers.Remove(value); }
-        }
 
         public void AddOnGlobalLayoutListener(IOnGlobalLayoutListener listener)
         {
@@ -500,15 +377,9 @@ namespace Android.Views
             _listeners.Remove(listener);
         }
 
-        public void RemoveGlobalOnLayoutListener(IOnGlobalLayoutListener listener)
-        {
-            _listeners.Remove(listener);
-        }
-
         internal void Merge(ViewTreeObserver other)
         {
             _listeners.AddRange(other._listeners);
-            _handlers.AddRange(other._handlers);
         }
 
         internal void DispatchGlobalLayout()
@@ -516,10 +387,6 @@ namespace Android.Views
             foreach (var listener in _listeners.ToList())
             {
                 listener.OnGlobalLayout();
-            }
-            foreach (var handler in _handlers.ToList())
-            {
-                handler(this, EventArgs.Empty);
             }
         }
     }
@@ -531,7 +398,6 @@ namespace Android.Views
         Move = 2,
         Cancel = 3,
         Outside = 4,
-        PointerDown = 5,
         PointerUp = 6,
         Mask = 255
     }
@@ -568,11 +434,6 @@ namespace Android.Views
         public long DownTime { get; private set; }
         public long EventTime { get; private set; }
 
-        public int PointerCount
-        {
-            get { return 1; }
-        }
-
         public int ActionIndex
         {
             get { return 0; }
@@ -606,20 +467,6 @@ namespace Android.Views
         public float GetY(int pointerIndex)
         {
             return _y;
-        }
-
-        public float RawX
-        {
-            get { return _x; }
-        }
-
-        public float RawY
-        {
-            get { return _y; }
-        }
-
-        public void Recycle()
-        {
         }
     }
 }

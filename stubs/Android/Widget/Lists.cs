@@ -14,21 +14,15 @@ namespace Android.Widget
     public interface IAdapter : Android.Runtime.IJavaObject
     {
         int Count { get; }
-        Java.Lang.Object GetItem(int position);
         long GetItemId(int position);
         int GetItemViewType(int position);
         View GetView(int position, View convertView, ViewGroup parent);
-        int ViewTypeCount { get; }
-        bool HasStableIds { get; }
-        bool IsEmpty { get; }
         void RegisterDataSetObserver(DataSetObserver observer);
         void UnregisterDataSetObserver(DataSetObserver observer);
     }
 
     public interface IListAdapter : IAdapter
     {
-        bool AreAllItemsEnabled();
-        bool IsEnabled(int position);
     }
 
     public interface ISpinnerAdapter : IAdapter
@@ -47,16 +41,11 @@ namespace Android.Widget
         }
 
         public abstract int Count { get; }
-        public abstract Java.Lang.Object GetItem(int position);
         public abstract long GetItemId(int position);
         public abstract View GetView(int position, View convertView, ViewGroup parent);
 
         public virtual int GetItemViewType(int position) { return 0; }
         public virtual int ViewTypeCount { get { return 1; } }
-        public virtual bool HasStableIds { get { return false; } }
-        public virtual bool IsEmpty { get { return Count == 0; } }
-        public virtual bool AreAllItemsEnabled() { return true; }
-        public virtual bool IsEnabled(int position) { return true; }
 
         public void RegisterDataSetObserver(DataSetObserver observer)
         {
@@ -107,11 +96,6 @@ namespace Android.Widget
     public abstract class BaseAdapter<T> : BaseAdapter
     {
         public abstract T this[int position] { get; }
-
-        public override Java.Lang.Object GetItem(int position)
-        {
-            return this[position] as Java.Lang.Object;
-        }
     }
 
     /// <summary>
@@ -131,12 +115,7 @@ namespace Android.Widget
         }
 
         public IListAdapter WrappedAdapter { get { return _adapter; } }
-        public int HeadersCount { get { return _headers.Count; } }
-        public int FootersCount { get { return _footers.Count; } }
         public int Count { get { return _headers.Count + (_adapter == null ? 0 : _adapter.Count) + _footers.Count; } }
-        public bool IsEmpty { get { return _adapter == null || _adapter.IsEmpty; } }
-        public bool HasStableIds { get { return _adapter != null && _adapter.HasStableIds; } }
-        public int ViewTypeCount { get { return _adapter == null ? 1 : _adapter.ViewTypeCount + 1; } }
 
         int Inner(int position)
         {
@@ -148,11 +127,8 @@ namespace Android.Widget
             return _adapter != null && Inner(position) >= 0 && Inner(position) < _adapter.Count;
         }
 
-        public Java.Lang.Object GetItem(int position) { return IsInner(position) ? _adapter.GetItem(Inner(position)) : null; }
         public long GetItemId(int position) { return IsInner(position) ? _adapter.GetItemId(Inner(position)) : -1; }
         public int GetItemViewType(int position) { return IsInner(position) ? _adapter.GetItemViewType(Inner(position)) : -2; }
-        public bool AreAllItemsEnabled() { return false; }
-        public bool IsEnabled(int position) { return IsInner(position) && _adapter.IsEnabled(Inner(position)); }
 
         public View GetView(int position, View convertView, ViewGroup parent)
         {
@@ -189,16 +165,9 @@ namespace Android.Widget
     /// </summary>
     public abstract class AdapterView : ViewGroup
     {
-        public const int InvalidPosition = -1;
-
         public interface IOnItemClickListener : Android.Runtime.IJavaObject
         {
             void OnItemClick(AdapterView parent, View view, int position, long id);
-        }
-
-        public interface IOnItemLongClickListener : Android.Runtime.IJavaObject
-        {
-            bool OnItemLongClick(AdapterView parent, View view, int position, long id);
         }
 
         public class ItemClickEventArgs : EventArgs
@@ -215,16 +184,6 @@ namespace Android.Widget
             public View View { get; private set; }
             public int Position { get; private set; }
             public long Id { get; private set; }
-        }
-
-        public class ItemLongClickEventArgs : ItemClickEventArgs
-        {
-            public ItemLongClickEventArgs(bool handled, AdapterView parent, View view, int position, long id) : base(parent, view, position, id)
-            {
-                Handled = handled;
-            }
-
-            public bool Handled { get; set; }
         }
 
         sealed class Observer : DataSetObserver
@@ -270,7 +229,6 @@ namespace Android.Widget
         }
 
         public event EventHandler<ItemClickEventArgs> ItemClick;
-        public event EventHandler<ItemLongClickEventArgs> ItemLongClick;
 
         internal abstract IAdapter RawAdapter { get; }
 
@@ -315,30 +273,15 @@ namespace Android.Widget
             get { return Math.Min(Count, _firstVisiblePosition + VisibleCount) - 1; }
         }
 
-        public void SetOnItemClickListener(IOnItemClickListener listener)
-        {
-            _itemClickListener = listener;
-        }
-
         public IOnItemClickListener OnItemClickListener
         {
             get { return _itemClickListener; }
             set { _itemClickListener = value; }
         }
 
-        public Java.Lang.Object GetItemAtPosition(int position)
-        {
-            return RawAdapter == null ? null : RawAdapter.GetItem(position);
-        }
-
         public long GetItemIdAtPosition(int position)
         {
             return RawAdapter == null ? -1 : RawAdapter.GetItemId(position);
-        }
-
-        public View SelectedView
-        {
-            get { return null; }
         }
 
         /// <summary>
@@ -358,17 +301,6 @@ namespace Android.Widget
                 handled = true;
             }
             return handled;
-        }
-
-        public bool PerformItemLongClick(View view, int position, long id)
-        {
-            if (ItemLongClick != null)
-            {
-                var args = new ItemLongClickEventArgs(true, this, view, position, id);
-                ItemLongClick(this, args);
-                return args.Handled;
-            }
-            return false;
         }
 
         public View ViewAtPosition(int position)
@@ -552,8 +484,7 @@ namespace Android.Widget
     public enum ScrollState
     {
         Idle = 0,
-        TouchScroll = 1,
-        Fling = 2
+        TouchScroll = 1
     }
 
     /// <summary>
@@ -602,7 +533,6 @@ namespace Android.Widget
             public ScrollState ScrollState { get; private set; }
         }
 
-        IOnScrollListener _scrollListener;
 
         protected AbsListView(Context context) : base(context)
         {
@@ -619,15 +549,6 @@ namespace Android.Widget
         public event EventHandler<ScrollEventArgs> Scroll;
         public event EventHandler<ScrollStateChangedEventArgs> ScrollStateChanged;
 
-        public bool SmoothScrollbarEnabled { get; set; }
-        public bool FastScrollEnabled { get; set; }
-        public ChoiceMode ChoiceMode { get; set; }
-
-        public void SetOnScrollListener(IOnScrollListener listener)
-        {
-            _scrollListener = listener;
-        }
-
         /// <summary>
         /// Scrolls so that a position is first on screen, as a fling ends.
         /// </summary>
@@ -638,27 +559,13 @@ namespace Android.Widget
             RaiseScrollState(ScrollState.Idle);
         }
 
-        public void SmoothScrollToPosition(int position)
-        {
-            ScrollToPosition(position);
-        }
-
         public void SmoothScrollToPositionFromTop(int position, int offset, int duration)
-        {
-            ScrollToPosition(position);
-        }
-
-        public void SmoothScrollToPositionFromTop(int position, int offset)
         {
             ScrollToPosition(position);
         }
 
         void RaiseScrollState(ScrollState state)
         {
-            if (_scrollListener != null)
-            {
-                _scrollListener.OnScrollStateChanged(this, state);
-            }
             if (ScrollStateChanged != null)
             {
                 ScrollStateChanged(this, new ScrollStateChangedEventArgs(this, state));
@@ -668,22 +575,11 @@ namespace Android.Widget
         internal override void OnChildrenLaidOut()
         {
             var visible = Math.Max(0, LastVisiblePosition - FirstVisiblePosition + 1);
-            if (_scrollListener != null)
-            {
-                _scrollListener.OnScroll(this, FirstVisiblePosition, visible, Count);
-            }
             if (Scroll != null)
             {
                 Scroll(this, new ScrollEventArgs(this, FirstVisiblePosition, visible, Count));
             }
         }
-    }
-
-    public enum ChoiceMode
-    {
-        None = 0,
-        Single = 1,
-        Multiple = 2
     }
 
     public class ListView : AbsListView
@@ -703,20 +599,6 @@ namespace Android.Widget
         {
         }
 
-        public int HeaderViewsCount
-        {
-            get { return _headers.Count; }
-        }
-
-        public int FooterViewsCount
-        {
-            get { return _footers.Count; }
-        }
-
-        public int DividerHeight { get; set; }
-
-        public Android.Graphics.Drawables.Drawable Divider { get; set; }
-
         public void AddHeaderView(View v)
         {
             _headers.Add(v);
@@ -727,16 +609,6 @@ namespace Android.Widget
             _footers.Add(v);
         }
 
-        public bool RemoveHeaderView(View v)
-        {
-            return _headers.Remove(v);
-        }
-
-        public bool RemoveFooterView(View v)
-        {
-            return _footers.Remove(v);
-        }
-
         /// <summary>
         /// With headers or footers the list wraps its adapter in a HeaderViewListAdapter.
         /// </summary>
@@ -745,33 +617,15 @@ namespace Android.Widget
             get { return base.Adapter; }
             set { base.Adapter = value != null && (_headers.Count > 0 || _footers.Count > 0) && !(value is HeaderViewListAdapter) ? new HeaderViewListAdapter(_headers, _footers, value) : value; }
         }
-
-        public void SetSelection(int position)
-        {
-            SetFirstVisiblePosition(position);
-        }
     }
 
     public class GridView : AbsListView
     {
-        public GridView(Context context) : base(context)
-        {
-        }
-
         public GridView(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
 
-        public GridView(Context context, IAttributeSet attrs, int defStyle) : base(context, attrs, defStyle)
-        {
-        }
-
         public int NumColumns { get; set; } = 3;
-
-        public void SetNumColumns(int numColumns)
-        {
-            NumColumns = numColumns;
-        }
 
         internal override int Columns
         {
@@ -791,18 +645,5 @@ namespace Android.Database
         public virtual void OnInvalidated()
         {
         }
-    }
-
-    public interface ICursor : IDisposable
-    {
-        int Count { get; }
-        bool MoveToFirst();
-        bool MoveToNext();
-        int GetColumnIndex(string columnName);
-        int GetColumnIndexOrThrow(string columnName);
-        string GetString(int columnIndex);
-        int GetInt(int columnIndex);
-        long GetLong(int columnIndex);
-        void Close();
     }
 }

@@ -20,23 +20,13 @@ namespace Android.Widget
     {
         public enum BufferType
         {
-            Normal = 0,
-            Spannable = 1,
-            Editable = 2
+            Normal = 0
         }
 
         public class EditorActionEventArgs : EventArgs
         {
-            public EditorActionEventArgs(bool handled, ImeAction actionId, KeyEvent e)
-            {
-                Handled = handled;
-                ActionId = actionId;
-                Event = e;
-            }
-
             public bool Handled { get; set; }
             public ImeAction ActionId { get; private set; }
-            public KeyEvent Event { get; private set; }
         }
 
         string _text = string.Empty;
@@ -62,10 +52,6 @@ namespace Android.Widget
             }
         }
 
-        public TextView(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer)
-        {
-        }
-
         public event EventHandler<TextChangedEventArgs> BeforeTextChanged;
         public event EventHandler<TextChangedEventArgs> TextChanged;
         public event EventHandler<AfterTextChangedEventArgs> AfterTextChanged;
@@ -78,12 +64,6 @@ namespace Android.Widget
         {
             get { return _text; }
             set { SetText(value ?? string.Empty); }
-        }
-
-        public Java.Lang.ICharSequence TextFormatted
-        {
-            get { return new Java.Lang.String(_text); }
-            set { Text = value == null ? null : value.ToString(); }
         }
 
         void SetText(string text)
@@ -115,18 +95,11 @@ namespace Android.Widget
             Text = text;
         }
 
-        public void SetText(Java.Lang.ICharSequence text, BufferType type)
-        {
-            Text = text == null ? null : text.ToString();
-        }
-
         public string Hint { get; set; }
         public Color CurrentTextColor { get; private set; }
         public Typeface Typeface { get; private set; }
         public float TextSize { get; set; }
-        public GravityFlags Gravity { get; set; }
         public int MaxLines { get; private set; }
-        public ImeAction ImeOptions { get; set; }
 
         public void SetTextColor(Color color)
         {
@@ -134,11 +107,6 @@ namespace Android.Widget
         }
 
         public void SetTypeface(Typeface tf, TypefaceStyle style)
-        {
-            Typeface = tf;
-        }
-
-        public void SetTypeface(Typeface tf)
         {
             Typeface = tf;
         }
@@ -153,36 +121,8 @@ namespace Android.Widget
             MaxLines = maxlines;
         }
 
-        public void SetLines(int lines)
-        {
-            MaxLines = lines;
-        }
-
-        public void SetSingleLine(bool singleLine)
-        {
-            MaxLines = singleLine ? 1 : int.MaxValue;
-        }
-
         public void SetHorizontallyScrolling(bool whether)
         {
-        }
-
-        public void SetShadowLayer(float radius, float dx, float dy, Color color)
-        {
-        }
-
-        /// <summary>
-        /// Raises the editor action, as the keyboard's action key does.
-        /// </summary>
-        public bool OnEditorAction(ImeAction actionCode)
-        {
-            if (EditorAction != null)
-            {
-                var args = new EditorActionEventArgs(false, actionCode, null);
-                EditorAction(this, args);
-                return args.Handled;
-            }
-            return false;
         }
 
         internal override string DescribeState()
@@ -214,19 +154,6 @@ namespace Android.Widget
         {
             Focusable = true;
         }
-
-        public EditText(Context context, IAttributeSet attrs, int defStyle) : base(context, attrs, defStyle)
-        {
-            Focusable = true;
-        }
-
-        public void SetSelection(int index)
-        {
-        }
-
-        public void SelectAll()
-        {
-        }
     }
 
     public class Button : TextView
@@ -245,10 +172,6 @@ namespace Android.Widget
         {
             Clickable = true;
         }
-
-        public Button(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer)
-        {
-        }
     }
 
     /// <summary>
@@ -258,12 +181,7 @@ namespace Android.Widget
     {
         public enum ScaleType
         {
-            Matrix = 0,
-            FitXy = 1,
-            FitStart = 2,
             FitCenter = 3,
-            FitEnd = 4,
-            Center = 5,
             CenterCrop = 6,
             CenterInside = 7
         }
@@ -283,10 +201,6 @@ namespace Android.Widget
             {
                 ImageResource = Resources.IdOf(xml.Android("src"));
             }
-        }
-
-        public ImageView(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer)
-        {
         }
 
         public Drawable Drawable { get; private set; }
@@ -319,14 +233,6 @@ namespace Android.Widget
         {
         }
 
-        public void SetColorFilter(Color color)
-        {
-        }
-
-        public void SetImageAlpha(int alpha)
-        {
-        }
-
         internal override string DescribeState()
         {
             var state = base.DescribeState();
@@ -345,17 +251,7 @@ namespace Android.Widget
 
     public class ImageButton : ImageView
     {
-        public ImageButton(Context context) : base(context)
-        {
-            Clickable = true;
-        }
-
         public ImageButton(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-            Clickable = true;
-        }
-
-        public ImageButton(Context context, IAttributeSet attrs, int defStyle) : base(context, attrs, defStyle)
         {
             Clickable = true;
         }
@@ -390,7 +286,6 @@ namespace Android.Widget
         }
 
         public virtual int Progress { get; set; }
-        public int SecondaryProgress { get; set; }
         public int Max { get; set; }
         public bool Indeterminate { get; set; }
 
@@ -434,10 +329,6 @@ namespace Android.Widget
         {
         }
 
-        public FrameLayout(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer)
-        {
-        }
-
         protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams()
         {
             return new LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
@@ -454,23 +345,9 @@ namespace Android.Widget
             {
             }
 
-            public LayoutParams(ViewGroup.LayoutParams source) : base(source)
-            {
-            }
-
             public void AddRule(LayoutRules verb)
             {
                 _rules[verb] = -1;
-            }
-
-            public void AddRule(LayoutRules verb, int anchor)
-            {
-                _rules[verb] = anchor;
-            }
-
-            public void RemoveRule(LayoutRules verb)
-            {
-                _rules.Remove(verb);
             }
 
             public bool AlignWithParent { get; set; }
@@ -487,29 +364,11 @@ namespace Android.Widget
         public RelativeLayout(Context context, IAttributeSet attrs, int defStyle) : base(context, attrs, defStyle)
         {
         }
-
-        public RelativeLayout(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer)
-        {
-        }
-
-        public void SetGravity(GravityFlags gravity)
-        {
-        }
     }
 
     public enum LayoutRules
     {
-        LeftOf = 0,
-        RightOf = 1,
-        Above = 2,
-        Below = 3,
-        AlignParentLeft = 9,
-        AlignParentTop = 10,
-        AlignParentRight = 11,
-        AlignParentBottom = 12,
-        CenterInParent = 13,
-        CenterHorizontal = 14,
-        CenterVertical = 15
+        CenterInParent = 13
     }
 
     /// <summary>
@@ -547,10 +406,6 @@ namespace Android.Widget
             {
                 Orientation = Orientation.Vertical;
             }
-        }
-
-        public LinearLayout(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer)
-        {
         }
 
         public Orientation Orientation { get; set; }
@@ -645,47 +500,13 @@ namespace Android.Widget
         }
     }
 
-    public class ScrollView : FrameLayout
-    {
-        public ScrollView(Context context) : base(context)
-        {
-        }
-
-        public ScrollView(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public ScrollView(Context context, IAttributeSet attrs, int defStyle) : base(context, attrs, defStyle)
-        {
-        }
-
-        public void ScrollTo(int x, int y)
-        {
-            ScrollX = x;
-            ScrollY = y;
-        }
-
-        public void SmoothScrollTo(int x, int y)
-        {
-            ScrollTo(x, y);
-        }
-    }
-
     public class HorizontalScrollView : FrameLayout
     {
         public HorizontalScrollView(Context context) : base(context)
         {
         }
 
-        public HorizontalScrollView(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
         public HorizontalScrollView(Context context, IAttributeSet attrs, int defStyle) : base(context, attrs, defStyle)
-        {
-        }
-
-        public HorizontalScrollView(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer)
         {
         }
 
@@ -708,11 +529,6 @@ namespace Android.Widget
             ScrollX = x;
             ScrollY = y;
         }
-
-        public void SmoothScrollTo(int x, int y)
-        {
-            ScrollTo(x, y);
-        }
     }
 
     /// <summary>
@@ -723,41 +539,6 @@ namespace Android.Widget
         public Space(Context context) : base(context)
         {
         }
-
-        public Space(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-    }
-
-    public class Toast : Java.Lang.Object
-    {
-        readonly string _text;
-
-        Toast(string text)
-        {
-            _text = text;
-        }
-
-        public static Toast MakeText(Context context, string text, ToastLength duration)
-        {
-            return new Toast(text);
-        }
-
-        public static Toast MakeText(Context context, int resId, ToastLength duration)
-        {
-            return new Toast(context.Resources.GetString(resId));
-        }
-
-        public void Show()
-        {
-            Android.Device.Device.Current.Log("toast: " + _text);
-        }
-    }
-
-    public enum ToastLength
-    {
-        Short = 0,
-        Long = 1
     }
 }
 
@@ -802,18 +583,9 @@ namespace Android.Text
             _text = text;
         }
 
-        public int Length() { return _text.Length; }
-        public char CharAt(int index) { return _text[index]; }
         public IEnumerator<char> GetEnumerator() { return _text.GetEnumerator(); }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return _text.GetEnumerator(); }
         public override string ToString() { return _text; }
-    }
-}
-
-namespace Android.Views
-{
-    public class KeyEvent : Java.Lang.Object
-    {
     }
 }
 
@@ -824,10 +596,6 @@ namespace Android.Webkit
     /// </summary>
     public class WebView : Android.Widget.FrameLayout
     {
-        public WebView(Context context) : base(context)
-        {
-        }
-
         public WebView(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
