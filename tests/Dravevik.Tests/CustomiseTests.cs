@@ -60,6 +60,15 @@ namespace Dravevik.Tests
                 var player = string.Join("\n", phone.Output.ToString().Split('\n').Where(line => line.StartsWith("[MediaPlayer]")));
                 Assert.Matches("play .*soundtrack2.m4a\\s+\\[MediaPlayer\\] stop .*soundtrack2.m4a\\s+\\[MediaPlayer\\] play .*soundtrack2.m4a", player);
                 Assert.DoesNotContain("state", player);
+
+                var mark = phone.Output.ToString().Length;
+                phone.Device.Menu("MenuSettings");
+                phone.Device.Back();
+                phone.Device.Tap("nameTextView", 2);
+                phone.Device.Tap("nameTextView", 2);
+                player = string.Join("\n", phone.Output.ToString().Substring(mark).Split('\n').Where(line => line.StartsWith("[MediaPlayer]")));
+                Assert.Matches("^\\[MediaPlayer\\] stop .*soundtrack2.m4a\\s+\\[MediaPlayer\\] play .*soundtrack2.m4a\\s+\\[MediaPlayer\\] stop .*soundtrack2.m4a$", player);
+                Assert.DoesNotContain("state", player);
             }
         }
 
@@ -71,6 +80,9 @@ namespace Dravevik.Tests
                 var clips = Path.Combine(phone.Device.SdcardPath, "Dravevik", "Clips");
                 Directory.CreateDirectory(clips);
                 File.Copy(Path.Combine(AppContext.BaseDirectory, "Assets", "soundtracks", "soundtrack1.m4a"), Path.Combine(clips, "a.mp4"));
+                var recording = Path.Combine(phone.Device.SdcardPath, "Dravevik", "Recordings", "b.mp4");
+                Directory.CreateDirectory(Path.GetDirectoryName(recording));
+                File.Copy(Path.Combine(clips, "a.mp4"), recording);
                 phone.Launch().Parse("Big dog", "customise_window");
 
                 phone.Device.Tap("item_icon", 2);
@@ -88,6 +100,17 @@ namespace Dravevik.Tests
                 phone.Device.Back();
                 Assert.True(phone.Device.Wait("path_text_view"));
                 Assert.Contains("path_text_view \"All Videos\"", phone.Screen);
+
+                phone.Device.Tap("path_text_view", 1);
+                Assert.True(phone.Device.Wait("type_image_view"));
+                Assert.Contains("GridView grid_view items 2", phone.Screen);
+                var folderSlice = word.Slices[0];
+                phone.Device.Item("grid_view", 1);
+                Assert.NotSame(folderSlice, word.SelectedSlice);
+                Assert.Same(word.Slices[0], word.SelectedSlice);
+                Assert.Contains(word.Slices[0].LocalPath, new[] { Path.Combine(clips, "a.mp4"), recording });
+                phone.Device.Back();
+                Assert.True(phone.Device.Wait("path_text_view"));
 
                 phone.Device.Tap("item_icon", 4);
                 phone.Device.Tap("item_icon", 2);

@@ -80,10 +80,8 @@ namespace Dravevik.Fragments.Creation
             {
                 // Parse Sentence into Sequence Model
                 _sequence = await Global.API.ParseDravevikSentence(_sequence);
-                // Random.Next has an exclusive upper bound, so with Count - 1 the last font is
-                // never picked; with one font, Next(0, 0) returns 0.
-                _sequence.Font = FontHelper.Fonts[new Random().Next(0, FontHelper.Fonts.Count - 1)];
-                _sequence.Soundtrack = SoundtrackHelper.Soundtracks[new Random().Next(0, SoundtrackHelper.Soundtracks.Count - 1)];
+                _sequence.Font = FontHelper.Fonts[new Random().Next(0, FontHelper.Fonts.Count)];
+                _sequence.Soundtrack = SoundtrackHelper.Soundtracks[new Random().Next(0, SoundtrackHelper.Soundtracks.Count)];
 
                 ParallelOptions options = new ParallelOptions();
                 options.MaxDegreeOfParallelism = 10;

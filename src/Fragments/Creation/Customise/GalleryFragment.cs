@@ -420,8 +420,8 @@ namespace Dravevik.Fragments.Creation.Customise
 					}
 				}
 				// Loose files directly in the app's own folder are not listed there; only its
-				// subfolders appear.
-				if (files != null && path != Path.Combine(Android.OS.Environment.ExternalStorageDirectory.AbsolutePath, "Dravevik"))
+				// subfolders appear. All Videos (filesOnly) lists every file of the tree.
+				if (files != null && (filesOnly || path != Path.Combine(Android.OS.Environment.ExternalStorageDirectory.AbsolutePath, "Dravevik")))
 				{
 					for (int i = 0; i < files.Length; i++)
 					{

@@ -135,9 +135,10 @@ namespace Dravevik.Fragments.Creation.Customise
 			if (_player != null)
 			{
 				_player.Stop();
-				// A reset leaves the player idle, so a later tap on the same track calls Start
-				// without a data source.
+				// A reset leaves the player idle, so the track is forgotten and a later tap on it
+				// sets its data source again.
 				_player.Reset();
+				_soundtrack = null;
 			}
 		}
 
