@@ -348,6 +348,10 @@ namespace Android.Device
             {
                 throw new ArgumentException(idName + " is not a list");
             }
+            if (position < 0 || position >= list.Count)
+            {
+                throw new ArgumentException("No item " + position + " in " + idName + " (items " + list.Count + ")");
+            }
             Run(() =>
             {
                 var view = list.ViewAtPosition(position);
@@ -416,14 +420,14 @@ namespace Android.Device
         /// </summary>
         public void Menu(string idName)
         {
+            var activity = TopActivity;
+            var item = activity == null || activity._menu == null ? null : activity._menu.Items.FirstOrDefault(i => NameOf(activity, i.ItemId) == idName && i.IsVisible);
+            if (item == null)
+            {
+                throw new ArgumentException("No menu item " + idName);
+            }
             Run(() =>
             {
-                var activity = TopActivity;
-                var item = activity == null || activity._menu == null ? null : activity._menu.Items.FirstOrDefault(i => NameOf(activity, i.ItemId) == idName && i.IsVisible);
-                if (item == null)
-                {
-                    throw new ArgumentException("No menu item " + idName);
-                }
                 if (item.IsEnabled)
                 {
                     SelectItem(activity, item);
