@@ -84,6 +84,8 @@ namespace Dravevik.Fragments.Creation.Customise
 					}
 					else
 					{
+						// A finished track is stopped first, because Prepare needs a stopped player.
+						_player.Stop();
 						_player.Prepare();
 						_player.Start();
 					}
@@ -101,6 +103,7 @@ namespace Dravevik.Fragments.Creation.Customise
 					_soundtrackPosition = e.Position;
 					var afd = Activity.Assets.OpenFd(SoundtrackHelper.GetSoundtrackPath(model));
 					_player.SetDataSource(afd.FileDescriptor, afd.StartOffset, afd.Length);
+					afd.Close();
 					// Prepare is synchronous, so the asset is loaded on the UI thread before
 					// playback starts.
 					_player.Prepare();
@@ -120,7 +123,7 @@ namespace Dravevik.Fragments.Creation.Customise
 		{
 			// Playback stops once the playing row scrolls out of the visible range, because its
 			// recycled view may be reused for another track.
-			if (_soundtrackPosition < e.FirstVisibleItem || _soundtrackPosition > e.FirstVisibleItem + e.VisibleItemCount)
+			if (_soundtrackPosition < e.FirstVisibleItem || _soundtrackPosition >= e.FirstVisibleItem + e.VisibleItemCount)
 			{
 				if (_soundtrackViewHolder != null && _player != null && _player.IsPlaying)
 				{
@@ -134,7 +137,10 @@ namespace Dravevik.Fragments.Creation.Customise
 			base.OnPause();
 			if (_player != null)
 			{
-				_player.Stop();
+				if (_player.IsPlaying)
+				{
+					_player.Stop();
+				}
 				// A reset leaves the player idle, so the track is forgotten and a later tap on it
 				// sets its data source again.
 				_player.Reset();
@@ -149,7 +155,10 @@ namespace Dravevik.Fragments.Creation.Customise
 			_soundtrackViewHolder = null;
 			if (_player != null)
 			{
-				_player.Stop();
+				if (_player.IsPlaying)
+				{
+					_player.Stop();
+				}
 				_player.Release();
 				_player = null;
 			}
