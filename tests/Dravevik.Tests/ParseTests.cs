@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Dravevik.Models.Creation;
 using Xunit;
@@ -49,6 +50,22 @@ namespace Dravevik.Tests
                 phone.Device.Tap("negative");
                 Assert.Contains("create_sentence \"?!\"", phone.Screen);
                 Assert.DoesNotContain("dialog:", phone.Screen);
+            }
+        }
+
+        [Fact]
+        public void BackWhileClipsLoadGoesBackToTheSentence()
+        {
+            using (var phone = new AppDevice().Launch())
+            {
+                phone.Device.Type("create_sentence", "Gone too soon");
+                phone.Device.Menu("MenuNext");
+                phone.Device.Back();
+                Assert.Contains("create_sentence \"Gone too soon\"", phone.Screen);
+
+                phone.Parse("Gone too soon", "customise_window");
+                Thread.Sleep(1000);
+                Assert.Contains("customise_window", phone.Screen);
             }
         }
 

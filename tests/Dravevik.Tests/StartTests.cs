@@ -111,6 +111,15 @@ namespace Dravevik.Tests
                 Assert.Contains("create_sentence \"Hi there\"", phone.Screen);
                 Assert.Contains("create_character_count \"8/300\"", phone.Screen);
                 Assert.Equal(2, phone.Device.Activities.Count);
+
+                phone.Device.Type("create_sentence", "Hi there again");
+                phone.Device.Menu("MenuSettings");
+                phone.Device.Back();
+                Assert.Contains("create_sentence \"Hi there again\"", phone.Screen);
+
+                phone.Device.Open("dravevik-messenger://create");
+                Assert.Contains("create_character_count \"0/300\"", phone.Screen);
+                Assert.Equal(3, phone.Device.Activities.Count);
             }
         }
     }

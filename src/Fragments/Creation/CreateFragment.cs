@@ -95,11 +95,13 @@ namespace Dravevik.Fragments.Creation
             if (Activity.Intent.Action == Intent.ActionView && Activity.Intent.Scheme == "dravevik-messenger")
             {
                 var uri = Activity.Intent.Data;
-                var sentence = uri.GetQueryParameter("s");
+                var sentence = uri.GetQueryParameter("s") ?? "";
+                // The link is applied once, so a later resume keeps the user's edits.
+                Activity.Intent.Action = null;
 
                 _sentenceEditText.Text = sentence;
                 // The parameter is passed untrimmed here, unlike the text-changed path, and a URI
-                // without "s" gives null.
+                // without "s" gives an empty sentence.
                 VerifySentence(sentence);
             }
         }

@@ -170,6 +170,10 @@ namespace Dravevik.Fragments.Creation
                     APIHelper.DisplayAPIExceptionDialog(Activity, e, OnAPIExceptionDialogRetry, OnAPIExceptionDialogCancel);
                 }
             }
+            catch (OperationCanceledException) when (_cancellationTokenSource.IsCancellationRequested)
+            {
+                // Back cancelled the loop and has already gone back to the sentence.
+            }
         }
 
         /// <summary>
