@@ -46,7 +46,11 @@ namespace Dravevik.Activities
                 Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
             }
 
-            OnFragmentNavigation(new CreateFragment());
+            // A recreated activity keeps the fragment restored by its fragment manager.
+            if (savedInstanceState == null)
+            {
+                OnFragmentNavigation(new CreateFragment());
+            }
         }
 
         protected override void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent data)
@@ -74,8 +78,8 @@ namespace Dravevik.Activities
             if (fragment != null)
             {
                 Android.Support.V4.App.FragmentTransaction _transaction = SupportFragmentManager.BeginTransaction();
-                _transaction.Replace(Resource.Id.frame, fragment);
                 _transaction.SetCustomAnimations(Resource.Animation.abc_fade_in, Resource.Animation.abc_fade_out);
+                _transaction.Replace(Resource.Id.frame, fragment);
                 _transaction.CommitAllowingStateLoss();
             }
         }

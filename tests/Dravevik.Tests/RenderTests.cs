@@ -22,6 +22,7 @@ namespace Dravevik.Tests
                 phone.Device.Tap("nameTextView", 2);
                 phone.Device.Menu("MenuPreview");
                 Assert.True(phone.Device.Wait("PreviewVideoView", 120), phone.Screen);
+                Assert.Contains("service CreationService destroyed", phone.Log.ToString());
 
                 var states = phone.Output.ToString().Split('\n').Where(line => line.StartsWith("[CreationService]") && !line.Contains("Idle")).Select(line => line.Trim()).ToArray();
                 Assert.Equal(new[] { "DownloadingFont 0", "DownloadingSoundtrack 0", "DownloadingWord 0", "BuildingWord 0", "DownloadingWord 1", "BuildingWord 1", "DownloadingWord 2", "BuildingWord 2", "BuildingDravevik 0", "BuildingDravevikThumbnail 0" }, states.Select(line => line.Substring(18)));
@@ -60,6 +61,7 @@ namespace Dravevik.Tests
 
                 phone.Device.Tap("positive");
                 Assert.Contains("customise_window", phone.Screen);
+                Assert.Contains("service CreationService destroyed", phone.Log.ToString());
             }
         }
 

@@ -49,8 +49,8 @@ namespace Dravevik.Fragments.Creation
         }
 
         /// <summary>
-        /// Models come from the arguments bundle; either key may be absent, and then the field
-        /// keeps whatever a subclass set before calling base.
+        /// Models come from the saved state, else from the arguments bundle; either key may be
+        /// absent, and then the field keeps whatever a subclass set before calling base.
         /// </summary>
         public override void OnCreate(Bundle savedInstanceState)
         {
@@ -58,7 +58,7 @@ namespace Dravevik.Fragments.Creation
             HasOptionsMenu = true;
 
             // Init Model
-            Bundle arguments = Arguments;
+            Bundle arguments = savedInstanceState ?? Arguments;
             if (arguments != null)
             {
                 SequenceParcel sequenceParcel = arguments.GetParcelable(BundleSequence) as SequenceParcel;
@@ -165,8 +165,8 @@ namespace Dravevik.Fragments.Creation
         }
 
         /// <summary>
-        /// Models are saved under the same keys as arguments, but OnCreate reads only Arguments,
-        /// not savedInstanceState.
+        /// Models are saved under the same keys as arguments, so OnCreate reads them back on
+        /// recreation.
         /// </summary>
         public override void OnSaveInstanceState(Bundle outState)
         {

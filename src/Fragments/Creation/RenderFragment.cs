@@ -152,8 +152,10 @@ namespace Dravevik.Fragments.Creation
 
                                     _fragment._dravevik = dravevik;
                                     // Clears the working flag so that a saved state no longer
-                                    // marks a build as in progress.
+                                    // marks a build as in progress, and releases the finished
+                                    // service.
                                     _fragment._working = false;
+                                    _fragment.ShutdownService();
 
                                     _fragment.Activity.RunOnUiThread(() =>
                                     {
@@ -206,6 +208,7 @@ namespace Dravevik.Fragments.Creation
 
                 if (_fragment != null && _fragment.IsAdded)
                 {
+                    _fragment.ShutdownService();
                     _fragment.Activity.RunOnUiThread(() =>
                     {
                         _fragment.Navigate(new CustomiseFragment(), true);
@@ -291,9 +294,9 @@ namespace Dravevik.Fragments.Creation
 
             if (savedInstanceState != null)
             {
-                // The saved working flag is read back into _bound, not _working, so
-                // OnServiceConnected starts a new build after a restore.
-                _bound = savedInstanceState.GetBoolean(BundleRenderStarted, false);
+                // The saved working flag is read back, so OnServiceConnected asks a running
+                // build for its state instead of starting a new one.
+                _working = savedInstanceState.GetBoolean(BundleRenderStarted, false);
             }
 
             // The service is bound on every view-state restore, including the first creation of
@@ -418,8 +421,8 @@ namespace Dravevik.Fragments.Creation
         }
 
         /// <summary>
-        /// Unbinds at most once; when the fragment is no longer added, only the flag is cleared
-        /// because Activity is unavailable.
+        /// Unbinds at most once, through the application context, which is there even when the
+        /// fragment is no longer added.
         /// </summary>
         private void ShutdownService()
         {
@@ -427,10 +430,7 @@ namespace Dravevik.Fragments.Creation
 
             if (_bound)
             {
-                if (IsAdded)
-                {
-                    Activity.ApplicationContext.UnbindService(this);
-                }
+                Application.Context.UnbindService(this);
 
                 _bound = false;
             }
