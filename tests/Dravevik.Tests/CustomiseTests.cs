@@ -69,6 +69,16 @@ namespace Dravevik.Tests
                 player = string.Join("\n", phone.Output.ToString().Substring(mark).Split('\n').Where(line => line.StartsWith("[MediaPlayer]")));
                 Assert.Matches("^\\[MediaPlayer\\] stop .*soundtrack2.m4a\\s+\\[MediaPlayer\\] play .*soundtrack2.m4a\\s+\\[MediaPlayer\\] stop .*soundtrack2.m4a$", player);
                 Assert.DoesNotContain("state", player);
+
+                mark = phone.Output.ToString().Length;
+                phone.Device.Tap("nameTextView", 2);
+                Thread.Sleep(12500);
+                phone.Device.Tap("nameTextView", 2);
+                phone.Device.Tap("item_icon", 2);
+                phone.Device.Tap("item_icon", 4);
+                phone.Device.Tap("item_icon", 2);
+                player = string.Join("\n", phone.Output.ToString().Substring(mark).Split('\n').Where(line => line.StartsWith("[MediaPlayer]")));
+                Assert.Matches("^\\[MediaPlayer\\] play .*soundtrack2.m4a\\s+\\[MediaPlayer\\] stop .*soundtrack2.m4a\\s+\\[MediaPlayer\\] play .*soundtrack2.m4a\\s+\\[MediaPlayer\\] stop .*soundtrack2.m4a$", player);
             }
         }
 
@@ -116,6 +126,34 @@ namespace Dravevik.Tests
                 phone.Device.Tap("item_icon", 2);
                 Assert.Contains("customise_drawer_panel page 1/3", phone.Screen);
                 Assert.DoesNotContain("stopped", phone.Screen);
+            }
+        }
+
+        [Fact]
+        public void GalleryListsFoldersBeforeFiles()
+        {
+            using (var phone = new AppDevice())
+            {
+                var many = Path.Combine(phone.Device.SdcardPath, "Dravevik", "Many");
+                var clip = Path.Combine(AppContext.BaseDirectory, "Assets", "soundtracks", "soundtrack1.m4a");
+                foreach (var folder in new[] { "C", "A", "B" })
+                {
+                    Directory.CreateDirectory(Path.Combine(many, folder));
+                    File.Copy(clip, Path.Combine(many, folder, "x.mp4"));
+                }
+                for (int i = 0; i < 20; i++)
+                {
+                    File.Copy(clip, Path.Combine(many, i + ".mp4"));
+                }
+                phone.Launch().Parse("Big dog", "customise_window");
+
+                phone.Device.Tap("item_icon", 2);
+                Assert.True(phone.Device.Wait("path_text_view"));
+                phone.Device.Tap("path_text_view", 2);
+                Assert.True(phone.Device.Wait("type_image_view"));
+                var screen = phone.Screen;
+                var order = new[] { "path_text_view \"A\"", "path_text_view \"B\"", "path_text_view \"C\"", "type_image_view" }.Select(text => screen.IndexOf(text)).ToArray();
+                Assert.True(order[0] >= 0 && order.SequenceEqual(order.OrderBy(index => index)), screen);
             }
         }
     }

@@ -236,16 +236,16 @@ namespace Dravevik.Fragments.Creation.Customise
 			public DateTime CreatedAt { get; set; }
 
 			/// <summary>
-			/// Items without a name compare as equal to everything. Files are left unordered among
+			/// Named folders come before items without a name. Files are left unordered among
 			/// themselves, while named folders sort ordinally, so the sort is case-sensitive.
 			/// </summary>
 			public int CompareTo(GalleryItem item)
 			{
-				if (Name != null)
+				if (Name != null && item.Name != null)
 				{
 					return string.Compare(Name, item.Name, StringComparison.Ordinal);
 				}
-				return 0;
+				return (Name == null).CompareTo(item.Name == null);
 			}
 
 			/// <summary>
@@ -349,22 +349,21 @@ namespace Dravevik.Fragments.Creation.Customise
 			}
 
 			/// <summary>
-			/// The path is set before the background scan starts, because OnFetchItems reads
-			/// _currentPath rather than taking a parameter. The continuation captures the caller's
-			/// context, so this must be called from the UI thread.
+			/// The background scan lists the path it is given, and its listing is shown only while
+			/// that path is still current. The continuation captures the caller's context, so this
+			/// must be called from the UI thread.
 			/// </summary>
 			public void FetchItems(string path)
 			{
 				_currentPath = path;
 				Task.Factory
-				    .StartNew(OnFetchItems)
-				    .ContinueWith(_ => OnFetchItemsUpdate(), TaskScheduler.FromCurrentSynchronizationContext());
+				    .StartNew(() => OnFetchItems(path))
+				    .ContinueWith(task => OnFetchItemsUpdate(path, task), TaskScheduler.FromCurrentSynchronizationContext());
 			}
 
 			public void Reset()
 			{
-				// A null path matches none of the cases, so a fetch that is still in flight scans
-				// null in the default case.
+				// A null path matches no fetch, so a listing that is still in flight is dropped.
 				_currentPath = null;
 				_items.Clear();
 				NotifyDataSetInvalidated();
@@ -437,13 +436,13 @@ namespace Dravevik.Fragments.Creation.Customise
 				return items;
 			}
 
-			void OnFetchItems()
+			List<GalleryItem> OnFetchItems(string path)
 			{
-				Benchmark.Start("OnFetchItems: {0}", _currentPath);
+				Benchmark.Start("OnFetchItems: {0}", path);
 				List<GalleryItem> items = new List<GalleryItem>();
-				// This runs on a worker thread. _items is replaced only at the end, but the
-				// replacement happens off the UI thread while the adapter may still be read.
-				switch (_currentPath)
+				// This runs on a worker thread, so it builds its own list; _items is replaced in
+				// OnFetchItemsUpdate, on the UI thread that the adapter is read from.
+				switch (path)
 				{
 					case RootPath:
 						int videosCount = 0;
@@ -460,14 +459,13 @@ namespace Dravevik.Fragments.Creation.Customise
 								videosCount += Directory.EnumerateFiles(root, "*.*", SearchOption.AllDirectories)
 								                        .Count(f => (new FileInfo(f).Attributes & FileAttributes.Hidden) == 0 && Constants.GalleryMediaVideoExtensions.Any(ext => f.EndsWith(ext, StringComparison.OrdinalIgnoreCase)));
 								// Despite the name, this is the first match in enumeration order,
-								// not the newest file. A later root that has no match still
-								// overwrites it with null.
+								// not the newest file. A later root that has no match keeps it.
 								recentVideo = Directory.EnumerateFiles(root, "*.*", SearchOption.AllDirectories)
-								                       .FirstOrDefault(f => Constants.GalleryMediaVideoExtensions.Any(ext => f.EndsWith(ext, StringComparison.OrdinalIgnoreCase)));
+								                       .FirstOrDefault(f => Constants.GalleryMediaVideoExtensions.Any(ext => f.EndsWith(ext, StringComparison.OrdinalIgnoreCase))) ?? recentVideo;
 								imagesCount += Directory.EnumerateFiles(root, "*.*", SearchOption.AllDirectories)
 								                        .Count(f => Constants.GalleryMediaImageExtensions.Any(ext => f.EndsWith(ext, StringComparison.OrdinalIgnoreCase)));
 								recentImage = Directory.EnumerateFiles(root, "*.*", SearchOption.AllDirectories)
-								                       .FirstOrDefault(f => Constants.GalleryMediaImageExtensions.Any(ext => f.EndsWith(ext, StringComparison.OrdinalIgnoreCase)));
+								                       .FirstOrDefault(f => Constants.GalleryMediaImageExtensions.Any(ext => f.EndsWith(ext, StringComparison.OrdinalIgnoreCase))) ?? recentImage;
 							}
 						}
 						// Only "All Videos" is added here. The image count is computed, but no
@@ -500,17 +498,23 @@ namespace Dravevik.Fragments.Creation.Customise
 						items.Sort((x, y) => x.CreatedAt.CompareTo(y.CreatedAt));
 						break;
 					default:
-						items.AddRange(FindMedia(_currentPath));
+						items.AddRange(FindMedia(path));
 						items.Sort();
 						break;
 				}
-				Benchmark.Finish("OnFetchItems: {0}", _currentPath);
-				_items.Clear();
-				_items.AddRange(items);
+				Benchmark.Finish("OnFetchItems: {0}", path);
+				return items;
 			}
 
-			void OnFetchItemsUpdate()
+			void OnFetchItemsUpdate(string path, Task<List<GalleryItem>> task)
 			{
+				// A listing of a path left since, or of a failed scan, is not shown.
+				if (path != _currentPath || task.IsFaulted)
+				{
+					return;
+				}
+				_items.Clear();
+				_items.AddRange(task.Result);
 				// The selection is dropped because the new listing holds new item instances that
 				// cannot equal the old one.
 				_selectedItem = null;
