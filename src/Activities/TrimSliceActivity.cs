@@ -96,8 +96,8 @@ namespace Dravevik.Activities
                 var transaction = SupportFragmentManager.BeginTransaction();
                 // Nothing is added to the back stack, so the history argument has no effect and
                 // back is left to the fragment and activity.
-                transaction.Replace(Resource.Id.activity_trim_fragment_container, fragment);
                 transaction.SetCustomAnimations(Resource.Animation.slide_in_right, Resource.Animation.slide_out_left);
+                transaction.Replace(Resource.Id.activity_trim_fragment_container, fragment);
                 transaction.Commit();
             }
         }

@@ -192,6 +192,7 @@ namespace Dravevik.Widgets {
 
 			_holder.RemoveCallback (this);
 			_holder = null;
+			_surfaceCreated = false;
 		}
 
 		/// <summary>
@@ -199,6 +200,7 @@ namespace Dravevik.Widgets {
 		/// </summary>
 		protected override void OnDetachedFromWindow () {
 			base.OnDetachedFromWindow();
+			_viewAttached = false;
 
 			// Remove callback on surface
 			if (_holder != null) {

@@ -90,6 +90,7 @@ namespace Dravevik.Widgets {
 							if (VideoCaptureStopped != null) { 
 								VideoCaptureStopped (this, null);
 							}
+							_triggered = false;
 						}
 					} else if (ImageCapture != null) {
 						ImageCapture (this, EventArgs.Empty);
@@ -131,6 +132,7 @@ namespace Dravevik.Widgets {
 					if (VideoCaptureStopped != null) {
 						VideoCaptureStopped (this, null);
 					}
+					_triggered = false;
 
 					return;
 				}

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -34,8 +35,17 @@ namespace Dravevik.Tests
                 Assert.True(SpinWait.SpinUntil(() => phone.Screen.Contains("LabelTrimFrom \"00:02.0\""), 5000), phone.Screen);
                 Assert.Contains("LabelTrimTo \"00:05.0\"", phone.Screen);
 
-                phone.Device.Menu("ActionDone");
-                Assert.True(phone.Device.Wait("customise_window", 60));
+                // A phone whose locale writes a decimal comma renders the clip all the same.
+                CultureInfo.DefaultThreadCurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+                try
+                {
+                    phone.Device.Menu("ActionDone");
+                    Assert.True(phone.Device.Wait("customise_window", 60));
+                }
+                finally
+                {
+                    CultureInfo.DefaultThreadCurrentCulture = null;
+                }
                 var slice = phone.Sequence.Words[0].SelectedSlice;
                 Assert.Equal(SliceModel.SliceType.UserEditedVideo, slice.Type);
                 Assert.True(File.Exists(slice.ThumbnailPath));
@@ -69,6 +79,25 @@ namespace Dravevik.Tests
                 Assert.True(phone.Device.Wait("VideoSeeker"));
                 var recording = Directory.GetFiles(Path.Combine(phone.Device.SdcardPath, "Dravevik", "Recordings"), "*Recording.mp4").Single();
                 Assert.Matches("duration=(4\\.[6-9]|5\\.)", Run("ffprobe", "-v error -show_entries format=duration -of compact " + recording));
+
+                // With the camera held by another app, a hold shows the failure, and a hold after
+                // closing it reaches the camera again.
+                var busy = Android.Hardware.Camera.Open(0);
+                try
+                {
+                    phone.Device.Back();
+                    Assert.True(phone.Device.Wait("camera_record_button"));
+                    for (var hold = 0; hold < 2; hold++)
+                    {
+                        phone.Device.Hold("camera_record_button", 5000);
+                        Assert.True(phone.Device.Wait("gift_pop_up_ok_button", 5), phone.Screen);
+                        phone.Device.Tap("gift_pop_up_ok_button");
+                    }
+                }
+                finally
+                {
+                    busy.Release();
+                }
             }
         }
 

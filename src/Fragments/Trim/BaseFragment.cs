@@ -55,10 +55,10 @@ namespace Dravevik.Fragments.Trim
                     _slice = parcel.Content;
                 }
 
-                // Missing keys read as 0, so a fresh bundle gives Scale 0 rather than the
-                // constructor's 1.0.
+                // Missing keys keep the constructor's values, so a bundle with no trim keys gives
+                // Scale 1.0.
                 _data = new TrimData();
-                _data.Scale = arguments.GetFloat("trimdata_scale");
+                _data.Scale = arguments.GetFloat("trimdata_scale", _data.Scale);
                 _data.Offset = arguments.GetFloat("trimdata_offset");
                 _data.X = arguments.GetInt("trimdata_x");
                 _data.Y = arguments.GetInt("trimdata_y");

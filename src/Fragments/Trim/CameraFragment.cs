@@ -30,6 +30,7 @@ namespace Dravevik.Fragments.Trim {
 		private MediaRecorder _recorder;
 		private string _path;
 		private DateTime _recorderStartedAt;
+		private Task _recorderTask;
 
 		#region Setup Stuff
 
@@ -104,10 +105,9 @@ namespace Dravevik.Fragments.Trim {
 				Directory.CreateDirectory (Path.Combine (Android.OS.Environment.ExternalStorageDirectory.AbsolutePath, "Dravevik", "Recordings"));
 			}
 					
-			// The name has minute precision, e.g. 14:05 on 3 March gives "1405-0303-Picture.jpg".
-			// Two pictures in the same minute share a name, and FileMode.Create overwrites the
-			// earlier file.
-			_path = Path.Combine (Android.OS.Environment.ExternalStorageDirectory.AbsolutePath, "Dravevik", "Recordings", DateTime.Now.ToString ("HHmm-ddMM-") + "Picture.jpg");
+			// The name has second precision, e.g. 14:05:09 on 3 March gives "140509-0303-Picture.jpg",
+			// so pictures taken in the same minute keep their own files.
+			_path = Path.Combine (Android.OS.Environment.ExternalStorageDirectory.AbsolutePath, "Dravevik", "Recordings", DateTime.Now.ToString ("HHmmss-ddMM-") + "Picture.jpg");
 
 			// Rotate image to portrait (REALLY?, THIS IS NECESSARY? FFS ANDROID)
 			Bitmap bitmap = BitmapFactory.DecodeByteArray (data, 0, data.Length);
@@ -182,49 +182,49 @@ namespace Dravevik.Fragments.Trim {
 				_recorder = null;
 			}
 
-			Task.Factory.StartNew (() => {
-				// Get output path
-				_path = Path.Combine(Android.OS.Environment.ExternalStorageDirectory.AbsolutePath, "Dravevik", "Recordings", DateTime.Now.ToString ("HHmm-ddMM-") + "Recording.mp4" );
-				string directory = System.IO.Path.GetDirectoryName (_path);
-				if (!Directory.Exists (directory)) {
-					Directory.CreateDirectory (directory);
-				}
-
-				// Unlock must come before SetCamera so MediaRecorder can drive the camera.
-				// OnVideoCaptureStopped locks it again after releasing the recorder.
-				_cameraView.Camera.Unlock();
-
-				// Obtain camscorder profile
-				CamcorderProfile profile = CamcorderProfile.Get (CamcorderQuality.Q720p);
-				if (profile == null) {
-					profile = CamcorderProfile.Get (CamcorderQuality.Q480p);
-				}
-
-				// Setup media recorder
-				_recorder = new MediaRecorder ();
-				// MediaRecorder requires this order: source, then output format, then encoder and
-				// size, all before Prepare. Otherwise it throws IllegalStateException.
-				_recorder.SetCamera (_cameraView.Camera);
-				_recorder.SetVideoSource (VideoSource.Camera);
-				_recorder.SetOutputFormat (OutputFormat.Mpeg4);
-				_recorder.SetVideoEncoder (VideoEncoder.H264);
-				_recorder.SetVideoEncodingBitRate (profile.VideoBitRate);
-				_recorder.SetVideoFrameRate (profile.VideoFrameRate);
-				_recorder.SetVideoSize (profile.VideoFrameWidth, profile.VideoFrameHeight);
-				_recorder.SetOutputFile (_path);
-				// 120000 ms is the 2 minute cap.
-				_recorder.SetMaxDuration (120000);
-				// This only writes a rotation hint into the MP4; the frames themselves are not
-				// turned.
-				if (_cameraView.Direction == CameraFacing.Front) {
-					_recorder.SetOrientationHint(270);
-				} else {
-					_recorder.SetOrientationHint(90);
-				}
-
-				// If Prepare or Start fails, the recorder is released and nulled, so the stop
-				// handler and the status loop see no recording.
+			_recorderTask = Task.Factory.StartNew (() => {
+				// If any step fails, the recorder is released and nulled and the camera locked again,
+				// so the stop handler and the status loop see no recording.
 				try {
+					// Get output path
+					_path = Path.Combine(Android.OS.Environment.ExternalStorageDirectory.AbsolutePath, "Dravevik", "Recordings", DateTime.Now.ToString ("HHmmss-ddMM-") + "Recording.mp4" );
+					string directory = System.IO.Path.GetDirectoryName (_path);
+					if (!Directory.Exists (directory)) {
+						Directory.CreateDirectory (directory);
+					}
+
+					// Unlock must come before SetCamera so MediaRecorder can drive the camera.
+					// OnVideoCaptureStopped locks it again after releasing the recorder.
+					_cameraView.Camera.Unlock();
+
+					// Obtain camscorder profile
+					CamcorderProfile profile = CamcorderProfile.Get (CamcorderQuality.Q720p);
+					if (profile == null) {
+						profile = CamcorderProfile.Get (CamcorderQuality.Q480p);
+					}
+
+					// Setup media recorder
+					_recorder = new MediaRecorder ();
+					// MediaRecorder requires this order: source, then output format, then encoder and
+					// size, all before Prepare. Otherwise it throws IllegalStateException.
+					_recorder.SetCamera (_cameraView.Camera);
+					_recorder.SetVideoSource (VideoSource.Camera);
+					_recorder.SetOutputFormat (OutputFormat.Mpeg4);
+					_recorder.SetVideoEncoder (VideoEncoder.H264);
+					_recorder.SetVideoEncodingBitRate (profile.VideoBitRate);
+					_recorder.SetVideoFrameRate (profile.VideoFrameRate);
+					_recorder.SetVideoSize (profile.VideoFrameWidth, profile.VideoFrameHeight);
+					_recorder.SetOutputFile (_path);
+					// 120000 ms is the 2 minute cap.
+					_recorder.SetMaxDuration (120000);
+					// This only writes a rotation hint into the MP4; the frames themselves are not
+					// turned.
+					if (_cameraView.Direction == CameraFacing.Front) {
+						_recorder.SetOrientationHint(270);
+					} else {
+						_recorder.SetOrientationHint(90);
+					}
+
 					// Start recording video
 					_recorder.Prepare ();
 					_recorder.Start ();
@@ -236,8 +236,13 @@ namespace Dravevik.Fragments.Trim {
 					_recordStatusTextView.PostDelayed(OnUpdateRecordStatusInterval, UpdateStatusInterval);
 				} catch (Exception ex) {
 					Global.Tracker.ReportException (Tracker.Severity.Warning, ex, null);
-					_recorder.Release ();
-					_recorder = null;
+					if (_recorder != null) {
+						_recorder.Release ();
+						_recorder = null;
+					}
+					if (_cameraView.Camera != null) {
+						_cameraView.Camera.Lock ();
+					}
 
 					// Show info
 					Activity.RunOnUiThread (() => {
@@ -286,17 +291,25 @@ namespace Dravevik.Fragments.Trim {
 		/// Handle stop capturing a video
 		/// </summary>
 		private void OnVideoCaptureStopped (object sender, EventArgs e) {
-			// _recorder is null if the start failed or the stop was already handled. RecordButton
-			// can raise VideoCaptureStopped twice, and the second call does nothing.
+			// The recorder is set up on a task; waiting for it means a recorder seen here has started.
+			if (_recorderTask != null) {
+				_recorderTask.Wait ();
+			}
+
+			// _recorder is null if the start failed or the stop was already handled.
 			if (_recorder != null) {
-				_recorder.Stop ();
+				try {
+					_recorder.Stop ();
+				} catch (Java.Lang.RuntimeException) {
+					// Stop throws when no frame was recorded; the unusable file is not used below.
+				}
 				_recorder.Release ();
 				_recorder = null;
 
 				_cameraView.Camera.Lock();
 
 				// Minimum file size 10Kb
-				if (new FileInfo (_path).Length > 10240) {
+				if (File.Exists (_path) && new FileInfo (_path).Length > 10240) {
 					// Create slice
 					_slice = new SliceModel ();
 					_slice.LocalPath = _path;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
@@ -11,6 +12,7 @@ using Android.Widget;
 using Dravevik.Data;
 using Dravevik.Media;
 using Dravevik.Models.Creation;
+using Dravevik.Net;
 
 namespace Dravevik.Fragments.Trim
 {
@@ -37,8 +39,17 @@ namespace Dravevik.Fragments.Trim
             base.OnCreate(savedInstanceState);
             _mixer = new Mixer();
 
-            // Rendering starts as soon as the fragment is created, on a worker thread.
-            Task.Run(() => OnBuildSlice());
+            // Rendering starts as soon as the fragment is created, on a worker thread. A failure is
+            // reported and ends the activity with no result.
+            Task.Run(() => OnBuildSlice()).ContinueWith(task =>
+            {
+                Global.Tracker.ReportException(Tracker.Severity.Error, task.Exception);
+                if (Activity != null)
+                {
+                    Activity.SetResult(Result.Canceled);
+                    Activity.Finish();
+                }
+            }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         /// <summary>
@@ -102,9 +113,8 @@ namespace Dravevik.Fragments.Trim
 
             args.Add("-ss");
             // -ss and -t placed before -i seek the input: the clip starts at Offset and lasts 3
-            // seconds. "N4" formats with the current culture, so a comma decimal separator could
-            // end up here.
-            args.Add(_data.Offset.ToString("N4"));
+            // seconds. The invariant culture keeps a decimal point and no group separator.
+            args.Add(_data.Offset.ToString("F4", CultureInfo.InvariantCulture));
             args.Add("-t");
             args.Add("3");
             args.Add("-i");
@@ -116,7 +126,7 @@ namespace Dravevik.Fragments.Trim
             args.Add("-vf");
             // Scale first, then the optional transpose, then crop. For example, Scale 1 with a
             // 1920x1080 crop at 0:0 keeps the full frame.
-            args.Add(string.Format("[in]scale=iw*{0:N2}:ih*{0:N2}{5},crop={1}:{2}:{3}:{4}[out]", _data.Scale, width, height, x, y, transpose));
+            args.Add(string.Format(CultureInfo.InvariantCulture, "[in]scale=iw*{0:N2}:ih*{0:N2}{5},crop={1}:{2}:{3}:{4}[out]", _data.Scale, width, height, x, y, transpose));
             // Drops the audio and the metadata, so rotation is carried only by the transpose
             // filter.
             args.Add("-an");
@@ -125,7 +135,10 @@ namespace Dravevik.Fragments.Trim
             args.Add("-y");
             args.Add(outputFile);
 
-            _mixer.Execute(args.ToArray());
+            if (_mixer.Execute(args.ToArray()) != Mixer.SuccessResultCode)
+            {
+                throw new InvalidOperationException("FFmpeg could not render the slice.");
+            }
 
             // From here on the slice points at the rendered file.
             _slice.LocalPath = outputFile;
@@ -134,12 +147,19 @@ namespace Dravevik.Fragments.Trim
             // The thumbnail is taken from the first frame of the rendered output.
             int result = _mixer.Execute("-ss", "0", "-i", outputFile, "-vframes", "1", "-y", _slice.ThumbnailPath);
 
-            // The result goes back through the activity's own intent; these calls run on the
-            // worker thread.
-            var intent = Activity.Intent;
-            intent.PutExtra(BundleSlice, new SliceParcel(_slice));
-            Activity.SetResult(Result.Ok, intent);
-            Activity.Finish();
+            // The result goes back through the activity's own intent, on the UI thread, unless the
+            // fragment has already left its activity.
+            var activity = Activity;
+            if (activity != null)
+            {
+                activity.RunOnUiThread(() =>
+                {
+                    var intent = activity.Intent;
+                    intent.PutExtra(BundleSlice, new SliceParcel(_slice));
+                    activity.SetResult(Result.Ok, intent);
+                    activity.Finish();
+                });
+            }
         }
     }
 }

@@ -185,8 +185,8 @@ namespace Dravevik.Fragments.Trim
                           _videoView.TranslationX, _videoView.TranslationY,
                           _videoView.LayoutParameters.Width, _videoView.LayoutParameters.Height);
 
-            // Int division: LayoutParameters.Width / _data.Width truncates, often to 0 or 1.
-            _videoView.TranslationX -= _videoView.LayoutParameters.Width / _data.Width * _data.X;
+            // Float division, so the displayed pixels per cropped pixel keep their fraction.
+            _videoView.TranslationX -= (float)_videoView.LayoutParameters.Width / _data.Width * _data.X;
             _videoView.TranslationY = (_videoView.Parent as View).Height / 2 - _videoView.Height / 2;
 
             _videoView.ViewTreeObserver.RemoveOnGlobalLayoutListener(this);
@@ -197,7 +197,7 @@ namespace Dravevik.Fragments.Trim
         /// </summary>
         public bool OnTouch(View sender, MotionEvent e)
         {
-            switch (e.Action)
+            switch (e.ActionMasked)
             {
                 case MotionEventActions.Down:
                     _activeTouchPointer = e.GetPointerId(0);

@@ -267,6 +267,7 @@ namespace Android.OS
         public int GetInt(string key, int defaultValue) { return Get(key, defaultValue); }
         public void PutFloat(string key, float value) { Put(key, value); }
         public float GetFloat(string key) { return Get(key, 0f); }
+        public float GetFloat(string key, float defaultValue) { return Get(key, defaultValue); }
         public void PutBoolean(string key, bool value) { Put(key, value); }
         public bool GetBoolean(string key, bool defaultValue) { return Get(key, defaultValue); }
         public void PutStringArray(string key, string[] value) { Put(key, value); }
