@@ -65,7 +65,8 @@ namespace Dravevik.Tests
                 Assert.Contains("[Camera] open 1 (front)", phone.Output.ToString());
 
                 phone.Device.Tap("camera_record_button");
-                Assert.True(phone.Device.Wait("BackgroundImageView"));
+                phone.Device.Tap("camera_record_button");
+                Assert.True(phone.Device.Wait("BackgroundImageView"), phone.Screen);
                 phone.Device.Menu("ActionDone");
                 Assert.True(phone.Device.Wait("customise_window", 60));
                 var slice = phone.Sequence.Words[0].SelectedSlice;

@@ -166,8 +166,12 @@ namespace Dravevik.Fragments.Trim {
 		/// </summary>
 		private void OnImageCapture (object sender, EventArgs e) {
 			// The shutter callback is this fragment and the JPEG arrives in OnPictureTaken. No raw
-			// image is requested.
-			_cameraView.Camera.TakePicture (this, null, this);
+			// image is requested. A tap while a picture is under way makes TakePicture throw; that
+			// picture goes on.
+			try {
+				_cameraView.Camera.TakePicture (this, null, this);
+			} catch (Java.Lang.RuntimeException) {
+			}
 		}
 
 		/// <summary>
