@@ -75,8 +75,8 @@ namespace Dravevik.Widgets
 			get { return _source; }
 			set
 			{
-				// Cancels a not-yet-started fetch; one already running still completes and sets
-				// its bitmap.
+				// Cancels a not-yet-started fetch; one already running still completes, but sets
+				// its bitmap only if the view still shows its path.
 				if (_cancellationToken != null)
 					_cancellationToken.Cancel();
 				_source = value;
@@ -119,6 +119,7 @@ namespace Dravevik.Widgets
 			TypedArray a = Context.Theme.ObtainStyledAttributes(attrs, Resource.Styleable.BackgroundImageView, defStyle, 0);
 
 			_defaultSource = a.GetDrawable(Resource.Styleable.BackgroundImageView_DefaultSource);
+			a.Recycle();
 		}
 
 		protected override void OnAttachedToWindow()
@@ -131,8 +132,8 @@ namespace Dravevik.Widgets
 
 		protected override void OnDetachedFromWindow()
 		{
-			// Recycling before detaching frees the bitmap; _previousPath is cleared so the same
-			// path reloads when the view returns.
+			// Recycling before detaching frees the bitmap and takes it off the view; _previousPath
+			// is cleared so the same path reloads when the view returns.
 			RecycleView();
 			base.OnDetachedFromWindow();
 		}
@@ -142,7 +143,10 @@ namespace Dravevik.Widgets
 			// If it is a bitmap currently being built, do not recycle, but still return
 			BitmapDrawable drawable = Drawable as BitmapDrawable;
 			if (drawable != null && drawable.Bitmap != null && !drawable.Bitmap.IsRecycled && !__buildingCache.ContainsValue(drawable.Bitmap))
+			{
 				drawable.Bitmap.Recycle();
+				SetImageDrawable(_defaultSource);
+			}
 			
 			_previousPath = null;
 
@@ -183,8 +187,9 @@ namespace Dravevik.Widgets
 			if (bitmap == null) bitmap = _source();
 			EnvironmentHelper.PrintMemoryUsage();
 			// Recorded even when the bitmap is null, so a failed build of this path is not
-			// retried.
-			_previousPath = path;
+			// retried; a fetch overtaken by a new path records nothing.
+			if (path == _path)
+				_previousPath = path;
 
 			// Apply the result
 			if (bitmap != null) 
@@ -192,7 +197,7 @@ namespace Dravevik.Widgets
 				if (((App)Android.App.Application.Context.ApplicationContext).Activity != null) {
 					((App)Android.App.Application.Context.ApplicationContext).Activity.RunOnUiThread (() => {
 						
-						if (bitmap != null)
+						if (bitmap != null && path == _path)
 							SetImageBitmap (bitmap);
 					});
 				}

@@ -129,6 +129,7 @@ namespace Dravevik.Widgets
             var attributes = Context.Theme.ObtainStyledAttributes(attrs, Resource.Styleable.EditorDrawer, defStyle, 0);
             AvailableHeight = attributes.GetDimensionPixelSize(Resource.Styleable.EditorDrawer_availableHeight, -1);
             MaximumHeight = attributes.GetDimensionPixelSize(Resource.Styleable.EditorDrawer_maximumHeight, 500);
+            attributes.Recycle();
         }
 
         protected override void OnMeasure(int widthMeasureSpec, int heightMeasureSpec)
@@ -154,7 +155,7 @@ namespace Dravevik.Widgets
                 // The closed height comes from the toolbar's own measurement, so the toolbar must
                 // be assigned before the first layout pass.
                 MeasureChild(_toolbar, widthMeasureSpec, heightMeasureSpec);
-                height = _toolbar.MeasuredHeightAndState;
+                height = _toolbar.MeasuredHeight;
             }
 
             base.OnMeasure(widthMeasureSpec, MeasureSpec.MakeMeasureSpec(height, MeasureSpecMode.Exactly));

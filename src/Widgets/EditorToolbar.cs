@@ -89,6 +89,12 @@ namespace Dravevik.Widgets
             _indicatorPaint     = new Paint();
             _indicatorPaint.Color = Resources.GetColor(Resource.Color.colorAccent);
 
+            // A scroll view holds one child, so a toolbar attached again replaces its old layout.
+            if (_layout != null)
+            {
+                RemoveView(_layout);
+            }
+
             _layout = new LinearLayout(Context);
             _layout.LayoutParameters    = new FrameLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent,
                                                                             ViewGroup.LayoutParams.WrapContent);
@@ -192,9 +198,11 @@ namespace Dravevik.Widgets
             var adapter = (EditorToolbarAdapter)_viewPager.Adapter;
 
             // Notifies the fragment of the page being left before the selection changes, then the
-            // newly shown one, so the two calls always come in that order.
+            // newly shown one, so the two calls always come in that order, and only when the page
+            // changes.
+            bool changed = position != _selectedPosition;
             var lastFragment = adapter.GetToolbarFragment(_selectedPosition + 1);
-            if (lastFragment != null)
+            if (lastFragment != null && changed)
             {
                 lastFragment.OnViewDisappeared();
             }
@@ -203,7 +211,7 @@ namespace Dravevik.Widgets
             _selectedOffset = offset;
 
             var fragment = adapter.GetToolbarFragment(_selectedPosition + 1);
-            if (fragment != null)
+            if (fragment != null && changed)
             {
                 fragment.OnViewAppeared();
             }
@@ -255,7 +263,8 @@ namespace Dravevik.Widgets
                 return;
             }
 
-            View selectedView = _layout.GetChildAt(position);
+            // Tabs are the page index + 1.
+            View selectedView = _layout.GetChildAt(position + 1);
             if (selectedView != null)
             {
                 int newScrollX = selectedView.Left + offset;

@@ -33,9 +33,10 @@ namespace Dravevik.Widgets
             set
             {
                 _source = value;
-                // Setting Source starts a fetch at once on a worker thread, so Path must already
-                // hold the cache location before Source is assigned.
-                Task.Run(() => FetchSource());
+                // Setting Source starts a fetch at once; it awaits the download and then plays on
+                // the UI thread, so Path must already hold the cache location before Source is
+                // assigned.
+                FetchSource();
             }
         }
 
@@ -62,7 +63,16 @@ namespace Dravevik.Widgets
             // the cache path.
             if (Global.Cache.Exists(_cachePath) == false)
             {
-                await _source();
+                try
+                {
+                    await _source();
+                }
+                catch (Exception e)
+                {
+                    // A failed download leaves the view without a player instead of crashing.
+                    Console.WriteLine("Failed to fetch {0}: {1}", _cachePath, e.Message);
+                    return;
+                }
             }
 
             // Playback starts from the cache path whether or not a fetch took place.

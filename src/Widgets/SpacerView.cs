@@ -50,6 +50,7 @@ namespace Dravevik.Widgets
             var attributes = Context.Theme.ObtainStyledAttributes(attrs, Resource.Styleable.SpacerView, defStyle, 0);
             Percentage  = attributes.GetFloat(Resource.Styleable.SpacerView_percentage, 0);
             Orientation = EnumHelper.Parse<OrientationMode>(attributes.GetString(Resource.Styleable.SpacerView_orientation));
+            attributes.Recycle();
         }
 
         protected override void OnAttachedToWindow()
@@ -59,8 +60,8 @@ namespace Dravevik.Widgets
             if (Parent is ViewGroup)
             {
                 var view = (ViewGroup)((View)Parent);
-                // Takes the view that follows this one in the parent. If it is null, OnMeasure
-                // fails, since it reads _sibling unconditionally.
+                // Takes the view that follows this one in the parent. Without one (the spacer is
+                // the last child), OnMeasure takes the sibling's size as zero.
                 _sibling = view.GetChildAt((view.IndexOfChild((View)this) + 1));
                 if (_sibling != null)
                 {
@@ -74,7 +75,7 @@ namespace Dravevik.Widgets
             if (Orientation == OrientationMode.Horizontal)
             {
                 int width = MeasureSpec.GetSize(widthMeasureSpec);
-                int siblingWidth = _sibling.Width / 2;
+                int siblingWidth = _sibling != null ? _sibling.Width / 2 : 0;
                 // Example: width 1000, Percentage 30, sibling 200 wide gives 300 - 100 = 200. If
                 // the result is negative it is not clamped.
                 widthMeasureSpec  = MeasureSpec.MakeMeasureSpec((int)((width * (Percentage / 100.0f)) - siblingWidth), MeasureSpecMode.Exactly);
@@ -82,7 +83,7 @@ namespace Dravevik.Widgets
             else
             {
                 int height = MeasureSpec.GetSize(heightMeasureSpec);
-                int siblingHeight = _sibling.Height / 2;
+                int siblingHeight = _sibling != null ? _sibling.Height / 2 : 0;
                 heightMeasureSpec = MeasureSpec.MakeMeasureSpec((int)((height * (Percentage / 100.0f)) - siblingHeight), MeasureSpecMode.Exactly);
             }
             base.OnMeasure(widthMeasureSpec, heightMeasureSpec);

@@ -65,12 +65,22 @@ namespace Dravevik.Widgets
 				_path = value;
 
 				// Before attach there is no container. OnGlobalLayout starts the fetch later
-				// instead. This path runs without a new cancellation token.
+				// instead. A fetch still running for the previous path is cancelled first.
 				if (_container != null) {
+					if (_cancellationToken != null) {
+						_cancellationToken.Cancel ();
+					}
+
+					_cancellationToken = new CancellationTokenSource ();
+					var token = _cancellationToken.Token;
+
 					Task.Run (() => 
 					{
-						FetchFrames ();				
-					});
+						FetchFrames (token);				
+					}, token);
+
+					RemoveCallbacks (OnInterval);
+					OnInterval ();
 				}
 			}
 		}	
@@ -94,6 +104,12 @@ namespace Dravevik.Widgets
 		protected override void OnAttachedToWindow ()
 		{
 			base.OnAttachedToWindow ();
+
+			// A view attached again drops the strip it built before, so it is not shown twice.
+			if (_scrollView != null) {
+				base.RemoveView (_scrollView);
+				base.RemoveView (_handle);
+			}
 
 			_mixer = new Mixer ();
 			IsFFmpegRunning = false;
@@ -138,6 +154,7 @@ namespace Dravevik.Widgets
 				_cancellationToken.Cancel ();				
 			}
 
+			RemoveCallbacks (OnInterval);
 			base.OnDetachedFromWindow ();
 		}
 
@@ -152,14 +169,16 @@ namespace Dravevik.Widgets
 					}
 
 					_cancellationToken = new CancellationTokenSource ();
+					var token = _cancellationToken.Token;
 
 					Task.Run (() => 
 					{
-						FetchFrames ();				
-					}, _cancellationToken.Token);
+						FetchFrames (token);				
+					}, token);
 
 					// Starts polling the scroll position every 100 ms. The poll keeps posting
-					// itself and is never removed here.
+					// itself until the view is detached or a new path restarts it.
+					RemoveCallbacks (OnInterval);
 					OnInterval ();
 				}
 			}
@@ -199,18 +218,22 @@ namespace Dravevik.Widgets
 			return false;
 		}
 
-		private void FetchFrames ()
+		private void FetchFrames (CancellationToken token)
 		{
 			var metadataRetriever = new MediaMetadataRetriever ();
-			metadataRetriever.SetDataSource (_path);
+			long fDuration;
+			int rotation;
+			try {
+				metadataRetriever.SetDataSource (_path);
 
-			var durationString = metadataRetriever.ExtractMetadata (MetadataKey.Duration);			
-			// Duration metadata is in milliseconds. Integer division drops the part-second, so a
-			// 9.8 s clip yields 9 thumbnails.
-			var fDuration = long.Parse (durationString) / 1000;
-			var rotation = int.Parse (metadataRetriever.ExtractMetadata (MetadataKey.VideoRotation));
-
-			metadataRetriever.Release ();
+				var durationString = metadataRetriever.ExtractMetadata (MetadataKey.Duration);			
+				// Duration metadata is in milliseconds. Integer division drops the part-second, so a
+				// 9.8 s clip yields 9 thumbnails.
+				fDuration = long.Parse (durationString) / 1000;
+				rotation = int.Parse (metadataRetriever.ExtractMetadata (MetadataKey.VideoRotation));
+			} finally {
+				metadataRetriever.Release ();
+			}
 
 			// The window is 3 times the height (15/5). The spacer centres the first frame in it.
 			// Example: Width 1080, Height 150 gives a window of 450 and a spacer of 315.
@@ -225,11 +248,11 @@ namespace Dravevik.Widgets
 				_container.AddView (_itemProgressBar);
 			});
 
-			// The loop checks cancellation once per frame, so a capture already under way still
-			// finishes.
+			// The loop checks this fetch's own cancellation once per frame, so a capture already
+			// under way still finishes but is not added.
 			for (var i = 0; i < Math.Min (fDuration, 15); i++) {
-				if (_cancellationToken != null && _cancellationToken.IsCancellationRequested) {
-					break;
+				if (token.IsCancellationRequested) {
+					return;
 				}
 
 				IsFFmpegRunning = true;
@@ -255,7 +278,9 @@ namespace Dravevik.Widgets
 					{
 						// Inserting before the last child keeps the spinner cell at the end while
 						// frames arrive.
-						_container.AddView (layout, _container.ChildCount - 1);
+						if (!token.IsCancellationRequested) {
+							_container.AddView (layout, _container.ChildCount - 1);
+						}
 					});
 				}
 

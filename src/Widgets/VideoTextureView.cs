@@ -68,6 +68,12 @@ namespace Dravevik.Widgets
 				if (_path != null && _videoView != null) {
 					Console.WriteLine ("Creating MediaPlayer for {0}.", _path);
 
+					// A player made for an earlier path is released before it is replaced.
+					if (_mediaPlayer != null) {
+						_mediaPlayer.Release ();
+						_mediaPlayer = null;
+					}
+
 					try {
 						_mediaPlayer = MediaPlayer.Create (Context, Android.Net.Uri.Parse (_path));
 					} catch (Exception) {

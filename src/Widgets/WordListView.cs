@@ -55,17 +55,20 @@ namespace Dravevik.Widgets
         {            
         }
 
+        /// <summary>
+        /// The content index; _currentPosition keeps its list position, one more for the header.
+        /// </summary>
         public int CurrentPosition
         {
-            get { return _currentPosition; }
+            get { return _currentPosition - 1; }
             set
             {
-                _currentPosition = value;
+                _currentPosition = value + 1;
                 if (_childHeight > 0)
                 {
                     // Before the first layout the value is only stored; LayoutChildren scrolls to
                     // it once the item height is known.
-                    ScrollToItem(_currentPosition + 1, ScollDuration);
+                    ScrollToItem(_currentPosition, ScollDuration);
                 }
             }
         }
@@ -83,8 +86,15 @@ namespace Dravevik.Widgets
             VerticalScrollBarEnabled    = false;
             OnItemClickListener         = this;
 
-            // Headers and footers are added with the adapter removed and then restored, so the
-            // list wraps it in a HeaderViewListAdapter.
+            // Headers and footers are added once, with the adapter removed and then restored, so
+            // the list wraps it in a HeaderViewListAdapter. Attached again, the list is only
+            // sized anew.
+            if (_header != null)
+            {
+                _childHeight            = -1;
+                return;
+            }
+
             var adapter                 = Adapter;
             Adapter                     = null;
             _childHeight                = -1;
@@ -130,7 +140,7 @@ namespace Dravevik.Widgets
 
                     _childHeight = GetChildAt(1).Height;
                    
-                    ScrollToItem(_currentPosition + 1, 0);
+                    ScrollToItem(_currentPosition, 0);
                 }
             }
         }
@@ -165,6 +175,14 @@ namespace Dravevik.Widgets
         {
             if (e.Action == MotionEventActions.Down)
             {
+                // A tracker left by a tap's Up or a cancelled gesture is dropped, so each gesture
+                // starts from its own Down.
+                if (_velocityTracker != null)
+                {
+                    _velocityTracker.Recycle();
+                    _velocityTracker = null;
+                }
+
                 if (_velocityTracker == null)
                 {
                     _velocityTracker    = VelocityTracker.Obtain();
@@ -230,7 +248,7 @@ namespace Dravevik.Widgets
                             }
                         }
                     }
-                    else if (CurrentPosition != (FirstVisiblePosition + 1))
+                    else if (_currentPosition != (FirstVisiblePosition + 1))
                     {
                         ScrollToItem(FirstVisiblePosition + 1, ScollDuration);
                     }
@@ -263,13 +281,18 @@ namespace Dravevik.Widgets
 
         public void OnItemClick(AdapterView parent, View view, int position, long id)
         {
-            // This compares a list position with _currentPosition; _adapter is set only after
-            // ScrollToItem has run with a listener.
+            // This compares a list position with _currentPosition. Content items sit at list
+            // positions 1 to ContentCount, past the header.
+            if (_adapter == null)
+            {
+                _adapter = (Views.WordClipsPagerAdapter)((HeaderViewListAdapter)Adapter).WrappedAdapter;
+            }
+
             if (position == _currentPosition)
             {
                 _adapter.SelectedItemClicked(view);
             }
-            else if (position < _adapter.ContentCount)
+            else if (position <= _adapter.ContentCount)
             {
                 ScrollToItem(position);
             }

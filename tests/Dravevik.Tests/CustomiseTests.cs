@@ -36,6 +36,12 @@ namespace Dravevik.Tests
                 Assert.True(SpinWait.SpinUntil(() => phone.Output.ToString().Contains("[MediaPlayer] play " + saved), 30000));
                 Assert.Contains("GET " + chosen.VideoSDUrl, phone.ServerLog.ToString());
                 Assert.True(File.Exists(saved));
+
+                var list = (Widgets.WordListView)phone.Device.FindView("sentence_card_list");
+                var clips = (Views.WordClipsPagerAdapter)((Android.Widget.HeaderViewListAdapter)list.Adapter).WrappedAdapter;
+                var last = clips[clips.ContentCount - 1];
+                phone.Device.Item("sentence_card_list", clips.ContentCount);
+                Assert.Same(last, word.SelectedSlice);
             }
         }
 

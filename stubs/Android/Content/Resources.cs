@@ -281,6 +281,10 @@ namespace Android.Content.Res
             return index < _values.Length && _values[index] != null ? _resources.Resolve(_values[index]) : null;
         }
 
+        public void Recycle()
+        {
+        }
+
         public int GetInt(int index, int defValue)
         {
             var text = Text(index);

@@ -371,6 +371,12 @@ namespace Android.Views
             return true;
         }
 
+        public bool RemoveCallbacks(Action action)
+        {
+            Android.OS.Looper.MainLooper.Remove(action);
+            return true;
+        }
+
         public void StartAnimation(Android.Views.Animations.Animation animation)
         {
             animation.Run(this);
