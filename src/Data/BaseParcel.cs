@@ -65,7 +65,7 @@ namespace Dravevik.Data
 
             public Java.Lang.Object[] NewArray(int size)
             {
-                return new System.Collections.Generic.List<U>(size).ToArray();
+                return new U[size];
             }
 
             protected override void Dispose(bool disposing)

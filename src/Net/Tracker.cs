@@ -94,10 +94,17 @@ namespace Dravevik.Net
         public void RegisterPushNotifications()
         {
             // Registration runs on a background task and blocks, so it is kept off the caller's
-            // thread.
+            // thread; a failure is reported.
             Task.Run(() =>
             {
-                OnRegisterGoogleCloudMessaging();
+                try
+                {
+                    OnRegisterGoogleCloudMessaging();
+                }
+                catch (Exception e)
+                {
+                    ReportException(Severity.Warning, e);
+                }
             });
         }
 
@@ -163,7 +170,7 @@ namespace Dravevik.Net
                     // The counter is added after the event is sent, so it goes only into the
                     // people increment and the Insights event.
                     data.Add("Number of " + id + " Events", 1);
-                    Global.Tracker.Mixpanel.PeopleAdd(data);
+                    Global.Tracker.Mixpanel.PeopleAdd(new Dictionary<string, object> { { "Number of " + id + " Events", 1 } });
 
                     // A null value throws on ToString and is caught below.
                     Xamarin.Insights.Track(id, data.ToDictionary(p => p.Key, p => p.Value.ToString()));

@@ -66,8 +66,13 @@ namespace Dravevik.Utils
                 {
                     Global.Tracker.ReportException(Net.Tracker.Severity.Warning, e);
                 }
-                // Removes whichever entry has this name, even if a newer timer replaced this one.
-                __activeBenchmarks.Remove(Name);
+                // Removes the entry only while it is this timer, not a newer one of the same name.
+                lock (__activeBenchmarks)
+                {
+                    BenchmarkHandler active;
+                    if (__activeBenchmarks.TryGetValue(Name, out active) && active == this)
+                        __activeBenchmarks.Remove(Name);
+                }
             }
 
             public void Dispose()
@@ -97,7 +102,7 @@ namespace Dravevik.Utils
         }
 
         /// <summary>
-        /// Not synchronized, yet Stop can run on background tasks through Dispose.
+        /// Locked on every use, as Stop can run on background tasks through Dispose.
         /// </summary>
         static readonly Dictionary<string, BenchmarkHandler> __activeBenchmarks = new Dictionary<string, BenchmarkHandler>();
 
@@ -108,10 +113,13 @@ namespace Dravevik.Utils
 
         public static BenchmarkHandler Start(string name)
         {
-            if(__activeBenchmarks.ContainsKey(name))
-                __activeBenchmarks.Remove(name);
-            // The old timer with the same name is dropped without being stopped.
-            return __activeBenchmarks[name] = new BenchmarkHandler(name);
+            lock (__activeBenchmarks)
+            {
+                if(__activeBenchmarks.ContainsKey(name))
+                    __activeBenchmarks.Remove(name);
+                // The old timer with the same name is dropped without being stopped.
+                return __activeBenchmarks[name] = new BenchmarkHandler(name);
+            }
         }
 
         public static void Finish(string format, params object[] args)
@@ -122,7 +130,12 @@ namespace Dravevik.Utils
         public static void Finish(string name)
         {
             BenchmarkHandler benchmark;
-            if (__activeBenchmarks.TryGetValue(name, out benchmark))
+            bool found;
+            lock (__activeBenchmarks)
+            {
+                found = __activeBenchmarks.TryGetValue(name, out benchmark);
+            }
+            if (found)
             {
                 benchmark.Stop();
             }

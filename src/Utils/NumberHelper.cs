@@ -11,7 +11,7 @@ namespace Dravevik.Utils
 
         public static int RemoveFirst(int value, int count = 1)
         {
-            return value - ((value/(value.ToString().Length*count))*(value.ToString().Length*count));
+            return value % (int)System.Math.Pow(10, System.Math.Max(0, value.ToString().Length - count));
         }
     }
 }

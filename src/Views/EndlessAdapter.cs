@@ -112,7 +112,21 @@ namespace Dravevik.Views
 				});
 
 				// The caller of the endless adapter will handle the fetching code.
-				List<T> result = OnFetchMore().Result;
+				List<T> result;
+				try
+				{
+					result = OnFetchMore().Result;
+				}
+				catch (Exception e)
+				{
+					// A failed fetch is reported and frees the adapter, so the next scroll fetches again.
+					Global.Tracker.ReportException(Net.Tracker.Severity.Warning, e);
+					((App)Android.App.Application.Context.ApplicationContext).Activity.RunOnUiThread(() =>
+					{
+						_fetching = false;
+					});
+					return;
+				}
 
 				((App)Android.App.Application.Context.ApplicationContext).Activity.RunOnUiThread(() =>
 				{

@@ -22,6 +22,15 @@ namespace Dravevik.Tests
                 phone.Device.Swipe("customise_window", 1);
                 Assert.Contains("sentence_card_word \"One\"", phone.Screen);
 
+                var preferences = phone.Device.Preferences(phone.Package);
+                var endpoint = preferences.GetString("DeveloperAPICustomEndpoint", null);
+                preferences.Edit().PutString("DeveloperAPICustomEndpoint", "http://127.0.0.1:9/api/v1").Commit();
+                Preferences.Update(Android.App.Application.Context);
+                phone.Device.Scroll("sentence_card_list", 9);
+                Assert.True(SpinWait.SpinUntil(() => phone.Output.ToString().Contains("[Insights] Report Warning"), 30000));
+                preferences.Edit().PutString("DeveloperAPICustomEndpoint", endpoint).Commit();
+                Preferences.Update(Android.App.Application.Context);
+
                 phone.Device.Scroll("sentence_card_list", 9);
                 Assert.True(SpinWait.SpinUntil(() => phone.ServerLog.ToString().Contains("q=One&limit=5&offset=5"), 30000));
                 Assert.Contains("/api/v1/slices/more {\"word\":\"One\",\"exclude\":[\"a3eaed7dc259e4c5d3eabe8dc700a1b4\",\"slice-one-1\"", phone.ServerLog.ToString());

@@ -73,6 +73,7 @@ namespace Dravevik.Tests
                     Assert.Contains("[Insights] Track \"" + name + "\"", output);
                 }
                 Assert.Contains("[Insights] Time \"Parse Sequence\"", output);
+                Assert.Matches("\\[Mixpanel\\] PeopleAdd [0-9a-f]+ \\{Number of Start Loading Clips Events=1\\}", output);
             }
         }
     }
