@@ -18,14 +18,14 @@ namespace Dravevik.Tests
             using (var phone = new AppDevice().Launch())
             {
                 phone.Parse("One two three four five", "customise_window");
-                phone.Device.Swipe("customise_window", 5);
-                phone.Device.Swipe("customise_window", 1);
-                Assert.Contains("sentence_card_word \"One\"", phone.Screen);
-
                 var preferences = phone.Device.Preferences(phone.Package);
                 var endpoint = preferences.GetString("DeveloperAPICustomEndpoint", null);
                 preferences.Edit().PutString("DeveloperAPICustomEndpoint", "http://127.0.0.1:9/api/v1").Commit();
                 Preferences.Update(Android.App.Application.Context);
+                phone.Device.Swipe("customise_window", 5);
+                phone.Device.Swipe("customise_window", 1);
+                Assert.Contains("sentence_card_word \"One\"", phone.Screen);
+
                 phone.Device.Scroll("sentence_card_list", 9);
                 Assert.True(SpinWait.SpinUntil(() => phone.Output.ToString().Contains("[Insights] Report Warning"), 30000));
                 preferences.Edit().PutString("DeveloperAPICustomEndpoint", endpoint).Commit();
