@@ -42,14 +42,14 @@ namespace Dravevik.Views
 			canvas.DrawColor(Color.Transparent);
 			var now = (int)SystemClock.UptimeMillis();
 			var duration = _movie.Duration();
-			// Time is taken modulo the duration so the animation loops; a zero duration shows
-			// frame 0.
-			var relTime = duration > 0 ? (now - _offset) % duration : 0;
-			// The offset is set after the first frame, so that frame uses the raw uptime.
+			// The offset is set on the first frame, so the animation starts at its beginning.
 			if (_offset == 0)
 			{
 				_offset = now;
 			}
+			// Time is taken modulo the duration so the animation loops; a zero duration shows
+			// frame 0.
+			var relTime = duration > 0 ? (now - _offset) % duration : 0;
 			_movie.SetTime(relTime);
 			_movie.Draw(canvas, 0, 0);
 		}

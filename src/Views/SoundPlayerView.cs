@@ -56,12 +56,13 @@ namespace Dravevik.Views {
         }
 
         /// <summary>
-        /// Children are created on every attach with no removal, so detaching and attaching again
-        /// adds another pair of views.
+        /// Children are created anew on every attach, and the pair from an earlier attach removed.
         /// </summary>
         protected override void OnAttachedToWindow()
         {
             base.OnAttachedToWindow();
+            RemoveView(_loadingLayout);
+            RemoveView(_imageView);
 
             ProgressBar spinner         = new ProgressBar(Context);
             spinner.LayoutParameters   = new LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent, GravityFlags.Center);

@@ -51,12 +51,16 @@ namespace Dravevik.Views
             get { return _viewPager; }
             set
             {
+                if (_viewPager != null)
+                {
+                    _viewPager.PageSelected -= OnViewPagerPageSelected;
+                }
+
                 _viewPager = value;
 
                 if (_viewPager != null)
                 {
-                    // The handler is added on every assignment and never removed, so assigning the
-                    // same pager twice redraws twice per page change.
+                    // The previous pager's handler was removed above, so one redraw per page change.
                     _viewPager.PageSelected += OnViewPagerPageSelected;
                 }
             }
@@ -93,11 +97,11 @@ namespace Dravevik.Views
         /// </summary>
         protected override void OnDraw(Canvas canvas)
         {
-            // The row of dots is centred on the view's middle. With 5 pages, integer division
-            // gives 5/2 = 2, so the first dot sits 2 * 40 = 80 px left of centre.
+            // The row of dots is centred on the view's middle. With 5 pages the first dot sits
+            // (5 - 1) * 40 / 2 = 80 px left of centre, with 4 pages 60 px.
             int y = Height / 2;
             // Requires ViewPager and its Adapter to be set before the first draw.
-            int x = Width / 2 - _viewPager.Adapter.Count / 2 * (CircleRadius + CircleMargin);
+            int x = Width / 2 - (_viewPager.Adapter.Count - 1) * (CircleRadius + CircleMargin) / 2;
 
             for (int i = 0; i < _viewPager.Adapter.Count; i++)
             {
