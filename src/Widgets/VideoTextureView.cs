@@ -159,6 +159,11 @@ namespace Dravevik.Widgets
 		{
 			base.OnAttachedToWindow ();
 
+			// A view attached again drops the children it built before, so they are not shown twice.
+			base.RemoveView (_thumbnailLayout);
+			base.RemoveView (_loadingLayout);
+			base.RemoveView (_videoView);
+
 			var layoutParams = new RelativeLayout.LayoutParams ((int) (Resources.DisplayMetrics.Density * 50), (int) (Resources.DisplayMetrics.Density * 50));
 			layoutParams.AlignWithParent = true;
 			layoutParams.AddRule (LayoutRules.CenterInParent);
