@@ -240,7 +240,7 @@ namespace Dravevik.Views
 				// Plain user images have no video, so they never start playback.
 				if (holder.Slice == _word.SelectedSlice && holder.Slice.Type != SliceModel.SliceType.UserImage)
 				{
-					var path = Global.Cache.FetchPath("creation", "slices", holder.Slice.Id.ToString(), "low.mp4");
+					var path = Global.Cache.FetchPath(Storage.Cache.PackageCreation, Storage.Cache.BundleSlices, holder.Slice.Id.ToString(), "low.mp4");
 					// The same source is already loaded, so it is toggled instead of reloaded.
 					if (holder.Video.MediaPlayer != null && (holder.Video.Path == path || holder.Video.SourcePath == holder.Slice.LocalPath))
 					{

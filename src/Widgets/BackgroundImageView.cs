@@ -174,9 +174,9 @@ namespace Dravevik.Widgets
 				{
 					bitmap = __buildingCache[path];
 				}
-				else if (Global.Cache.Exists("global", "thumbnails", path + ".png"))
+				else if (Global.Cache.Exists(Storage.Cache.PackageGlobal, Storage.Cache.BundleThumbnails, path + ".png"))
 				{
-					using (Stream fs = Global.Cache.Fetch("global", "thumbnails", path + ".png"))
+					using (Stream fs = Global.Cache.Fetch(Storage.Cache.PackageGlobal, Storage.Cache.BundleThumbnails, path + ".png"))
 					{
 						bitmap = BitmapFactory.DecodeStream(fs);							
 					}

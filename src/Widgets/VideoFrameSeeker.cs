@@ -256,7 +256,7 @@ namespace Dravevik.Widgets
 				}
 
 				IsFFmpegRunning = true;
-				var thumbnailPath = Global.Cache.FetchPath ("global", "slices", i + ".png");
+				var thumbnailPath = Global.Cache.FetchPath (Storage.Cache.PackageGlobal, Storage.Cache.BundleSlices, i + ".png");
 
 				// A result of zero means a thumbnail was written. Failed seconds are skipped and
 				// leave no gap.

@@ -37,8 +37,8 @@ namespace Dravevik.Fragments.Creation
             base.OnCreate(savedInstanceState);
 
             // Init
-            _characterCountColor = (int)Resources.GetColor(Resource.Color.dravevik_yellow);
-            _characterCountNegativeColor = (int)Resources.GetColor(Resource.Color.dravevik_red);
+            _characterCountColor = Resources.GetColor(Resource.Color.dravevik_yellow);
+            _characterCountNegativeColor = Resources.GetColor(Resource.Color.dravevik_red);
         }
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
@@ -88,11 +88,11 @@ namespace Dravevik.Fragments.Creation
             Activity.Window.SetSoftInputMode(SoftInput.StateAlwaysVisible | SoftInput.AdjustResize);
             _sentenceEditText.RequestFocus();
 
-            InputMethodManager imm = (InputMethodManager)Context.GetSystemService("input_method");
+            InputMethodManager imm = (InputMethodManager)Context.GetSystemService(Context.InputMethodService);
             imm.ShowSoftInput(_sentenceEditText, ShowFlags.Forced);
 
             // Detect intent
-            if (Activity.Intent.Action == Intent.ActionView && Activity.Intent.Scheme == "dravevik-messenger")
+            if (Activity.Intent.Action == Intent.ActionView && Activity.Intent.Scheme == Constants.SchemeHostname)
             {
                 var uri = Activity.Intent.Data;
                 var sentence = uri.GetQueryParameter("s") ?? "";
@@ -170,11 +170,11 @@ namespace Dravevik.Fragments.Creation
         private void VerifySentence(string text)
         {
             // Text Count
-            int left = 300 - text.Length;
-            _characterCountTextView.Text = string.Format("{0}/{1}", text.Length, 300);
+            int left = Constants.SentenceMaximumLength - text.Length;
+            _characterCountTextView.Text = string.Format("{0}/{1}", text.Length, Constants.SentenceMaximumLength);
             // Integer division truncates: 299 characters gives 99, and over the limit the value
             // passes 100.
-            _characterProgressBar.Progress = 100 * text.Length / 300;
+            _characterProgressBar.Progress = 100 * text.Length / Constants.SentenceMaximumLength;
 
             if (left >= 0)
             {
@@ -183,7 +183,7 @@ namespace Dravevik.Fragments.Creation
 
                 if (_nextMenuItem != null)
                 {
-                    if (text.Length >= 2)
+                    if (text.Length >= Constants.SentenceMinimumLength)
                     {
                         _nextMenuItem.SetEnabled(true);
                     }
@@ -226,7 +226,7 @@ namespace Dravevik.Fragments.Creation
             Activity.Window.SetSoftInputMode(SoftInput.StateAlwaysHidden | SoftInput.AdjustNothing);
 
             // Dismiss Keyboard
-            var imm = (InputMethodManager)Context.GetSystemService("input_method");
+            var imm = (InputMethodManager)Context.GetSystemService(Context.InputMethodService);
             imm.HideSoftInputFromWindow(_sentenceEditText.WindowToken, 0);
             base.OnPause();
         }

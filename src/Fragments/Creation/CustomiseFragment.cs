@@ -89,8 +89,8 @@ namespace Dravevik.Fragments.Creation
                 {
                     case 0:
                         Intent intent = new Intent(Activity, typeof(TrimSliceActivity));
-                        // Request code 9 ties this launch to the check in OnActivityResult.
-                        StartActivityForResult(intent, 9);
+                        // The request code ties this launch to the check in OnActivityResult.
+                        StartActivityForResult(intent, TrimSliceActivity.RequestTrimSlice);
                         break;
                 }
             }
@@ -100,9 +100,9 @@ namespace Dravevik.Fragments.Creation
         {
             // The returned clip is read from the "slice" extra; a missing or wrong-typed extra is
             // ignored.
-            if (requestCode == 9 && resultCode == (int)Result.Ok)
+            if (requestCode == TrimSliceActivity.RequestTrimSlice && resultCode == (int)Result.Ok)
             {
-                SliceParcel slice = data.GetParcelableExtra("slice") as SliceParcel;
+                SliceParcel slice = data.GetParcelableExtra(TrimSliceActivity.BundleSlice) as SliceParcel;
                 if (slice != null)
                 {
                     OnUserSliceInserted(slice.Content);

@@ -84,7 +84,7 @@ namespace Dravevik.Fragments.Creation
                 _sequence.Soundtrack = SoundtrackHelper.Soundtracks[new Random().Next(0, SoundtrackHelper.Soundtracks.Count)];
 
                 ParallelOptions options = new ParallelOptions();
-                options.MaxDegreeOfParallelism = 10;
+                options.MaxDegreeOfParallelism = Constants.MaximumParallelThreadsParsingSentence;
                 options.CancellationToken = _cancellationTokenSource.Token;
 
                 // Up to 10 words fetch extra clips at once, and cancelling stops new words from
@@ -140,7 +140,7 @@ namespace Dravevik.Fragments.Creation
                 });
 
                 // clean up raw
-                Global.Cache.Flush(new string[] { "global", "raw" });
+                Global.Cache.Flush(new string[] { Storage.Cache.PackageGlobal, Storage.Cache.BundleRawThumbnails });
 
                 // Tracker
                 Global.Tracker.Track("Create Dravevik",
@@ -184,7 +184,7 @@ namespace Dravevik.Fragments.Creation
         {
             if (slice.Type == SliceModel.SliceType.GiphyImage || slice.Type == SliceModel.SliceType.GiphyVideo)
             {
-                if (!Global.Cache.Exists(new string[] { "global", "thumbnails", slice.Id + ".png" }))
+                if (!Global.Cache.Exists(new string[] { Storage.Cache.PackageGlobal, Storage.Cache.BundleThumbnails, slice.Id + ".png" }))
                 {
                     Console.WriteLine("Fetching from {0}", slice.ThumbnailUrl);
                     using (HttpClient client = new HttpClient(new ModernHttpClient.NativeMessageHandler()))
@@ -193,25 +193,25 @@ namespace Dravevik.Fragments.Creation
                         responseTask.Wait();
                         using (Stream stream = responseTask.Result)
                         {
-                            Global.Cache.Store(stream, new string[] { "global", "raw", slice.Id + ".png" });
+                            Global.Cache.Store(stream, new string[] { Storage.Cache.PackageGlobal, Storage.Cache.BundleRawThumbnails, slice.Id + ".png" });
                         }
                     }
                     Console.WriteLine("Stored from {0}", slice.ThumbnailUrl);
 
-                    Bitmap bitmap = BitmapHelper.DecodeBitmap(Global.Cache.FetchPath(new string[] { "global", "raw", slice.Id + ".png" }), 320, 180).Result;
+                    Bitmap bitmap = BitmapHelper.DecodeBitmap(Global.Cache.FetchPath(new string[] { Storage.Cache.PackageGlobal, Storage.Cache.BundleRawThumbnails, slice.Id + ".png" }), 320, 180).Result;
 
                     // Checked again because another worker may have written the thumbnail while
                     // this one was downloading.
-                    if (!Global.Cache.Exists(new string[] { "global", "thumbnails", slice.Id + ".png" }))
+                    if (!Global.Cache.Exists(new string[] { Storage.Cache.PackageGlobal, Storage.Cache.BundleThumbnails, slice.Id + ".png" }))
                     {
-                        using (var str = new FileStream(Global.Cache.FetchPath(new string[] { "global", "thumbnails", slice.Id + ".png" }), FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+                        using (var str = new FileStream(Global.Cache.FetchPath(new string[] { Storage.Cache.PackageGlobal, Storage.Cache.BundleThumbnails, slice.Id + ".png" }), FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
                         {
                             bitmap.Compress(Bitmap.CompressFormat.Png, 100, str);
                         }
                     }
                     bitmap.Recycle();
 
-                    Global.Cache.Flush(new string[] { "global", "raw", slice.Id + ".png" });
+                    Global.Cache.Flush(new string[] { Storage.Cache.PackageGlobal, Storage.Cache.BundleRawThumbnails, slice.Id + ".png" });
                 }
             }
 

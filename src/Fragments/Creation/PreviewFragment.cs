@@ -64,7 +64,7 @@ namespace Dravevik.Fragments.Creation
             
             // The thumbnail is taken from the cache, keyed by the dravevik id, and shown until
             // playback starts.
-            _previewVideoView.ThumbnailPath = Global.Cache.FetchPath("creation", _dravevik.Id.ToString(), "thumbnail.png");
+            _previewVideoView.ThumbnailPath = Global.Cache.FetchPath(Storage.Cache.PackageCreation, _dravevik.Id.ToString(), "thumbnail.png");
             _previewVideoView.IsHidingControls = false;
             _previewVideoView.AutoPlay = false;
 

@@ -148,9 +148,7 @@ namespace Dravevik.Fragments.Creation
 
                                 if (_fragment != null && _fragment.IsAdded)
                                 {
-                                    DravevikModel dravevik = parcel.Content;
-
-                                    _fragment._dravevik = dravevik;
+                                    _fragment._dravevik = parcel.Content;
                                     // Clears the working flag so that a saved state no longer
                                     // marks a build as in progress, and releases the finished
                                     // service.

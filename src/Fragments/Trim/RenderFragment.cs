@@ -82,9 +82,9 @@ namespace Dravevik.Fragments.Trim
 
             // A new id gives every render its own cache folder.
             _slice.Id = Guid.NewGuid().ToString();
-            _slice.ThumbnailPath = Global.Cache.FetchPath("creation", _slice.Id, "thumbnail.png");
+            _slice.ThumbnailPath = Global.Cache.FetchPath(Storage.Cache.PackageCreation, _slice.Id, "thumbnail.png");
 
-            string outputFile = Global.Cache.FetchPath("creation", _slice.Id, "output.mpg");
+            string outputFile = Global.Cache.FetchPath(Storage.Cache.PackageCreation, _slice.Id, "output.mpg");
             int rotation = 0;
 
             if (_slice.Type == SliceModel.SliceType.UserVideo)

@@ -93,7 +93,7 @@ namespace Dravevik.Fragments.Creation.Customise
 			if (_adapter.SelectedItem == item && _slice != null)
 			{
 				var intent = new Intent(Activity, typeof(TrimSliceActivity));
-				intent.PutExtra("slice", new SliceParcel(_slice));
+				intent.PutExtra(TrimSliceActivity.BundleSlice, new SliceParcel(_slice));
 				StartActivityForResult(intent, TrimSliceActivity.RequestTrimSlice);
 			}
 			else
@@ -118,7 +118,7 @@ namespace Dravevik.Fragments.Creation.Customise
 		{
 			if (requestCode == TrimSliceActivity.RequestTrimSlice && resultCode == (int)Android.App.Result.Ok)
 			{
-				var parcel = data.GetParcelableExtra("slice") as SliceParcel;
+				var parcel = data.GetParcelableExtra(TrimSliceActivity.BundleSlice) as SliceParcel;
 				if (parcel != null)
 				{
 					_listener.OnUserSliceInserted(parcel.Content);
