@@ -58,12 +58,12 @@ namespace Dravevik.Fragments.Trim
                 // Missing keys keep the constructor's values, so a bundle with no trim keys gives
                 // Scale 1.0.
                 _data = new TrimData();
-                _data.Scale = arguments.GetFloat("trimdata_scale", _data.Scale);
-                _data.Offset = arguments.GetFloat("trimdata_offset");
-                _data.X = arguments.GetInt("trimdata_x");
-                _data.Y = arguments.GetInt("trimdata_y");
-                _data.Width = arguments.GetInt("trimdata_width");
-                _data.Height = arguments.GetInt("trimdata_height");
+                _data.Scale = arguments.GetFloat(TrimData.BundleScale, _data.Scale);
+                _data.Offset = arguments.GetFloat(TrimData.BundleOffset);
+                _data.X = arguments.GetInt(TrimData.BundleX);
+                _data.Y = arguments.GetInt(TrimData.BundleY);
+                _data.Width = arguments.GetInt(TrimData.BundleWidth);
+                _data.Height = arguments.GetInt(TrimData.BundleHeight);
             }
         }
 
@@ -140,8 +140,7 @@ namespace Dravevik.Fragments.Trim
         /// <param name="fragment">Fragment.</param>
         protected virtual void Navigate(BaseFragment fragment)
         {
-            // The keys written here must stay in step with the reads in OnCreate and with the
-            // TrimData constants.
+            // The keys written here must stay in step with the reads in OnCreate.
             var args = new Bundle();
 
             if (_slice != null)
@@ -151,12 +150,12 @@ namespace Dravevik.Fragments.Trim
 
             if (_data != null)
             {
-                args.PutFloat("trimdata_scale", _data.Scale);
-                args.PutFloat("trimdata_offset", _data.Offset);
-                args.PutInt("trimdata_x", _data.X);
-                args.PutInt("trimdata_y", _data.Y);
-                args.PutInt("trimdata_width", _data.Width);
-                args.PutInt("trimdata_height", _data.Height);
+                args.PutFloat(TrimData.BundleScale, _data.Scale);
+                args.PutFloat(TrimData.BundleOffset, _data.Offset);
+                args.PutInt(TrimData.BundleX, _data.X);
+                args.PutInt(TrimData.BundleY, _data.Y);
+                args.PutInt(TrimData.BundleWidth, _data.Width);
+                args.PutInt(TrimData.BundleHeight, _data.Height);
             }
 
             fragment.Arguments = args;
@@ -179,12 +178,12 @@ namespace Dravevik.Fragments.Trim
 
             if (_data != null)
             {
-                outState.PutFloat("trimdata_scale", _data.Scale);
-                outState.PutFloat("trimdata_offset", _data.Offset);
-                outState.PutInt("trimdata_x", _data.X);
-                outState.PutInt("trimdata_y", _data.Y);
-                outState.PutInt("trimdata_width", _data.Width);
-                outState.PutInt("trimdata_height", _data.Height);
+                outState.PutFloat(TrimData.BundleScale, _data.Scale);
+                outState.PutFloat(TrimData.BundleOffset, _data.Offset);
+                outState.PutInt(TrimData.BundleX, _data.X);
+                outState.PutInt(TrimData.BundleY, _data.Y);
+                outState.PutInt(TrimData.BundleWidth, _data.Width);
+                outState.PutInt(TrimData.BundleHeight, _data.Height);
             }
 
             base.OnSaveInstanceState(outState);

@@ -120,16 +120,16 @@ namespace Dravevik.Fragments.Trim {
 			} else {
 				matrix.PostRotate (90);
 			}
-			Bitmap rotatedBitmpa = Bitmap.CreateBitmap(bitmap , 0, 0, bitmap.Width, bitmap.Height, matrix, true);
+			Bitmap rotatedBitmap = Bitmap.CreateBitmap(bitmap , 0, 0, bitmap.Width, bitmap.Height, matrix, true);
 
 			using (FileStream outputStream = new FileStream (_path, FileMode.Create, FileAccess.Write, System.IO.FileShare.Read, 4096, false)) {
-				rotatedBitmpa.Compress (Bitmap.CompressFormat.Jpeg, UpdateStatusInterval, outputStream);
+				rotatedBitmap.Compress (Bitmap.CompressFormat.Jpeg, 100, outputStream);
 			}
 
 			// Both bitmaps hold native pixel memory, so they are recycled only after the
 			// compressed file is written.
 			bitmap.Recycle ();
-			rotatedBitmpa.Recycle ();
+			rotatedBitmap.Recycle ();
 
 			// Wait 250ms for it to finish
 			Thread.Sleep (250);

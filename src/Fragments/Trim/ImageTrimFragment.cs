@@ -37,12 +37,12 @@ namespace Dravevik.Fragments.Trim
         public override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            var test = new BitmapFactory.Options();
+            var options = new BitmapFactory.Options();
             // Reads only the image size, without decoding the pixels.
-            test.InJustDecodeBounds = true;
-            BitmapFactory.DecodeFile(_slice.LocalPath, test);
-            _originalWidth = test.OutWidth;
-            _originalHeight = test.OutHeight;
+            options.InJustDecodeBounds = true;
+            BitmapFactory.DecodeFile(_slice.LocalPath, options);
+            _originalWidth = options.OutWidth;
+            _originalHeight = options.OutHeight;
         }
 
         /// <summary>

@@ -145,7 +145,7 @@ namespace Dravevik.Fragments.Trim
             _slice.Type = SliceModel.SliceType.UserEditedVideo;
 
             // The thumbnail is taken from the first frame of the rendered output.
-            int result = _mixer.Execute("-ss", "0", "-i", outputFile, "-vframes", "1", "-y", _slice.ThumbnailPath);
+            _mixer.Execute("-ss", "0", "-i", outputFile, "-vframes", "1", "-y", _slice.ThumbnailPath);
 
             // The result goes back through the activity's own intent, on the UI thread, unless the
             // fragment has already left its activity.
