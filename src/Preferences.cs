@@ -21,12 +21,11 @@ namespace Dravevik
             get
             {
                 string endpoint = APICustomEndpoint;
-                int i = APIEnvironment;
 
                 // Negative values are not guarded and would throw on indexing.
-                if (i < API.Endpoints.Length)
+                if (APIEnvironment < API.Endpoints.Length)
                 {
-                    endpoint = API.Endpoints[i];
+                    endpoint = API.Endpoints[APIEnvironment];
                 }
 
                 return endpoint;

@@ -77,10 +77,10 @@ namespace Dravevik.Activities
         {
             if (fragment != null)
             {
-                Android.Support.V4.App.FragmentTransaction _transaction = SupportFragmentManager.BeginTransaction();
-                _transaction.SetCustomAnimations(Resource.Animation.abc_fade_in, Resource.Animation.abc_fade_out);
-                _transaction.Replace(Resource.Id.frame, fragment);
-                _transaction.CommitAllowingStateLoss();
+                Android.Support.V4.App.FragmentTransaction transaction = SupportFragmentManager.BeginTransaction();
+                transaction.SetCustomAnimations(Resource.Animation.abc_fade_in, Resource.Animation.abc_fade_out);
+                transaction.Replace(Resource.Id.frame, fragment);
+                transaction.CommitAllowingStateLoss();
             }
         }
 

@@ -54,13 +54,13 @@ namespace Dravevik.Data
 
         public class Creator<K, U> : Java.Lang.Object, IParcelableCreator where K: new() where U: BaseParcel<K>, new()
         {
-            private U _creator;
+            private U _parcel;
 
             public Java.Lang.Object CreateFromParcel(Parcel source)
             {
-                _creator = new U();
-                _creator.ReadFromParcel(source);
-                return _creator;
+                _parcel = new U();
+                _parcel.ReadFromParcel(source);
+                return _parcel;
             }
 
             public Java.Lang.Object[] NewArray(int size)
@@ -71,9 +71,9 @@ namespace Dravevik.Data
             protected override void Dispose(bool disposing)
             {
                 base.Dispose(disposing);
-                if (disposing && _creator != null)
+                if (disposing && _parcel != null)
                 {
-                    _creator.Dispose();
+                    _parcel.Dispose();
                 }
             }
         }

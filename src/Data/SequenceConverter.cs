@@ -49,11 +49,11 @@ namespace Dravevik.Data
             _content.Words = new List<WordModel>();
             for (int i = 0; i < json_sequence.Count; i++)
             {
-                JObject jswrd = (JObject)json_sequence[i];
+                JObject json_word = (JObject)json_sequence[i];
                 WordModel word = new WordModel();
-                word.Text = jswrd["word"].ToString();
-                word.Duration = float.Parse(jswrd["duration"].ToString(), NumberStyles.Float);
-                word.Type = Utils.EnumHelper.Parse<WordModel.WordType>(jswrd["type"].ToString());
+                word.Text = json_word["word"].ToString();
+                word.Duration = float.Parse(json_word["duration"].ToString(), NumberStyles.Float);
+                word.Type = Utils.EnumHelper.Parse<WordModel.WordType>(json_word["type"].ToString());
                 Console.WriteLine("Word: {0} Type: {1}", word.Text, word.Type);
 
                 // Note: We have two types, which should be merged. Currently text is the type for user supplied searches.
@@ -62,9 +62,9 @@ namespace Dravevik.Data
                     word.Type = WordModel.WordType.Video;
                 }
 
-                if ((jswrd["result"] != null) && (jswrd["result"].HasValues))
+                if ((json_word["result"] != null) && (json_word["result"].HasValues))
                 {
-                    JObject json_result = (JObject)jswrd["result"];
+                    JObject json_result = (JObject)json_word["result"];
 
                     word.Id = json_result["id"].ToString();
 

@@ -10,8 +10,8 @@ namespace Dravevik.Data
 		{
 		}
 
-		public TranslationParcel(TranslationModel word)
-			: base(word)
+		public TranslationParcel(TranslationModel translation)
+			: base(translation)
 		{
 		}
 

@@ -3,7 +3,7 @@ namespace Dravevik.Models
     public class BaseModel
     {
         /// <summary>
-        /// Default dosntructor
+        /// Default constructor
         /// </summary>
         public BaseModel()
         { }

@@ -191,8 +191,7 @@ namespace Dravevik.Net
         /// </summary>
         public Xamarin.ITrackHandle TrackBenchmark(string id, IDictionary<string, string> data = null)
         {
-            var handle = Xamarin.Insights.TrackTime(id, data);
-            return handle;
+            return Xamarin.Insights.TrackTime(id, data);
         }
 
         public void ReportException(Severity severity, Exception exception, IDictionary<string, string> data = null)
