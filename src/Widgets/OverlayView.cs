@@ -53,20 +53,20 @@ namespace Dravevik.Widgets
 			// 607 and offset = 656.
 			var height = Width * 9 / 16;
 			var offset = (Height - height) / 2;
-			const int itemHeight = 3;
-			var itemWidth = Width / 3;
-			var itemHeight2 = height / itemHeight;
+			const int gridSize = 3;
+			var itemWidth = Width / gridSize;
+			var itemHeight = height / gridSize;
 
 			canvas.DrawRect (0, 0, Width, offset, _paint);
 
-			for (var i = 0; i < 3; i++) {			
-				for (var j = 0; j < 3; j++) {
+			for (var i = 0; i < gridSize; i++) {			
+				for (var j = 0; j < gridSize; j++) {
 					var x = i * itemWidth;
-					var y = j * itemHeight2 + offset;
+					var y = j * itemHeight + offset;
 
 					// Each cell is inset by one pixel at the top and left, so neighbouring strokes
 					// do not overlap.
-					canvas.DrawRect (1 + x, 1 + y, x + itemWidth, y + itemHeight2, _guidePaint);
+					canvas.DrawRect (1 + x, 1 + y, x + itemWidth, y + itemHeight, _guidePaint);
 				}
 			}
 

@@ -59,10 +59,10 @@ namespace Dravevik.Widgets
 
             if (Parent is ViewGroup)
             {
-                var view = (ViewGroup)((View)Parent);
+                var view = (ViewGroup)Parent;
                 // Takes the view that follows this one in the parent. Without one (the spacer is
                 // the last child), OnMeasure takes the sibling's size as zero.
-                _sibling = view.GetChildAt((view.IndexOfChild((View)this) + 1));
+                _sibling = view.GetChildAt(view.IndexOfChild(this) + 1);
                 if (_sibling != null)
                 {
                     _sibling.LayoutChange += OnSiblingLayoutChanged;

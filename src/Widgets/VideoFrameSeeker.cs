@@ -124,8 +124,8 @@ namespace Dravevik.Widgets
 			_container.LayoutParameters = new FrameLayout.LayoutParams (ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.MatchParent);
 			_container.Orientation = Orientation.Horizontal;
 
-			var itemProgressBarProgressBar = new ProgressBar (Context);
-			itemProgressBarProgressBar.LayoutParameters = new FrameLayout.LayoutParams ((int) (25 * Resources.DisplayMetrics.Density), (int) (25 * Resources.DisplayMetrics.Density), GravityFlags.Center);
+			var progressBar = new ProgressBar (Context);
+			progressBar.LayoutParameters = new FrameLayout.LayoutParams ((int) (25 * Resources.DisplayMetrics.Density), (int) (25 * Resources.DisplayMetrics.Density), GravityFlags.Center);
 
 			_itemProgressBar = new AspectRatioRelativeLayout (Context);
 			_itemProgressBar.LayoutParameters = new FrameLayout.LayoutParams (ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.MatchParent);
@@ -133,7 +133,7 @@ namespace Dravevik.Widgets
 			_itemProgressBar.Stretch = AspectRatioRelativeLayout.StretchMode.Width;
 			_itemProgressBar.OriginalWidth = 5;
 			_itemProgressBar.OriginalHeight = 5;
-			_itemProgressBar.AddView (itemProgressBarProgressBar);
+			_itemProgressBar.AddView (progressBar);
 
 			_handle = new VideoFrameSeekerHandle (Context);
 			_handle.LayoutParameters = new FrameLayout.LayoutParams (ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent, GravityFlags.Center);
@@ -200,8 +200,8 @@ namespace Dravevik.Widgets
 		private void UpdateScrollPosition ()
 		{
 			if (_container != null && _container.ChildCount >= 2) {
-				var width2 = _container.GetChildAt (1).Width;
-				var seconds = _scrollView.ScrollX / (float) width2;
+				var frameWidth = _container.GetChildAt (1).Width;
+				var seconds = _scrollView.ScrollX / (float) frameWidth;
 
 				// Changes under 0.1 s are not reported, which stops the 100 ms poll from raising
 				// events constantly.
@@ -221,7 +221,7 @@ namespace Dravevik.Widgets
 		private void FetchFrames (CancellationToken token)
 		{
 			var metadataRetriever = new MediaMetadataRetriever ();
-			long fDuration;
+			long durationSeconds;
 			int rotation;
 			try {
 				metadataRetriever.SetDataSource (_path);
@@ -229,7 +229,7 @@ namespace Dravevik.Widgets
 				var durationString = metadataRetriever.ExtractMetadata (MetadataKey.Duration);			
 				// Duration metadata is in milliseconds. Integer division drops the part-second, so a
 				// 9.8 s clip yields 9 thumbnails.
-				fDuration = long.Parse (durationString) / 1000;
+				durationSeconds = long.Parse (durationString) / 1000;
 				rotation = int.Parse (metadataRetriever.ExtractMetadata (MetadataKey.VideoRotation));
 			} finally {
 				metadataRetriever.Release ();
@@ -238,19 +238,19 @@ namespace Dravevik.Widgets
 			// The window is 3 times the height (15/5). The spacer centres the first frame in it.
 			// Example: Width 1080, Height 150 gives a window of 450 and a spacer of 315.
 			var width = (Width - Height *  15 / 5) / 2;
-			var bumber = new Space (Context);
-			bumber.LayoutParameters = new FrameLayout.LayoutParams (width, 0);
+			var spacer = new Space (Context);
+			spacer.LayoutParameters = new FrameLayout.LayoutParams (width, 0);
 
 			EnvironmentHelper.RunOnUIThread (() => 
 			{
 				_container.RemoveAllViews ();
-				_container.AddView (bumber);
+				_container.AddView (spacer);
 				_container.AddView (_itemProgressBar);
 			});
 
 			// The loop checks this fetch's own cancellation once per frame, so a capture already
 			// under way still finishes but is not added.
-			for (var i = 0; i < Math.Min (fDuration, 15); i++) {
+			for (var i = 0; i < Math.Min (durationSeconds, 15); i++) {
 				if (token.IsCancellationRequested) {
 					return;
 				}
@@ -260,7 +260,7 @@ namespace Dravevik.Widgets
 
 				// A result of zero means a thumbnail was written. Failed seconds are skipped and
 				// leave no gap.
-				if (_mixer.CaptureThumbnail (_path, i, thumbnailPath, "75x75", rotation) == 0) {
+				if (_mixer.CaptureThumbnail (_path, i, thumbnailPath, "75x75", rotation) == Mixer.SuccessResultCode) {
 					var layout = new AspectRatioRelativeLayout (Context);
 					layout.LayoutParameters = new FrameLayout.LayoutParams (ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.MatchParent);
 					layout.SetPadding (0, 0, 0, 0);
@@ -289,13 +289,13 @@ namespace Dravevik.Widgets
 
 			// A fresh trailing spacer, matching the leading one, lets the last frame scroll into
 			// the window.
-			bumber = new Space (Context);
-			bumber.LayoutParameters = new FrameLayout.LayoutParams (width, 0);
+			spacer = new Space (Context);
+			spacer.LayoutParameters = new FrameLayout.LayoutParams (width, 0);
 
 			EnvironmentHelper.RunOnUIThread (() => 
 			{
 				_container.RemoveView (_itemProgressBar);
-				_container.AddView (bumber);
+				_container.AddView (spacer);
 			});			
 		}
 

@@ -203,8 +203,7 @@ namespace Dravevik.Widgets
 				layoutContent.AddView (imageViewContent);
 
 				_thumbnailImageView = new BackgroundImageView (Context);
-				var _thumbnailImageViewParams = new FrameLayout.LayoutParams (FrameLayout.LayoutParams.MatchParent, FrameLayout.LayoutParams.MatchParent, GravityFlags.Center);
-				_thumbnailImageView.LayoutParameters = _thumbnailImageViewParams;
+				_thumbnailImageView.LayoutParameters = new FrameLayout.LayoutParams (FrameLayout.LayoutParams.MatchParent, FrameLayout.LayoutParams.MatchParent, GravityFlags.Center);
 				_thumbnailImageView.SetBackgroundColor (Color.Transparent);
 				_thumbnailImageView.ThumbnailScale = 0.5f;
 

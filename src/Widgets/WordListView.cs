@@ -13,7 +13,7 @@ namespace Dravevik.Widgets
     public class WordListView : ListView, AdapterView.IOnItemClickListener
     {
         const float ScrollEscapeVelocity    = 1000f;
-        const int ScollDuration             = 250;
+        const int ScrollDuration            = 250;
         const int ScrollMinimumMovement     = 50;
 
         LinearLayout _header;
@@ -68,7 +68,7 @@ namespace Dravevik.Widgets
                 {
                     // Before the first layout the value is only stored; LayoutChildren scrolls to
                     // it once the item height is known.
-                    ScrollToItem(_currentPosition, ScollDuration);
+                    ScrollToItem(_currentPosition, ScrollDuration);
                 }
             }
         }
@@ -145,7 +145,7 @@ namespace Dravevik.Widgets
             }
         }
 
-        public void ScrollToItem(int position, int duration = ScollDuration)
+        public void ScrollToItem(int position, int duration = ScrollDuration)
         {
             _currentPosition = position;
 
@@ -205,7 +205,7 @@ namespace Dravevik.Widgets
                         {
                             if (velocity > ScrollEscapeVelocity)
                             {
-                                ScrollToItem(FirstVisiblePosition, ScollDuration);
+                                ScrollToItem(FirstVisiblePosition, ScrollDuration);
                             }
                             else
                             {
@@ -214,11 +214,11 @@ namespace Dravevik.Widgets
                                 {
                                     if (child.Bottom >= (Height / 2))
                                     {
-                                        ScrollToItem(FirstVisiblePosition, ScollDuration);
+                                        ScrollToItem(FirstVisiblePosition, ScrollDuration);
                                     }
                                     else
                                     {
-                                        ScrollToItem(FirstVisiblePosition + 1, ScollDuration);
+                                        ScrollToItem(FirstVisiblePosition + 1, ScrollDuration);
                                     }
                                 }
                             }
@@ -229,7 +229,7 @@ namespace Dravevik.Widgets
                             // computed with units of 1000.
                             if (velocity < -ScrollEscapeVelocity)
                             {
-                                ScrollToItem(FirstVisiblePosition + 1, ScollDuration);
+                                ScrollToItem(FirstVisiblePosition + 1, ScrollDuration);
                             }
                             else
                             {
@@ -238,11 +238,11 @@ namespace Dravevik.Widgets
                                 {
                                     if (child.Top < (Height / 2))
                                     {
-                                        ScrollToItem(FirstVisiblePosition + 1, ScollDuration);
+                                        ScrollToItem(FirstVisiblePosition + 1, ScrollDuration);
                                     }
                                     else
                                     {
-                                        ScrollToItem(FirstVisiblePosition, ScollDuration);
+                                        ScrollToItem(FirstVisiblePosition, ScrollDuration);
                                     }
                                 }
                             }
@@ -250,7 +250,7 @@ namespace Dravevik.Widgets
                     }
                     else if (_currentPosition != (FirstVisiblePosition + 1))
                     {
-                        ScrollToItem(FirstVisiblePosition + 1, ScollDuration);
+                        ScrollToItem(FirstVisiblePosition + 1, ScrollDuration);
                     }
 
                     _velocityTracker.Recycle();
@@ -258,7 +258,7 @@ namespace Dravevik.Widgets
                 }
                 else
                 {
-                    ScrollToItem(FirstVisiblePosition + 1, ScollDuration);
+                    ScrollToItem(FirstVisiblePosition + 1, ScrollDuration);
                 }
 
                 // Moves of up to 50 px are not passed on. The Up event is withheld, and the item
